@@ -1,0 +1,52 @@
+using System;
+using System.Linq;
+using ProtoBuf;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+
+namespace lanlara.src
+{
+    /// <summary>
+    /// The mod's start. On both sides it registers the classes the game creates by name and the
+    /// mod's network channel; on the server it loads the config and creates the services.
+    /// </summary>
+    public class lanlara : ModSystem
+    {
+        public const string ChannelName = "lanlara";
+
+        /// <summary>Every message class, in the one order both sides register them.</summary>
+        public static readonly Type[] MessageTypes = typeof(lanlara).Assembly.GetTypes()
+            .Where(t => t.Namespace == "lanlara.src.Network" && t.IsDefined(typeof(ProtoContractAttribute), false))
+            .OrderBy(t => t.FullName, StringComparer.Ordinal)
+            .ToArray();
+
+        public Config Config { get; private set; }
+        public AdminStateStore AdminState { get; private set; }
+
+        public override void Start(ICoreAPI api)
+        {
+        }
+
+        public override void StartServerSide(ICoreServerAPI sapi)
+        {
+            var channel = sapi.Network.RegisterChannel(ChannelName);
+            RegisterMessages(channel);
+
+            Config = sapi.LoadModConfig<Config>(AdminStateStore.ConfigFileName(sapi)) ?? new Config();
+            // Writes the defaults of settings the file does not have yet.
+            AdminStateStore.SaveConfig(sapi, Config);
+            AdminState = new AdminStateStore(sapi, Config);
+        }
+
+        public override void StartClientSide(ICoreClientAPI capi)
+        {
+            RegisterMessages(capi.Network.RegisterChannel(ChannelName));
+        }
+
+        private static void RegisterMessages(INetworkChannel channel)
+        {
+            foreach (var type in MessageTypes) channel.RegisterMessageType(type);
+        }
+    }
+}
