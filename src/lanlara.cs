@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using lanlara.src.Network;
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -23,6 +24,10 @@ namespace lanlara.src
 
         public Config Config { get; private set; }
         public AdminStateStore AdminState { get; private set; }
+        /// <summary>The client's side of the channel; null on the server.</summary>
+        public ClientNetworkHandler ClientNetworkHandler { get; private set; }
+        /// <summary>The server's hub; null on a client.</summary>
+        public CANEventManager CANEventManager { get; private set; }
 
         public override void Start(ICoreAPI api)
         {
@@ -37,11 +42,19 @@ namespace lanlara.src
             // Writes the defaults of settings the file does not have yet.
             AdminStateStore.SaveConfig(sapi, Config);
             AdminState = new AdminStateStore(sapi, Config);
+            CANEventManager = new CANEventManager(sapi, this, channel);
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
         {
-            RegisterMessages(capi.Network.RegisterChannel(ChannelName));
+            var channel = capi.Network.RegisterChannel(ChannelName);
+            RegisterMessages(channel);
+            ClientNetworkHandler = new ClientNetworkHandler(capi, channel);
+        }
+
+        public override void Dispose()
+        {
+            CANEventManager?.Dispose();
         }
 
         private static void RegisterMessages(INetworkChannel channel)

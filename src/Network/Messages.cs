@@ -175,6 +175,8 @@ namespace lanlara.src.Network
         [ProtoMember(35)] public int RepeatEveryMinutes;
         [ProtoMember(36)] public string RepeatAtPacked;
         [ProtoMember(37)] public bool ShowBeforeSignup;
+        /// <summary>Every saved setting, as the Setup form saves them (TournamentAdminActionMsg.ConfigJson).</summary>
+        [ProtoMember(38)] public string ConfigJson;
     }
 
     /// <summary>Client -> server: sign up or withdraw.</summary>

@@ -541,3 +541,24 @@ public class PlaceOperationResultMsg
     /// </summary>
     [ProtoMember(3)] public long PlaceId;
 }
+
+/// <summary> Set the place's King of the Hill hill on the block under the sender's feet. </summary>
+[ProtoContract]
+public class SetKothHillMsg
+{
+    [ProtoMember(1)] public long PlaceId;
+    [ProtoMember(2)] public float Radius;
+    /// <summary>
+    /// Blocks above the hill's floor that still count; 0 or less takes the default.
+    /// </summary>
+    [ProtoMember(3)] public float Height;
+}
+
+/// <summary> Give the parkour checkpoint block under the sender's feet its order and finish flag. </summary>
+[ProtoContract]
+public class SetParkourCheckpointMsg
+{
+    [ProtoMember(1)] public long PlaceId;
+    [ProtoMember(2)] public int Index;
+    [ProtoMember(3)] public bool IsFinish;
+}

@@ -59,6 +59,7 @@ namespace Vintagestory.API.Common
         IModLoader ModLoader { get; }
         IClassRegistryAPI ClassRegistry { get; }
         IChatCommandApi ChatCommands { get; }
+        IAssetManager Assets { get; }
         /// <summary>The game's data folder; mod configs live in its ModConfig folder.</summary>
         string DataBasePath { get; }
         string GetOrCreateDataPath(string foldername);
@@ -73,6 +74,20 @@ namespace Vintagestory.API.Common
     public interface IClassRegistryAPI
     {
         Entities.Entity CreateEntity(Entities.EntityProperties entityType);
+    }
+
+    /// <summary>One asset file of a loaded mod or of the game.</summary>
+    public interface IAsset
+    {
+        AssetLocation Location { get; }
+        string Name { get; }
+        string ToText();
+    }
+
+    public interface IAssetManager
+    {
+        /// <summary>Every asset whose path starts with pathBegins, in the domain or in all of them.</summary>
+        List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
     }
 
     public delegate bool ActionConsumable();

@@ -123,6 +123,7 @@ namespace Vintagestory.Host
         public IClassRegistryAPI ClassRegistry => (IClassRegistryAPI)WorldBase;
         public ChatCommands Commands { get; } = new ChatCommands();
         public IChatCommandApi ChatCommands => Commands;
+        public IAssetManager Assets => host.Assets;
         public string DataBasePath => host.DataPath;
 
         public string GetOrCreateDataPath(string foldername)

@@ -44,6 +44,30 @@ namespace Vintagestory.Host
             (T)systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
     }
 
+    public class Asset : IAsset
+    {
+        private readonly string file;
+        public Asset(AssetLocation location, string file) { Location = location; this.file = file; }
+        public AssetLocation Location { get; }
+        public string Name => Path.GetFileName(file);
+        public string ToText() => File.ReadAllText(file);
+    }
+
+    /// <summary>The asset files of the game and of every loaded mod, by domain and path.</summary>
+    public class AssetManager : IAssetManager
+    {
+        internal readonly List<Asset> All = new List<Asset>();
+
+        internal void AddFolder(string domain, string domainDir)
+        {
+            foreach (var file in Directory.GetFiles(domainDir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                All.Add(new Asset(new AssetLocation(domain, Path.GetRelativePath(domainDir, file).Replace('\\', '/')), file));
+        }
+
+        public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true) =>
+            All.Where(a => a.Location.Path.StartsWith(pathBegins, StringComparison.OrdinalIgnoreCase) && (domain == null || a.Location.Domain == domain)).Cast<IAsset>().ToList();
+    }
+
     public class GameHost : IDisposable
     {
         private readonly List<(Mod Mod, Assembly Assembly)> mods = new List<(Mod, Assembly)>();
@@ -68,6 +92,7 @@ namespace Vintagestory.Host
         public string DataPath { get; }
         public WorldData Data { get; } = new WorldData();
         public ServerApi Server { get; }
+        public AssetManager Assets { get; } = new AssetManager();
         public readonly List<string> Log = new List<string>();
         /// <summary>Also writes every log line to the console.</summary>
         public bool EchoLog;
@@ -118,6 +143,7 @@ namespace Vintagestory.Host
 
         private void LoadAssets(string domain, string dir)
         {
+            if (Directory.Exists(dir)) Assets.AddFolder(domain, dir);
             var lang = Path.Combine(dir, "lang", "en.json");
             if (File.Exists(lang)) Lang.Load(domain, JObject.Parse(File.ReadAllText(lang)).Properties().ToDictionary(p => p.Name, p => (string)p.Value));
 
