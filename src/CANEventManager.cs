@@ -64,6 +64,8 @@ namespace lanlara.src
         public LoadoutManager Outfits { get; }
         public LoadoutPreferences LoadoutPreferences { get; }
         public ServerNetworkHandler NetworkHandler { get; }
+        /// <summary>Reasons the scheduler must start nothing now (a running tournament, say).</summary>
+        public HashSet<string> SchedulerHolds { get; } = new HashSet<string>();
 
         public CANEvent FindEvent(string code) => code != null && Events.TryGetValue(code, out var ev) ? ev : null;
 

@@ -26,6 +26,11 @@ namespace lanlara.src.Network
             On<RequestEventListMsg>((player, msg) => SendEventList(player));
             On<JoinEventRequestMsg>(OnJoinEvent);
             On<LeaveEventRequestMsg>(OnLeaveEvent);
+            OnAdmin<AdminActionMsg>((player, msg) =>
+            {
+                if (msg.Action == AdminAction.BotMatch) HandleBotMatch(player, msg);
+                else HandleAdminAction(player, msg);
+            });
             RegisterPlaceHandlers();
             RegisterModeHandlers();
             RegisterResultHandlers();
@@ -43,8 +48,10 @@ namespace lanlara.src.Network
         partial void RegisterLoadoutHandlers();
         partial void RegisterTournamentHandlers();
         partial void RegisterDuelHandlers();
-        /// <summary>AdminActionMsg BotMatch, from the admin handlers.</summary>
+        /// <summary>AdminActionMsg BotMatch.</summary>
         partial void HandleBotMatch(IServerPlayer admin, AdminActionMsg msg);
+        /// <summary>Every other AdminActionMsg.</summary>
+        partial void HandleAdminAction(IServerPlayer admin, AdminActionMsg msg);
         /// <summary>A player has just been queued with this registration.</summary>
         partial void OnJoined(IServerPlayer player, QueueManagers.Registration registration);
 
