@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using lanlara.src.Bots;
 using lanlara.src.Network;
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace lanlara.src
 {
@@ -28,9 +30,14 @@ namespace lanlara.src
         public ClientNetworkHandler ClientNetworkHandler { get; private set; }
         /// <summary>The server's hub; null on a client.</summary>
         public CANEventManager CANEventManager { get; private set; }
+        private BotCleanup botCleanup;
 
         public override void Start(ICoreAPI api)
         {
+            api.RegisterEntity("lanlara.EntityArenaBot", typeof(EntityArenaBot));
+            AiTaskRegistry.Register<AiTaskArenaBotSeek>("lanlara.arenabotseek");
+            AiTaskRegistry.Register<AiTaskArenaBotFlee>("lanlara.arenabotflee");
+            AiTaskRegistry.Register<AiTaskArenaBotMelee>("lanlara.arenabotmelee");
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -43,6 +50,7 @@ namespace lanlara.src
             AdminStateStore.SaveConfig(sapi, Config);
             AdminState = new AdminStateStore(sapi, Config);
             CANEventManager = new CANEventManager(sapi, this, channel);
+            botCleanup = new BotCleanup(sapi, CANEventManager);
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
@@ -54,6 +62,7 @@ namespace lanlara.src
 
         public override void Dispose()
         {
+            botCleanup?.Dispose();
             CANEventManager?.Dispose();
         }
 
