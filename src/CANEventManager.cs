@@ -193,9 +193,8 @@ namespace lanlara.src
         /// <summary>A copy, safe to loop over while matches start and end.</summary>
         public List<RunningEvent> RunningEventsSnapshot() => running.ToList();
 
-        /// <summary>The match the uid plays in (still in play or not yet sent back), or null.</summary>
-        public RunningEvent RunningEventOf(string uid) =>
-            running.FirstOrDefault(r => r.IsActive(uid) || (r.EventState != EventState.Running && r.IsParticipant(uid) && !r.Roster.IsPreStartDropout(uid)));
+        /// <summary>The match the uid is in play in, or null.</summary>
+        public RunningEvent RunningEventOf(string uid) => running.FirstOrDefault(r => r.IsActive(uid));
 
         internal void OnMatchResult(RunningEvent match, MatchResult result) =>
             Log.Notification("{0} #{1} won by {2}", match.Event.Code, match.Id, result.Winners.Count == 0 ? "nobody" : string.Join(", ", result.Winners.Select(match.NameOf)));

@@ -77,7 +77,10 @@ namespace lanlara.src.EventManagers
         public IReadOnlyList<HashSet<string>> ParticipantsByGroupsBefore => Roster.ParticipantsByGroupsBefore;
         public IReadOnlyCollection<string> ParticipantsStillInEvent => Roster.ParticipantsStillInEvent;
         public IReadOnlyList<HashSet<string>> ParticipantsByGroupsStillInEvent => Roster.ParticipantsByGroupsStillInEvent;
-        public bool IsActive(string uid) => Roster.IsActive(uid);
+        /// <summary>In play: on the roster once the match runs; before that, in the lineup and not dropped out.</summary>
+        public bool IsActive(string uid) => EventState == EventState.Running || EventState == EventState.Finished
+            ? Roster.IsActive(uid)
+            : Roster.IsParticipant(uid) && !Roster.IsPreStartDropout(uid);
         public bool IsParticipant(string uid) => Roster.IsParticipant(uid);
         public int TeamIndexOf(string uid) => Roster.TeamIndexOf(uid);
         public T GetBehavior<T>() where T : class => Behaviors.OfType<T>().FirstOrDefault();

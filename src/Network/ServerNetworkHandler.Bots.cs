@@ -27,16 +27,12 @@ namespace lanlara.src.Network
             }
             // Copied first: EnsureBotsCanSpawn hands back the event itself when it has ArenaBots.
             var copy = BotMatchSupport.EnsureBotsCanSpawn(ev.Clone());
-            // The copy shares the event's behaviour templates, so it gets an assembling rule of its own.
-            var rules = copy.AssemblingEB;
-            var fill = new AssemblingEB(rules?.Name ?? "Assembling", rules?.Attributes ?? new JsonObject(new JObject()));
-            copy.Behaviors.Remove(rules);
-            copy.Behaviors.Add(fill);
+            if (copy.AssemblingEB == null) copy.Behaviors.Add(new AssemblingEB("Assembling", new JsonObject(new JObject())));
 
             var lineup = new TeamAssembly();
             if (msg.BotMode == BotMatchMode.Play)
                 lineup.AddTeam(new List<Registration> { new Registration(copy, new List<string> { admin.PlayerUID }) { MarkedUsed = true } });
-            fill.BotFillToParties = lineup.Shards.Count + msg.IntValue;
+            copy.AssemblingEB.BotFillToParties = lineup.Shards.Count + msg.IntValue;
             BotFiller.Fill(copy, lineup);
 
             var match = manager.StartMatch(copy, lineup, MatchStartSource.External);

@@ -75,8 +75,8 @@ namespace lanlara.src.EventManagers.events
             return ev;
         }
 
-        /// <summary>A copy with its own behaviour list and JSON, not tied to the file.</summary>
-        public CANEvent Clone() => new CANEvent { Json = (JObject)Json.DeepClone(), Behaviors = new List<EventBehavior>(Behaviors) };
+        /// <summary>A copy with its own behaviours and JSON, not tied to the file.</summary>
+        public CANEvent Clone() => new CANEvent { Json = (JObject)Json.DeepClone(), Behaviors = Behaviors.Select(b => b.CreateFor(null)).ToList() };
 
         /// <summary>Writes the JSON back to the event's file.</summary>
         public void Save(ILogger logger)
