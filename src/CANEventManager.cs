@@ -44,6 +44,7 @@ namespace lanlara.src
             Loadouts.Load(Events.Keys);
             Outfits.Load(Events.Keys);
             LoadoutPreferences = new LoadoutPreferences(sapi);
+            Scheduler = new EventScheduler(this);
             NetworkHandler = new ServerNetworkHandler(sapi, this, channel);
 
             sapi.Event.OnEntityDeath += OnEntityDeath;
@@ -66,6 +67,8 @@ namespace lanlara.src
         public ServerNetworkHandler NetworkHandler { get; }
         /// <summary>Reasons the scheduler must start nothing now (a running tournament, say).</summary>
         public HashSet<string> SchedulerHolds { get; } = new HashSet<string>();
+        /// <summary>The rotation and the signup windows.</summary>
+        public EventScheduler Scheduler { get; }
 
         public CANEvent FindEvent(string code) => code != null && Events.TryGetValue(code, out var ev) ? ev : null;
 
@@ -145,6 +148,7 @@ namespace lanlara.src
         /// </summary>
         public RunningEvent TryAssemble(CANEvent ev, MatchStartSource source)
         {
+            if (source == MatchStartSource.Queue && Scheduler.SignupOpen(ev.Code)) return null;
             var waiting = Queued(ev.Code).Where(r => r.PickPendingUntilMs <= sapi.World.ElapsedMilliseconds).ToList();
             if (waiting.Count == 0) return null;
             int teams = ev.AssemblingEB?.Teams ?? 0;
@@ -235,6 +239,7 @@ namespace lanlara.src
         {
             foreach (var match in RunningEventsSnapshot()) match.OnTick(dt);
             foreach (var ev in queue.Where(r => !r.MarkedUsed).Select(r => r.Event).Distinct().ToList()) TryAssemble(ev, MatchStartSource.Queue);
+            Scheduler.OnTick();
         }
 
         /// <summary>A death in a running match, of a player or a bot body, goes to its behaviours

@@ -37,6 +37,8 @@ namespace lanlara.src
         public string[] schedulerRotation = new string[0];
         public int schedulerMinPlayers = 2;
         public int maxConcurrentEvents = 2;
+        /// <summary>How long the signup window the scheduler opens stays open.</summary>
+        public int schedulerSignupSeconds = 60;
 
         /// <summary>Writes every inventory backup step to the log, not only the problems.</summary>
         public bool inventoryAuditLog;

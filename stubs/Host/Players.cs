@@ -74,12 +74,15 @@ namespace Vintagestory.Host
             PlayerUID = uid;
             PlayerName = name;
             Privileges = admin ? new[] { Privilege.controlserver, Privilege.chat } : new[] { Privilege.chat };
+            RoleCode = admin ? "admin" : "suplayer";
             InventoryManager = new PlayerInventoryManager(uid);
         }
 
         public string PlayerUID { get; }
         public string PlayerName { get; }
         public string LastKnownPlayername => PlayerName;
+        /// <summary>The server role: admins join as "admin", everyone else as "suplayer".</summary>
+        public string RoleCode { get; set; }
         public EntityPlayer Entity { get; internal set; }
         public IPlayerInventoryManager InventoryManager { get; }
         public string[] Privileges { get; set; }

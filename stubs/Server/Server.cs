@@ -44,6 +44,7 @@ namespace Vintagestory.API.Server
     {
         string PlayerUID { get; }
         string LastKnownPlayername { get; }
+        string RoleCode { get; }
     }
 
     public interface IPlayerDataManager
