@@ -115,6 +115,7 @@ namespace lanlara.src
             if (reason != null) return false;
 
             queue.Add(new Registration(ev, new List<string> { player.PlayerUID }) { LoadoutSet = loadoutSet, QueuedAtMs = sapi.World.ElapsedMilliseconds });
+            NetworkHandler.HoldForLoadoutPick(queue[queue.Count - 1]);
             Log.Notification("{0} queued for {1}", player.PlayerName, ev.Code);
             TryAssemble(ev, MatchStartSource.Queue);
             return true;

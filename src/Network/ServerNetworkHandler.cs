@@ -107,6 +107,7 @@ namespace lanlara.src.Network
                     MaxPlayers = ev.MaxPlayers,
                     Rated = ev.Rated,
                     IsQueued = mine?.Event == ev,
+                    LoadoutSets = LoadoutSetInfos(ev),
                     QueuedSeconds = mine?.Event == ev ? (sapi.World.ElapsedMilliseconds - mine.QueuedAtMs) / 1000.0 : 0
                 };
             }).ToArray();
