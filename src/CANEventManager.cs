@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using lanlara.src.Bots;
+using lanlara.src.Duels;
 using lanlara.src.EventManagers;
 using lanlara.src.EventManagers.eventBehavior.Shared;
 using lanlara.src.EventManagers.events;
@@ -44,6 +45,12 @@ namespace lanlara.src
             Loadouts.Load(Events.Keys);
             Outfits.Load(Events.Keys);
             LoadoutPreferences = new LoadoutPreferences(sapi);
+            RewardDistributor = new RewardDistributor(this, new RewardPayout(sapi));
+            HeadToHead = new HeadToHeadStore(sapi);
+            Leaderboard = new LeaderboardStore(sapi, Config);
+            MatchHistory = new MatchHistoryStore(sapi);
+            recorder = new MatchResultRecorder(this, sapi, Config);
+            Duels = new DuelManager(this);
             NetworkHandler = new ServerNetworkHandler(sapi, this, channel);
 
             sapi.Event.OnEntityDeath += OnEntityDeath;
@@ -64,6 +71,12 @@ namespace lanlara.src
         public LoadoutManager Outfits { get; }
         public LoadoutPreferences LoadoutPreferences { get; }
         public ServerNetworkHandler NetworkHandler { get; }
+        public RewardDistributor RewardDistributor { get; }
+        public HeadToHeadStore HeadToHead { get; }
+        public LeaderboardStore Leaderboard { get; }
+        public MatchHistoryStore MatchHistory { get; }
+        public DuelManager Duels { get; }
+        private readonly MatchResultRecorder recorder;
         /// <summary>Reasons the scheduler must start nothing now (a running tournament, say).</summary>
         public HashSet<string> SchedulerHolds { get; } = new HashSet<string>();
 
@@ -113,8 +126,10 @@ namespace lanlara.src
                 : RunningEventOf(player.PlayerUID) != null ? "You are already in a match."
                 : null;
             if (reason != null) return false;
+            var fee = ItemSetUtil.Parse(ev.Rewards.EntryFeeItems);
+            if (!InventoryUtil.TryTake(player, fee)) { reason = $"The entry fee for {ev.Code} is {ev.Rewards.EntryFeeItems}; you do not carry it."; return false; }
 
-            queue.Add(new Registration(ev, new List<string> { player.PlayerUID }) { LoadoutSet = loadoutSet, QueuedAtMs = sapi.World.ElapsedMilliseconds });
+            queue.Add(new Registration(ev, new List<string> { player.PlayerUID }) { LoadoutSet = loadoutSet, QueuedAtMs = sapi.World.ElapsedMilliseconds, FeePaid = fee });
             Log.Notification("{0} queued for {1}", player.PlayerName, ev.Code);
             TryAssemble(ev, MatchStartSource.Queue);
             return true;
@@ -127,6 +142,7 @@ namespace lanlara.src
             if (registration != null && (eventCode == null || string.Equals(registration.Event.Code, eventCode, StringComparison.OrdinalIgnoreCase)))
             {
                 queue.Remove(registration);
+                RewardDistributor.RefundFee(registration);
                 return true;
             }
             var match = RunningEventOf(player.PlayerUID);
@@ -136,7 +152,14 @@ namespace lanlara.src
         }
 
         /// <summary>Takes every waiting registration of the player out of the queue.</summary>
-        public void Dequeue(string uid) => queue.RemoveAll(r => !r.MarkedUsed && r.Uids.Contains(uid));
+        public void Dequeue(string uid)
+        {
+            foreach (var registration in queue.Where(r => !r.MarkedUsed && r.Uids.Contains(uid)).ToList())
+            {
+                queue.Remove(registration);
+                RewardDistributor.RefundFee(registration);
+            }
+        }
 
         /// <summary>
         /// Puts a lineup together from the event's queue, oldest first, up to its player limit:
@@ -166,6 +189,7 @@ namespace lanlara.src
             {
                 registration.MarkedUsed = true;
                 queue.Remove(registration);
+                if (registration.FeePaid?.Count > 0) match.Pot[registration.Uids[0]] = registration.FeePaid;
             }
             return match;
         }
@@ -197,8 +221,12 @@ namespace lanlara.src
         public RunningEvent RunningEventOf(string uid) =>
             running.FirstOrDefault(r => r.IsActive(uid) || (r.EventState != EventState.Running && r.IsParticipant(uid) && !r.Roster.IsPreStartDropout(uid)));
 
-        internal void OnMatchResult(RunningEvent match, MatchResult result) =>
+        internal void OnMatchResult(RunningEvent match, MatchResult result)
+        {
             Log.Notification("{0} #{1} won by {2}", match.Event.Code, match.Id, result.Winners.Count == 0 ? "nobody" : string.Join(", ", result.Winners.Select(match.NameOf)));
+            recorder.Record(match, result);
+            Leaderboard.RecordKillsAndDeaths(match, result);
+        }
 
         /// <summary>Raised after a match has ended and its players are back; Result is null for a void match.</summary>
         public event Action<RunningEvent> MatchEnded;

@@ -15,7 +15,7 @@ namespace lanlara.src
         // Reward limits and server-wide reward defaults (RewardLimitsMsg).
         /// <summary>Rewards a player can collect in a burst; 0 turns the rate cap off.</summary>
         public int rateCapBurst = 5;
-        /// <summary>Hours for the whole burst to refill.</summary>
+        /// <summary>Hours for one reward of the burst to come back (the panel's "Refill hours / slot").</summary>
         public double rateCapRefillHours = 1;
         /// <summary>Counts the rate cap per event rather than over all events.</summary>
         public bool rateCapPerEvent;

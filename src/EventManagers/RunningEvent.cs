@@ -68,6 +68,8 @@ namespace lanlara.src.EventManagers
         public double ElapsedSeconds { get; private set; }
         /// <summary>A throwaway run: no standings, Elo, rewards or fee.</summary>
         public bool SuppressRating { get; set; }
+        /// <summary>Entry fees paid into this match, by payer; the winners' or refunded at the end.</summary>
+        public Dictionary<string, List<RewardItem>> Pot { get; } = new Dictionary<string, List<RewardItem>>();
         /// <summary>Non-players watching: eliminated players and observers.</summary>
         public Dictionary<string, SpectatorRole> Spectators { get; } = new Dictionary<string, SpectatorRole>();
         /// <summary>The outcome, once the match has finished with one.</summary>

@@ -110,6 +110,7 @@ namespace lanlara.src.Network
                     QueuedSeconds = mine?.Event == ev ? (sapi.World.ElapsedMilliseconds - mine.QueuedAtMs) / 1000.0 : 0
                 };
             }).ToArray();
+            foreach (var entry in entries) FillRewardFields(entry, player);
             Send(new EventListMsg { Events = entries }, player);
         }
 

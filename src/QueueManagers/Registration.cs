@@ -25,6 +25,8 @@ namespace lanlara.src.QueueManagers
         public long PickPendingUntilMs { get; set; }
         /// <summary>Consumed by a lineup; no longer waiting.</summary>
         public bool MarkedUsed { get; set; }
+        /// <summary>The entry fee taken at joining, given back if it leaves the queue.</summary>
+        public List<RewardItem> FeePaid { get; set; }
     }
 
     /// <summary>A lineup being put together: one shard per side.</summary>
