@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using lanlara.src.BlockBehaviors;
+using lanlara.src.BlockEntities;
+using lanlara.src.HarmonyPatches;
 using lanlara.src.Network;
 using ProtoBuf;
 using Vintagestory.API.Client;
@@ -31,6 +34,9 @@ namespace lanlara.src
 
         public override void Start(ICoreAPI api)
         {
+            api.RegisterBlockEntityClass("lanlara.ParkourCheckpoint", typeof(BlockEntityParkourCheckpoint));
+            api.RegisterBlockEntityClass("lanlara.SpleefMelt", typeof(BlockEntitySpleefMelt));
+            api.RegisterBlockBehaviorClass("lanlara.CtfFlag", typeof(BlockBehaviorCtfFlag));
         }
 
         public override void StartServerSide(ICoreServerAPI sapi)
@@ -43,6 +49,7 @@ namespace lanlara.src
             AdminStateStore.SaveConfig(sapi, Config);
             AdminState = new AdminStateStore(sapi, Config);
             CANEventManager = new CANEventManager(sapi, this, channel);
+            RespawnPointPatch.Acquire();
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
@@ -55,6 +62,7 @@ namespace lanlara.src
         public override void Dispose()
         {
             CANEventManager?.Dispose();
+            if (CANEventManager != null) RespawnPointPatch.Release();
         }
 
         private static void RegisterMessages(INetworkChannel channel)

@@ -39,7 +39,7 @@ namespace lanlara.src.BlockBehaviors
         private static bool IsLiveFlag(IWorldAccessor world, BlockPos pos)
         {
             CANEventManager em = (world.Api as ICoreServerAPI)
-                ?.ModLoader.GetModSystem<lanlara.lanlara>()?.CANEventManager;
+                ?.ModLoader.GetModSystem<lanlara>()?.CANEventManager;
             // With no event manager loaded there can be no running match, so the flag is treated
             // as an ordinary block.
             if (em == null) return false;
@@ -81,7 +81,7 @@ namespace lanlara.src.BlockBehaviors
             if (byPlayer is not IServerPlayer sp) return true;
             if (blockSel?.Position == null) return true;
 
-            CANEventManager em = sapi.ModLoader.GetModSystem<lanlara.lanlara>()?.CANEventManager;
+            CANEventManager em = sapi.ModLoader.GetModSystem<lanlara>()?.CANEventManager;
             if (em == null) return true;
 
             foreach (RunningEvent running in em.RunningEventsSnapshot())
