@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using lanlara.src.BlockBehaviors;
+using lanlara.src.BlockEntities;
 using lanlara.src.Bots;
+using lanlara.src.HarmonyPatches;
 using lanlara.src.Network;
 using ProtoBuf;
 using Vintagestory.API.Client;
@@ -34,6 +37,9 @@ namespace lanlara.src
 
         public override void Start(ICoreAPI api)
         {
+            api.RegisterBlockEntityClass("lanlara.ParkourCheckpoint", typeof(BlockEntityParkourCheckpoint));
+            api.RegisterBlockEntityClass("lanlara.SpleefMelt", typeof(BlockEntitySpleefMelt));
+            api.RegisterBlockBehaviorClass("lanlara.CtfFlag", typeof(BlockBehaviorCtfFlag));
             api.RegisterEntity("lanlara.EntityArenaBot", typeof(EntityArenaBot));
             AiTaskRegistry.Register<AiTaskArenaBotSeek>("lanlara.arenabotseek");
             AiTaskRegistry.Register<AiTaskArenaBotFlee>("lanlara.arenabotflee");
@@ -51,6 +57,7 @@ namespace lanlara.src
             AdminState = new AdminStateStore(sapi, Config);
             CANEventManager = new CANEventManager(sapi, this, channel);
             botCleanup = new BotCleanup(sapi, CANEventManager);
+            RespawnPointPatch.Acquire();
         }
 
         public override void StartClientSide(ICoreClientAPI capi)
@@ -64,6 +71,7 @@ namespace lanlara.src
         {
             botCleanup?.Dispose();
             CANEventManager?.Dispose();
+            if (CANEventManager != null) RespawnPointPatch.Release();
         }
 
         private static void RegisterMessages(INetworkChannel channel)

@@ -45,7 +45,7 @@ namespace LanlaraTests
 
             boss.Handler().Send(new ToggleEventEnabledMsg { Code = "dueling" });
             host.Tick();
-            var row = boss.Handler().Last<AdminEventListMsg>().Value.Events.Single();
+            var row = boss.Handler().Last<AdminEventListMsg>().Value.Events.Single(e => e.Code == "Dueling");
             Assert.False(row.Enabled);
             Assert.Equal(EventReadiness.EventDisabled, row.Readiness);
             JoinDuel(ann);
