@@ -45,6 +45,7 @@ namespace lanlara.src
             Outfits.Load(Events.Keys);
             LoadoutPreferences = new LoadoutPreferences(sapi);
             NetworkHandler = new ServerNetworkHandler(sapi, this, channel);
+            Tournaments = new Tournaments.TournamentManager(this);
 
             sapi.Event.OnEntityDeath += OnEntityDeath;
             sapi.Event.PlayerDisconnect += OnPlayerDisconnect;
@@ -64,6 +65,7 @@ namespace lanlara.src
         public LoadoutManager Outfits { get; }
         public LoadoutPreferences LoadoutPreferences { get; }
         public ServerNetworkHandler NetworkHandler { get; }
+        public Tournaments.TournamentManager Tournaments { get; }
         /// <summary>Reasons the scheduler must start nothing now (a running tournament, say).</summary>
         public HashSet<string> SchedulerHolds { get; } = new HashSet<string>();
 
