@@ -44,6 +44,7 @@ namespace lanlara.src
             Loadouts.Load(Events.Keys);
             Outfits.Load(Events.Keys);
             LoadoutPreferences = new LoadoutPreferences(sapi);
+            Scheduler = new EventScheduler(this);
             NetworkHandler = new ServerNetworkHandler(sapi, this, channel);
             Tournaments = new Tournaments.TournamentManager(this);
 
@@ -68,6 +69,8 @@ namespace lanlara.src
         public Tournaments.TournamentManager Tournaments { get; }
         /// <summary>Reasons the scheduler must start nothing now (a running tournament, say).</summary>
         public HashSet<string> SchedulerHolds { get; } = new HashSet<string>();
+        /// <summary>The rotation and the signup windows.</summary>
+        public EventScheduler Scheduler { get; }
 
         public CANEvent FindEvent(string code) => code != null && Events.TryGetValue(code, out var ev) ? ev : null;
 
@@ -117,6 +120,7 @@ namespace lanlara.src
             if (reason != null) return false;
 
             queue.Add(new Registration(ev, new List<string> { player.PlayerUID }) { LoadoutSet = loadoutSet, QueuedAtMs = sapi.World.ElapsedMilliseconds });
+            NetworkHandler.HoldForLoadoutPick(queue[queue.Count - 1]);
             Log.Notification("{0} queued for {1}", player.PlayerName, ev.Code);
             TryAssemble(ev, MatchStartSource.Queue);
             return true;
@@ -147,6 +151,7 @@ namespace lanlara.src
         /// </summary>
         public RunningEvent TryAssemble(CANEvent ev, MatchStartSource source)
         {
+            if (source == MatchStartSource.Queue && Scheduler.SignupOpen(ev.Code)) return null;
             var waiting = Queued(ev.Code).Where(r => r.PickPendingUntilMs <= sapi.World.ElapsedMilliseconds).ToList();
             if (waiting.Count == 0) return null;
             int teams = ev.AssemblingEB?.Teams ?? 0;
@@ -195,9 +200,8 @@ namespace lanlara.src
         /// <summary>A copy, safe to loop over while matches start and end.</summary>
         public List<RunningEvent> RunningEventsSnapshot() => running.ToList();
 
-        /// <summary>The match the uid plays in (still in play or not yet sent back), or null.</summary>
-        public RunningEvent RunningEventOf(string uid) =>
-            running.FirstOrDefault(r => r.IsActive(uid) || (r.EventState != EventState.Running && r.IsParticipant(uid) && !r.Roster.IsPreStartDropout(uid)));
+        /// <summary>The match the uid is in play in, or null.</summary>
+        public RunningEvent RunningEventOf(string uid) => running.FirstOrDefault(r => r.IsActive(uid));
 
         internal void OnMatchResult(RunningEvent match, MatchResult result) =>
             Log.Notification("{0} #{1} won by {2}", match.Event.Code, match.Id, result.Winners.Count == 0 ? "nobody" : string.Join(", ", result.Winners.Select(match.NameOf)));
@@ -237,6 +241,7 @@ namespace lanlara.src
         {
             foreach (var match in RunningEventsSnapshot()) match.OnTick(dt);
             foreach (var ev in queue.Where(r => !r.MarkedUsed).Select(r => r.Event).Distinct().ToList()) TryAssemble(ev, MatchStartSource.Queue);
+            Scheduler.OnTick();
         }
 
         /// <summary>A death in a running match, of a player or a bot body, goes to its behaviours
