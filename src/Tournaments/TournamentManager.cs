@@ -67,7 +67,7 @@ namespace lanlara.src.Tournaments
         private static string Name(Tournament t) => $"'{t.Settings.name}' (#{t.Id})";
 
         /// <summary>Saves the file and pushes the list to everyone online.</summary>
-        private void Changed(Tournament t)
+        private void Changed()
         {
             Save();
             manager.NetworkHandler?.PushTournamentList();
@@ -118,7 +118,7 @@ namespace lanlara.src.Tournaments
             else if (t.State > TournamentState.Seeded) return $"{Name(t)} is running or over; its settings are locked.";
             t.Settings = s;
             Schedule(t, Now);
-            Changed(t);
+            Changed();
             return $"Saved tournament {Name(t)}.";
         }
 
@@ -138,7 +138,7 @@ namespace lanlara.src.Tournaments
             t.OpenAt = 0;
             t.OpenedAt = Now;
             t.CloseAt = t.Settings.signupWindowMinutes > 0 ? t.OpenedAt + t.Settings.signupWindowMinutes * Minute : 0;
-            Changed(t);
+            Changed();
             return $"Signup for {Name(t)} is open.";
         }
 
@@ -153,14 +153,13 @@ namespace lanlara.src.Tournaments
                 t.Entrants.Remove(e);
             }
             var seeded = t.Entrants.OrderBy(e => Random.Shared.Next()).ToList();
-            // Seeding by rating needs the standings (Results); until then it draws like random.
             for (int i = 0; i < seeded.Count; i++) seeded[i].Seed = i + 1;
             t.Build(seeded, SidesOf(t), t.Settings.advance, t.Settings.thirdPlace, t.Settings.eventCodes);
             t.State = TournamentState.Running;
             t.AutoStartAt = 0;
             Hold(t, true);
             t.Settle();
-            Changed(t);
+            Changed();
             log.Notification("{0} started with {1} entrants, {2} matches", Name(t), seeded.Count, t.Matches.Count);
             return $"{Name(t)} has started.";
         }
@@ -173,7 +172,7 @@ namespace lanlara.src.Tournaments
             foreach (var m in t.Matches.Where(m => m.State == BracketMatchState.AwaitingReady)) CloseReady(t, m, "cancelled");
             t.State = TournamentState.Cancelled;
             Hold(t, false);
-            Changed(t);
+            Changed();
             return $"{Name(t)} is cancelled ({why}); fees refunded.";
         }
 
@@ -183,15 +182,16 @@ namespace lanlara.src.Tournaments
             if (t.State > TournamentState.Seeded) return "Bots can only be added before the bracket starts.";
             if (ItemSetUtil.Parse(t.Settings.fee).Count > 0) return $"Bots cannot pay an entry fee, and {Name(t)} has one.";
             int n = Math.Max(0, Math.Min(count, t.Settings.maxEntrants - t.Entrants.Count));
-            int bots = t.Entrants.Count(e => e.Uids.Any(BotIdentity.IsBot));
+            // Each bot its own index, which names its body.
+            int bot = t.Entrants.Sum(e => e.Uids.Count(BotIdentity.IsBot));
             for (int i = 0; i < n; i++)
             {
-                var e = new Entrant { Id = "e" + t.NextEntrant++, Name = BotIdentity.NameFor(bots + i) };
-                for (int k = 0; k < t.Settings.teamSize; k++) e.Uids.Add(BotIdentity.NewUid(k));
+                var e = new Entrant { Id = "e" + t.NextEntrant++, Name = BotIdentity.NameFor(bot) };
+                for (int k = 0; k < t.Settings.teamSize; k++) e.Uids.Add(BotIdentity.NewUid(bot++));
                 t.Entrants.Add(e);
             }
             CheckAutoStart(t);
-            Changed(t);
+            Changed();
             return $"Added {n} bot entrants to {Name(t)}.";
         }
 
@@ -257,10 +257,10 @@ namespace lanlara.src.Tournaments
                 entrant.Uids.Add(uid);
                 if (set != null) t.Loadouts[uid] = set;
                 CheckAutoStart(t);
-                Changed(t);
+                Changed();
                 return $"You are signed up for {Name(t)} as {entrant.Name}.";
             }
-            Changed(t);
+            Changed();
             return msg.RenameOnly ? $"Your team is now {team}." : msg.LoadoutOnly ? $"Your class is now {set}." : $"You withdrew from {Name(t)}.";
         }
 
@@ -309,7 +309,7 @@ namespace lanlara.src.Tournaments
                 else if (m.State == BracketMatchState.Starting && manager.FindRunningEvent(m.RunningId)?.EventState == EventState.Running)
                 {
                     m.State = BracketMatchState.Live;
-                    Changed(t);
+                    Changed();
                 }
             }
             if (t.State != TournamentState.Running || t.Settings.manualStart) return;
@@ -380,7 +380,7 @@ namespace lanlara.src.Tournaments
                         OpponentName = string.Join(", ", m.Entrants.Where(e => e != "" && e != entrant.Id).Select(e => t.Entrant(e).Name)),
                         RoundLabel = round, TimeoutSeconds = t.Settings.readySeconds
                     }, player);
-            Changed(t);
+            Changed();
             return null;
         }
 
@@ -402,7 +402,7 @@ namespace lanlara.src.Tournaments
                 m.Forfeit.Add(entrant.Id);
                 if (sides.Count - 1 <= m.Advance) EndReadyCheck(t, m, entrant.Name + " tapped out");
             }
-            Changed(t);
+            Changed();
         }
 
         /// <summary>
@@ -427,7 +427,7 @@ namespace lanlara.src.Tournaments
             {
                 m.State = BracketMatchState.Starting;
                 Launch(t, m);
-                Changed(t);
+                Changed();
             }
             else Resolve(t, m, m.Playing.ToList(), m.Forfeit.Count > 0 ? "forfeit" : "walkover");
         }
@@ -443,6 +443,7 @@ namespace lanlara.src.Tournaments
         private void Launch(Tournament t, BracketMatch m)
         {
             var ev = EventFor(t, m);
+            if (m.Players.Any(BotIdentity.IsBot)) ev = BotMatchSupport.EnsureBotsCanSpawn(ev);
             var place = PlaceFor(t, ev);
             if (place == null) return;
             var lineup = new TeamAssembly();
@@ -468,7 +469,7 @@ namespace lanlara.src.Tournaments
             if (match.Result == null)
             {
                 m.State = BracketMatchState.Pending;
-                Changed(t);
+                Changed();
                 return;
             }
             int RankOf(string id)
@@ -487,11 +488,12 @@ namespace lanlara.src.Tournaments
         private void Resolve(Tournament t, BracketMatch m, List<string> order, string kind)
         {
             m.Ranking = order.Concat(m.Entrants.Where(e => e != "" && !order.Contains(e))).ToList();
-            m.State = BracketMatchState.Done;
+            // Nobody there and nobody through: void.
+            m.State = order.Count == 0 ? BracketMatchState.Void : BracketMatchState.Done;
             m.ResultKind = kind;
             t.Settle();
             if (t.Matches.All(x => x.Decided)) Finish(t);
-            Changed(t);
+            Changed();
         }
 
         /// <summary>Places the entrants, pays the pot (less the rake, by the split) and the prizes per

@@ -196,5 +196,30 @@ namespace LanlaraTests
             // Five minutes after the end, on the game-time clock.
             Assert.InRange(list.OpensAt(0) - host.Mod().CANEventManager.Tournaments.Now / 1000, 298, 300);
         }
+
+        [Fact]
+        public void FourBotsPlayTheBracketToTheEnd()
+        {
+            using var host = Hosting.Start();
+            host.AddPlace("Pit", new[] { "ARENA" }, 2);
+            host.AddPlace("Pen", new[] { "ARENA" }, 2, 300);
+            var admin = host.Join("Ada", admin: true);
+            long id = Admin(host, admin, "save", 0, Settings("\"concurrent\":2,\"thirdPlace\":false"));
+            Admin(host, admin, "bots", id, count: 4);
+            Admin(host, admin, "open", id);
+            Admin(host, admin, "start", id);
+            host.RunFor(1);
+            var manager = host.Mod().CANEventManager;
+            // Both semi-finals at once, each with bodies for its bots.
+            Assert.Equal(2, manager.RunningEventsSnapshot().Count);
+            Assert.All(manager.RunningEventsSnapshot(), m => Assert.Equal(2, m.Bots.LiveUids.Count));
+            for (int i = 0; i < 600 && Bracket(host, admin, id).State != (int)TournamentState.Finished; i++) host.RunFor(1);
+
+            var b = Bracket(host, admin, id);
+            Assert.Equal((int)TournamentState.Finished, b.State);
+            Assert.Equal(new[] { "win", "win", "win" }, b.MatchResultKind);
+            Assert.Equal(b.MatchWinner[0] + ";" + b.MatchWinner[1], b.MatchSlotsPacked[2]);
+            Assert.Equal(b.MatchWinner[2], b.FinalPlacementEntrantIds[0]);
+        }
     }
 }
