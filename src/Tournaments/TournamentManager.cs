@@ -152,7 +152,12 @@ namespace lanlara.src.Tournaments
                 foreach (var uid in e.Uids) Refund(t, uid, $"your team was not full when {Name(t)} started");
                 t.Entrants.Remove(e);
             }
+            // Shuffled first, so equal ratings draw at random too; the rating is the members' average over the events.
             var seeded = t.Entrants.OrderBy(e => Random.Shared.Next()).ToList();
+            var ratings = t.Settings.eventCodes.SelectMany(manager.Leaderboard.Table).GroupBy(r => r.Uid)
+                .ToDictionary(g => g.Key, g => g.Average(r => r.Standing.Rating));
+            if (t.Settings.seedMode == 1)
+                seeded = seeded.OrderByDescending(e => e.Uids.Average(u => ratings.GetValueOrDefault(u, LeaderboardStore.StartRating))).ToList();
             for (int i = 0; i < seeded.Count; i++) seeded[i].Seed = i + 1;
             t.Build(seeded, SidesOf(t), t.Settings.advance, t.Settings.thirdPlace, t.Settings.eventCodes);
             t.State = TournamentState.Running;
@@ -390,7 +395,7 @@ namespace lanlara.src.Tournaments
             var t = Find(msg.TournamentId);
             var m = t?.Match(msg.MatchId);
             var entrant = t?.EntrantOf(player.PlayerUID);
-            if (m == null || m.State != BracketMatchState.AwaitingReady || entrant == null || !m.Entrants.Contains(entrant.Id)) return;
+            if (m == null || m.State != BracketMatchState.AwaitingReady || entrant == null || !m.Entrants.Contains(entrant.Id) || m.Forfeit.Contains(entrant.Id)) return;
             var sides = m.Entrants.Where(e => e != "" && !m.Forfeit.Contains(e)).ToList();
             if (msg.Accept)
             {

@@ -42,7 +42,7 @@ namespace LanlaraTests
             host.AddPlace("Pit", new[] { "ARENA" }, 2);
             var admin = host.Join("Ada", admin: true);
             var players = new[] { "Ann", "Bob", "Cat", "Dan" }.Select(n => host.Join(n)).ToArray();
-            long id = Admin(host, admin, "save", 0, Settings("\"readySeconds\":0,\"fee\":\"game:ingot-copper:2\",\"rakePercent\":25,\"split\":[75,25],\"thirdPlace\":true"));
+            long id = Admin(host, admin, "save", 0, Settings("\"readySeconds\":0,\"fee\":\"game:ingot-copper:2\",\"rakePercent\":25,\"split\":[75,25],\"thirdPlace\":true,\"seedMode\":1"));
             Admin(host, admin, "open", id);
             foreach (var p in players)
             {
@@ -50,8 +50,10 @@ namespace LanlaraTests
                 Signup(host, p, id);
                 Assert.Equal(0, p.Player.Count(Copper));
             }
-            Admin(host, admin, "start", id);
+            // Seeded by rating: Dan first, Ann last, so they meet in a semi-final.
             var manager = host.Mod().CANEventManager;
+            manager.Leaderboard.RecordEloResult("Dueling", new[] { new[] { players[3].Player.PlayerUID }, new[] { players[0].Player.PlayerUID } }, new[] { 0, 1 });
+            Admin(host, admin, "start", id);
             Assert.Contains("tournament #" + id, manager.SchedulerHolds);
             Admin(host, admin, "save", id, Settings("\"readySeconds\":0"));
             Assert.Contains("locked", admin.Player.Messages.Last());
@@ -77,6 +79,7 @@ namespace LanlaraTests
             Assert.Equal(b.MatchWinner[2], b.FinalPlacementEntrantIds[0]);
             Assert.Equal(b.MatchWinner[3], b.FinalPlacementEntrantIds[2]);
             Assert.Equal(4, b.FinalPlacementEntrantIds.Distinct().Count());
+            Assert.Equal(new[] { 4, 1 }, new[] { "Ann", "Dan" }.Select(n => b.EntrantSeeds[System.Array.IndexOf(b.EntrantMembers, n)]));
             // Pot 8, rake 25% leaves 6: 75% (4) to the winner, 25% (1) to the runner-up.
             Assert.Equal(4, host.Player(NameOf(b, b.FinalPlacementEntrantIds[0])).Count(Copper));
             Assert.Equal(1, host.Player(NameOf(b, b.FinalPlacementEntrantIds[1])).Count(Copper));
