@@ -53,6 +53,7 @@ namespace lanlara.src
             recorder = new MatchResultRecorder(this, sapi, Config);
             Duels = new DuelManager(this);
             NetworkHandler = new ServerNetworkHandler(sapi, this, channel);
+            Tournaments = new Tournaments.TournamentManager(this);
 
             sapi.Event.OnEntityDeath += OnEntityDeath;
             sapi.Event.PlayerDisconnect += OnPlayerDisconnect;
@@ -72,6 +73,7 @@ namespace lanlara.src
         public LoadoutManager Outfits { get; }
         public LoadoutPreferences LoadoutPreferences { get; }
         public ServerNetworkHandler NetworkHandler { get; }
+        public Tournaments.TournamentManager Tournaments { get; }
         public RewardDistributor RewardDistributor { get; }
         public HeadToHeadStore HeadToHead { get; }
         public LeaderboardStore Leaderboard { get; }
