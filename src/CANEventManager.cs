@@ -59,6 +59,7 @@ namespace lanlara.src
             sapi.Event.PlayerDisconnect += OnPlayerDisconnect;
             sapi.Event.PlayerNowPlaying += OnPlayerNowPlaying;
             tickListener = sapi.Event.RegisterGameTickListener(OnTick, 100);
+            Log.Notification("Ready: {0} events ({1}), {2} places.", Events.Count, string.Join(", ", Events.Keys), Places.EventPlaces.Count);
         }
 
         public ICoreServerAPI sapi { get; }
