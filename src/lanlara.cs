@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using lanlara.src.Gui;
+using lanlara.src.Gui.Native;
 using lanlara.src.Network;
 using ProtoBuf;
 using Vintagestory.API.Client;
@@ -26,6 +28,10 @@ namespace lanlara.src
         public AdminStateStore AdminState { get; private set; }
         /// <summary>The client's side of the channel; null on the server.</summary>
         public ClientNetworkHandler ClientNetworkHandler { get; private set; }
+        /// <summary>The admin panel; null on the server.</summary>
+        public AdminPanelDialog AdminPanel { get; private set; }
+        /// <summary>The duel challenge prompt; null on the server.</summary>
+        public DuelPromptGui DuelPrompt { get; private set; }
         /// <summary>The server's hub; null on a client.</summary>
         public CANEventManager CANEventManager { get; private set; }
 
@@ -50,11 +56,15 @@ namespace lanlara.src
             var channel = capi.Network.RegisterChannel(ChannelName);
             RegisterMessages(channel);
             ClientNetworkHandler = new ClientNetworkHandler(capi, channel);
+            AdminPanel = new AdminPanelDialog(capi, ClientNetworkHandler);
+            DuelPrompt = new DuelPromptGui(capi, ClientNetworkHandler);
         }
 
         public override void Dispose()
         {
             CANEventManager?.Dispose();
+            AdminPanel?.Dispose();
+            DuelPrompt?.Dispose();
         }
 
         private static void RegisterMessages(INetworkChannel channel)

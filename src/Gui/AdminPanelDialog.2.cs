@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using ImGuiNET;
-using lanlara.src.Config;
-using lanlara.src.Event;
 using lanlara.src.Network;
 
 namespace lanlara.src.Gui;

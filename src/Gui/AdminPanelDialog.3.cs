@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Text.Json;
-using lanlara.src.Audit;
 using lanlara.src.EventManagers;
 using lanlara.src.EventManagers.events;
 using lanlara.src.Network;
-using lanlara.src.PlayerQueueing;
 using ImGuiNET;
 using TournamentManager = lanlara.src.Tournaments.TournamentManager;
 using TournamentState = lanlara.src.Tournaments.TournamentState;
@@ -419,6 +417,7 @@ namespace lanlara.src.Gui
             // still cached for the previously selected tournament is ignored, and tourLoadedFor
             // stays unset, so the form is not filled from the wrong row.
             if (b == null || b.TournamentId != tourSelectedId) return;
+            LoadTourConfig(b.ConfigJson);
 
             // The bracket message carries the config, so loading it is the same
             // round trip as showing the matches - nothing extra to request.
@@ -483,10 +482,10 @@ namespace lanlara.src.Gui
         private void DrawTournamentSetup()
         {
             // A draft has no server state yet, so it is treated as Configuring and stays editable.
-            int state = tourCreating ? (int)TournamentState.Configuring : TourStateOf(tourSelectedId);
+            int state = tourCreating ? (int)TournamentState.Draft : TourStateOf(tourSelectedId);
             // Relies on the TournamentState values being ordered with every editable state at or
             // below BracketReady. Reordering the enum changes which tournaments are locked.
-            bool editable = state <= (int)TournamentState.BracketReady;
+            bool editable = state <= (int)TournamentState.Seeded;
 
             if (!editable)
             {

@@ -218,7 +218,7 @@ namespace lanlara.src.Gui
                 // The label and the action both come from the state as last received, so a stale
                 // state sends the opposite of what the server is doing; the request right after
                 // pulls a fresh one.
-                networkHandler.SendAdminAction(s.Enabled ? AdminAction.PauseScheduler : AdminAction.ResumeScheduler, null, 0, BotMatchMode.Play);
+                networkHandler.SendAdminAction(s.Enabled ? AdminAction.ScheduleOff : AdminAction.ScheduleOn, null, 0, BotMatchMode.Play);
                 networkHandler.RequestScheduleState();
                 LogAction(true, s.Enabled ? "> scheduler paused" : "> scheduler resumed");
             }

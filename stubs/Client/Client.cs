@@ -1,6 +1,7 @@
 // Stand-in for the game: the client API, input, renderers and the dialog toolkit, as the mod calls them.
 using System;
 using System.Collections.Generic;
+using ImGuiNET;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
@@ -13,7 +14,22 @@ namespace Vintagestory.API.Client
         IGuiAPI Gui { get; }
         IInputAPI Input { get; }
         IRenderAPI Render { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
         long ElapsedMilliseconds { get; }
+    }
+
+    /// <summary>Where a collectible's texture sits in an atlas texture, in 0..1 coordinates.</summary>
+    public class TextureAtlasPosition
+    {
+        public int atlasTextureId;
+        public float x1, y1, x2, y2;
+    }
+
+    public interface ITextureAtlasAPI
+    {
+        TextureAtlasPosition GetPosition(Item item, string textureName = null, bool returnNullWhenMissing = false);
+        TextureAtlasPosition GetPosition(Block block, string textureName, bool returnNullWhenMissing = false);
     }
 
     public interface IClientPlayer : IPlayer { }
@@ -38,13 +54,29 @@ namespace Vintagestory.API.Client
         void UnregisterGameTickListener(long listenerId);
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+        event KeyEventDelegate KeyDown;
+        event KeyEventDelegate KeyUp;
     }
 
-    /// <summary>What the game's renderer offers the mod: the frame size.</summary>
+    public class KeyEvent
+    {
+        public int KeyCode;
+        public char KeyChar;
+        /// <summary>Set by a handler that consumed the key, so the game does not act on it.</summary>
+        public bool Handled;
+    }
+
+    public delegate void KeyEventDelegate(KeyEvent e);
+
+    /// <summary>What the game's renderer offers the mod: the frame size, textures, and drawing
+    /// the ImGui draw data a mod built this frame.</summary>
     public interface IRenderAPI
     {
         int FrameWidth { get; }
         int FrameHeight { get; }
+        /// <summary>Uploads RGBA pixels as a texture; returns its id.</summary>
+        int LoadRgbaTexture(IntPtr pixels, int width, int height);
+        void RenderImGuiDrawData(ImDrawDataPtr drawData);
     }
 
     public delegate void NetworkServerMessageHandler<T>(T packet);
@@ -61,7 +93,7 @@ namespace Vintagestory.API.Client
         IClientNetworkChannel GetChannel(string channelName);
     }
 
-    public enum GlKeys { Unknown = 0, Escape = 1, F7 = 16, A = 83, K = 93, L = 94, P = 98 }
+    public enum GlKeys { Unknown = 0, Escape = 1, F7 = 16, Left = 47, Right = 48, Enter = 49, Tab = 52, BackSpace = 53, Delete = 55, A = 83, K = 93, L = 94, P = 98 }
 
     public enum HotkeyType { GUIOrOtherControls, HelpAndOverlays, MovementControls, CharacterControls, InventoryHotkeys, CreativeOrSpectatorTool, CreativeTool, DevTool, MouseControls }
 
@@ -75,6 +107,14 @@ namespace Vintagestory.API.Client
     {
         void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.GUIOrOtherControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
         void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
+        int MouseX { get; }
+        int MouseY { get; }
+        MouseButtonState MouseButton { get; }
+    }
+
+    public class MouseButtonState
+    {
+        public bool Left, Middle, Right;
     }
 
     public interface IGuiAPI

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using ImGuiNET;
 using Newtonsoft.Json;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -218,6 +220,41 @@ namespace Vintagestory.Host
         public long ElapsedMilliseconds => host.Data.ElapsedMilliseconds;
         public int FrameWidth => 1280;
         public int FrameHeight => 720;
+        public ITextureAtlasAPI ItemTextureAtlas { get; } = new TextureAtlas(1);
+        public ITextureAtlasAPI BlockTextureAtlas { get; } = new TextureAtlas(2);
+        public event KeyEventDelegate KeyDown;
+        public event KeyEventDelegate KeyUp;
+        public int MouseX { get; set; }
+        public int MouseY { get; set; }
+        public MouseButtonState MouseButton { get; } = new MouseButtonState();
+
+        /// <summary>Textures uploaded by the mod, as RGBA bytes; ids start after the two atlases'.</summary>
+        public readonly List<byte[]> Textures = new List<byte[]>();
+        /// <summary>ImGui frames drawn, and the draw lists and vertices of the last one: the
+        /// renderer counts what it would draw.</summary>
+        public int ImGuiFrames, ImGuiDrawLists, ImGuiVertices;
+
+        public int LoadRgbaTexture(IntPtr pixels, int width, int height)
+        {
+            var bytes = new byte[width * height * 4];
+            Marshal.Copy(pixels, bytes, 0, bytes.Length);
+            Textures.Add(bytes);
+            return 2 + Textures.Count;
+        }
+
+        public void RenderImGuiDrawData(ImDrawDataPtr drawData)
+        {
+            ImGuiFrames++;
+            ImGuiDrawLists = drawData.CmdListsCount;
+            ImGuiVertices = drawData.TotalVtxCount;
+        }
+
+        /// <summary>The player presses and releases a key.</summary>
+        public void PressKey(GlKeys key, char keyChar = '\0')
+        {
+            KeyDown?.Invoke(new KeyEvent { KeyCode = (int)key, KeyChar = keyChar });
+            KeyUp?.Invoke(new KeyEvent { KeyCode = (int)key, KeyChar = keyChar });
+        }
 
         /// <summary>Registered hotkeys by code.</summary>
         public readonly Dictionary<string, GlKeys> HotKeys = new Dictionary<string, GlKeys>();
@@ -249,5 +286,22 @@ namespace Vintagestory.Host
         }
 
         internal void Tick(float dt) => listeners.Tick(dt);
+    }
+
+    /// <summary>An atlas with one 32x32 grid cell per collectible id; the pixels are not kept.</summary>
+    public class TextureAtlas : ITextureAtlasAPI
+    {
+        private const int Cells = 32;
+        private readonly int textureId;
+        public TextureAtlas(int textureId) { this.textureId = textureId; }
+
+        public TextureAtlasPosition GetPosition(Item item, string textureName = null, bool returnNullWhenMissing = false) => Cell(item.Id);
+        public TextureAtlasPosition GetPosition(Block block, string textureName, bool returnNullWhenMissing = false) => Cell(block.Id);
+
+        private TextureAtlasPosition Cell(int id)
+        {
+            float x = id % Cells / (float)Cells, y = id / Cells % Cells / (float)Cells;
+            return new TextureAtlasPosition { atlasTextureId = textureId, x1 = x, y1 = y, x2 = x + 1f / Cells, y2 = y + 1f / Cells };
+        }
     }
 }
