@@ -3,6 +3,8 @@ using System.Linq;
 using lanlara.src.BlockBehaviors;
 using lanlara.src.BlockEntities;
 using lanlara.src.Bots;
+using lanlara.src.Gui;
+using lanlara.src.Gui.Native;
 using lanlara.src.HarmonyPatches;
 using lanlara.src.Network;
 using ProtoBuf;
@@ -31,6 +33,10 @@ namespace lanlara.src
         public AdminStateStore AdminState { get; private set; }
         /// <summary>The client's side of the channel; null on the server.</summary>
         public ClientNetworkHandler ClientNetworkHandler { get; private set; }
+        /// <summary>The admin panel; null on the server.</summary>
+        public AdminPanelDialog AdminPanel { get; private set; }
+        /// <summary>The duel challenge prompt; null on the server.</summary>
+        public DuelPromptGui DuelPrompt { get; private set; }
         /// <summary>The server's hub; null on a client.</summary>
         public CANEventManager CANEventManager { get; private set; }
         private BotCleanup botCleanup;
@@ -65,6 +71,8 @@ namespace lanlara.src
             var channel = capi.Network.RegisterChannel(ChannelName);
             RegisterMessages(channel);
             ClientNetworkHandler = new ClientNetworkHandler(capi, channel);
+            AdminPanel = new AdminPanelDialog(capi, ClientNetworkHandler);
+            DuelPrompt = new DuelPromptGui(capi, ClientNetworkHandler);
         }
 
         public override void Dispose()
@@ -72,6 +80,8 @@ namespace lanlara.src
             botCleanup?.Dispose();
             CANEventManager?.Dispose();
             if (CANEventManager != null) RespawnPointPatch.Release();
+            AdminPanel?.Dispose();
+            DuelPrompt?.Dispose();
         }
 
         private static void RegisterMessages(INetworkChannel channel)
