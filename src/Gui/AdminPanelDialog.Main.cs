@@ -331,9 +331,9 @@ namespace lanlara.src.Gui
             Badge("S", place.SpawnCount > 0);
             Badge("B", place.HasBounds);
             if (HasType(place, "KOTH")) Badge("H", !string.IsNullOrEmpty(place.KothHill));
-            if (HasType(place, "PARKOUR")) Badge("C", SummaryHas(place, "checkpoint"));
-            if (HasType(place, "HUNGERGAMES")) Badge("Z", SummaryHas(place, "zone"));
-            if (HasType(place, "SPLEEF")) Badge("P", SummaryHas(place, "platform"));
+            if (HasType(place, "PARKOUR")) Badge("C", SummaryHas(place, "parkour checkpoints"));
+            if (HasType(place, "HUNGERGAMES")) Badge("Z", SummaryHas(place, "hg zone"));
+            if (HasType(place, "SPLEEF")) Badge("P", SummaryHas(place, "spleef platform"));
             if (HasType(place, "MURDERMYSTERY")) Badge("W", (place.MmPickupX?.Length ?? 0) > 0);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using lanlara.src.BlockEntities;
 using lanlara.src.EventPlacesManagers.Places;
 using lanlara.src.EventPlacesManagers.Templates;
 using Newtonsoft.Json.Linq;
@@ -202,7 +203,7 @@ namespace lanlara.src.Network
         private void SendPlaceList(IServerPlayer admin) =>
             Send(new PlaceListMsg { Places = manager.Places.EventPlaces.Select(ToEntry).ToArray() }, admin);
 
-        private static PlaceListEntryMsg ToEntry(EventPlace p)
+        private PlaceListEntryMsg ToEntry(EventPlace p)
         {
             var pickups = new List<BlockPos>();
             if (p.TryGetBehaviorData(BehaviorKeys.MurderMystery, out var mm) && mm["PickupSpots"] is JArray spots)
@@ -228,8 +229,17 @@ namespace lanlara.src.Network
                 ? $"{at.X},{at.Y},{at.Z} r={hill.Value<float>("Radius")} h={hill.Value<float>("Height")}" : null;
 
         /// <summary>One line per section fact; a CTF post line without '@' is a problem the panel shows in red.</summary>
-        private static IEnumerable<string> Summary(EventPlace p)
+        private IEnumerable<string> Summary(EventPlace p)
         {
+            if (p.HasType("PARKOUR") && p.HasBounds)
+            {
+                int checkpoints = 0;
+                sapi.World.BlockAccessor.WalkBlocks(p.BoundsMin, p.BoundsMax, (block, x, y, z) =>
+                {
+                    if (sapi.World.BlockAccessor.GetBlockEntity(new BlockPos(x, y, z)) is BlockEntityParkourCheckpoint) checkpoints++;
+                });
+                if (checkpoints > 0) yield return $"parkour checkpoints: {checkpoints}";
+            }
             if (p.TryGetBehaviorData(BehaviorKeys.CaptureTheFlag, out var ctf) && ctf["Posts"] is JArray posts)
                 for (int i = 0; i < posts.Count; i++)
                     yield return JsonPos.TryRead(posts[i], out var at) ? $"ctf post {i + 1} @ {at.X},{at.Y},{at.Z}" : $"ctf post {i + 1}: not set";
@@ -241,7 +251,7 @@ namespace lanlara.src.Network
             if (KothHill(p) is string koth) yield return "koth hill @ " + koth;
             if (p.TryGetBehaviorData(BehaviorKeys.Spleef, out var spleef))
             {
-                yield return $"spleef platform: {(spleef["Platform"] as JArray)?.Count ?? 0} blocks";
+                if (spleef["Platform"] is JArray platform && platform.Count > 0) yield return $"spleef platform: {platform.Count} blocks";
                 if (spleef["Cage"] is JObject cage && JsonPos.TryRead(cage, out var c))
                     yield return $"spleef cage {cage["Width"]}x{cage["Depth"]}x{cage["Height"]} @ {c.X},{c.Y},{c.Z}";
             }
