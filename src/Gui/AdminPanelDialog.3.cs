@@ -481,10 +481,10 @@ namespace lanlara.src.Gui
 
         private void DrawTournamentSetup()
         {
-            // A draft has no server state yet, so it is treated as Configuring and stays editable.
+            // A draft has no server state yet, so it is treated as Draft and stays editable.
             int state = tourCreating ? (int)TournamentState.Draft : TourStateOf(tourSelectedId);
             // Relies on the TournamentState values being ordered with every editable state at or
-            // below BracketReady. Reordering the enum changes which tournaments are locked.
+            // below Seeded. Reordering the enum changes which tournaments are locked.
             bool editable = state <= (int)TournamentState.Seeded;
 
             if (!editable)

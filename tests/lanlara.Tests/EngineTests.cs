@@ -57,6 +57,30 @@ namespace LanlaraTests
         }
 
         [Fact]
+        public void InAnOwnGearMatchPlayersKeepTheirGearAndDropItOnDeath()
+        {
+            using var host = Hosting.Start();
+            host.Mod().CANEventManager.FindEvent("Dueling").Json["ownGear"] = true;
+            host.AddPlace("Pit", new[] { "ARENA" }, 2);
+            var ann = host.Join("Ann");
+            var bob = host.Join("Bob");
+            host.Give(ann.Player, "game:ingot-copper", 3);
+            ann.Handler().Send(new JoinEventRequestMsg { EventCode = "Dueling" });
+            bob.Handler().Send(new JoinEventRequestMsg { EventCode = "Dueling" });
+            host.Tick();
+            Assert.Equal(3, ann.Player.Count("game:ingot-copper"));
+            Assert.Equal(0, ann.Player.Count("game:sword-generic-iron"));
+            host.RunFor(5.5f);
+
+            ann.Player.Kill(bob.Player.Entity);
+            host.Tick();
+            Assert.Equal(0, ann.Player.Count("game:ingot-copper"));
+            var dropped = host.Data.Entities.Values.OfType<Vintagestory.API.Common.Entities.EntityItem>().Single();
+            Assert.Equal(3, dropped.Itemstack.StackSize);
+            Assert.Null(ann.Player.GetModdata(PlayerInventoryBackup.ModDataKey));
+        }
+
+        [Fact]
         public void JoiningIsRefusedForADisabledEventOrABlacklistedPlayer()
         {
             using var host = Hosting.Start();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Vintagestory.Host;
 using Xunit;
 using Mod = lanlara.src.lanlara;
 
@@ -21,6 +22,16 @@ namespace LanlaraTests
             Assert.Contains(typeof(lanlara.src.Network.JoinEventRequestMsg), Mod.MessageTypes);
             Assert.NotNull(host.Server.Network.GetChannel(Mod.ChannelName));
             Assert.NotNull(client.Network.GetChannel(Mod.ChannelName));
+            Assert.NotNull(mod.CANEventManager);
+            Assert.NotNull(client.ModLoader.GetModSystem<Mod>().AdminPanel);
+            Assert.Equal(typeof(lanlara.src.BlockEntities.BlockEntitySpleefMelt), Classes.BlockEntityClass("lanlara.SpleefMelt"));
+            Assert.Equal(typeof(lanlara.src.BlockEntities.BlockEntityParkourCheckpoint), Classes.BlockEntityClass("lanlara.ParkourCheckpoint"));
+            Assert.Equal(typeof(lanlara.src.BlockBehaviors.BlockBehaviorCtfFlag), Classes.BlockBehaviorClass("lanlara.CtfFlag"));
+            Assert.Equal(typeof(lanlara.src.Bots.EntityArenaBot), Classes.EntityClass("lanlara.EntityArenaBot"));
+            Assert.Equal(typeof(lanlara.src.Bots.AiTaskArenaBotMelee), Vintagestory.GameContent.AiTaskRegistry.TypeOf("lanlara.arenabotmelee"));
+            // The mod's assets: its blocks and bot entity are in the world's registries.
+            Assert.NotNull(host.Server.World.GetBlock(new Vintagestory.API.Common.AssetLocation("lanlara:spleefmelt")));
+            Assert.NotNull(host.Server.World.GetEntityType(new Vintagestory.API.Common.AssetLocation("lanlara:arenabot")));
         }
 
         [Fact]
