@@ -88,17 +88,10 @@ namespace lanlara.src
 
         public CANEvent FindEvent(string code) => code != null && Events.TryGetValue(code, out var ev) ? ev : null;
 
-        /// <summary>Event files live in the mod config's events folder; the mod's own events are
-        /// copied there on first start and never over an edited file.</summary>
+        /// <summary>Event files live in the mod config's events folder, seeded on first start.</summary>
         private void LoadEvents()
         {
-            string folder = Path.Combine(JsonStore.ModConfigFolder(sapi), "events");
-            Directory.CreateDirectory(folder);
-            foreach (var asset in sapi.Assets.GetMany("config/events/", "lanlara"))
-            {
-                string target = Path.Combine(folder, asset.Name);
-                if (!File.Exists(target)) File.WriteAllText(target, asset.ToText());
-            }
+            string folder = JsonStore.SeededFolder(sapi, "events");
             foreach (var file in Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
             {
                 try
@@ -118,6 +111,12 @@ namespace lanlara.src
 
         public Registration RegistrationOf(string uid) => queue.FirstOrDefault(r => !r.MarkedUsed && r.Uids.Contains(uid));
 
+        /// <summary>In play or watching in a running match: not free to enter another.</summary>
+        public bool InMatch(string uid) => running.Any(r => r.IsActive(uid) || r.Spectators.ContainsKey(uid));
+
+        /// <summary>Queued, or in a match.</summary>
+        public bool IsBusy(string uid) => RegistrationOf(uid) != null || InMatch(uid);
+
         /// <summary>
         /// Queues a player for an event; refused for an unknown or disabled event, a blacklisted
         /// player, or one already queued or playing. Starts a match when the queue allows.
@@ -129,7 +128,7 @@ namespace lanlara.src
                 : !AdminState.IsEventEnabled(ev.Code) ? $"{ev.Code} is disabled."
                 : AdminState.IsPlayerBlacklisted(player.PlayerUID) ? "You may not join events."
                 : RegistrationOf(player.PlayerUID) != null ? "You are already queued."
-                : RunningEventOf(player.PlayerUID) != null ? "You are already in a match."
+                : InMatch(player.PlayerUID) ? "You are already in a match."
                 : null;
             if (reason != null) return false;
             var fee = ItemSetUtil.Parse(ev.Rewards.EntryFeeItems);
@@ -176,7 +175,8 @@ namespace lanlara.src
         public RunningEvent TryAssemble(CANEvent ev, MatchStartSource source)
         {
             if (source == MatchStartSource.Queue && Scheduler.SignupOpen(ev.Code)) return null;
-            var waiting = Queued(ev.Code).Where(r => r.PickPendingUntilMs <= sapi.World.ElapsedMilliseconds).ToList();
+            // A player who went into another match meanwhile (a duel, a tournament) waits for it to end.
+            var waiting = Queued(ev.Code).Where(r => r.PickPendingUntilMs <= sapi.World.ElapsedMilliseconds && !r.Uids.Any(InMatch)).ToList();
             if (waiting.Count == 0) return null;
             int teams = ev.AssemblingEB?.Teams ?? 0;
             var lineup = new TeamAssembly();
@@ -294,7 +294,8 @@ namespace lanlara.src
             info.TeamKill = hasKiller && info.KillerTeam >= 0 && info.KillerTeam == info.VictimTeam;
 
             if (match.Event.OwnGear && entity is EntityPlayer ep && ep.Player is IServerPlayer sp) PlayerInventoryBackup.DropDeathDrops(sp, sapi);
-            foreach (var behavior in match.Behaviors.ToArray()) behavior.OnParticipantDeath(uid, info);
+            foreach (var behavior in match.Behaviors.ToArray())
+                if (match.EventState == EventState.Running) behavior.OnParticipantDeath(uid, info);
         }
 
         private void OnPlayerDisconnect(IServerPlayer player)

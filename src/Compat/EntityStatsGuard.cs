@@ -8,14 +8,15 @@ namespace lanlara.src.Compat
     /// mod changed one and never undid it.</summary>
     public static class EntityStatsGuard
     {
-        /// <summary>Every modifier, by category then code; null when there are none.</summary>
+        /// <summary>Every modifier, by category then code; empty when there are none, so that
+        /// modifiers added later are still removed.</summary>
         public static ITreeAttribute Snapshot(EntityPlayer entity)
         {
             var tree = new TreeAttribute();
             foreach (var category in entity.Stats)
                 foreach (var stat in category.Value)
                     tree.GetOrAddTreeAttribute(category.Key).SetFloat(stat.Key, stat.Value);
-            return tree.Count > 0 ? tree : null;
+            return tree;
         }
 
         /// <summary>Resets changed modifiers, removes added ones and brings back removed ones;

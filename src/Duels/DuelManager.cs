@@ -50,8 +50,7 @@ namespace lanlara.src.Duels
         private IServerPlayer Online(string uid) =>
             manager.sapi.World.PlayerByUid(uid) is IServerPlayer p && p.ConnectionState == EnumClientState.Playing ? p : null;
 
-        private bool Busy(IServerPlayer player) =>
-            manager.RegistrationOf(player.PlayerUID) != null || manager.RunningEventOf(player.PlayerUID) != null;
+        private bool Busy(IServerPlayer player) => manager.IsBusy(player.PlayerUID);
 
         /// <summary>A challenge to the named online player who is free; a wager must be in the
         /// challenger's inventory. The target gets the prompt with their record against the challenger.</summary>

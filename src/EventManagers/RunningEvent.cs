@@ -160,7 +160,8 @@ namespace lanlara.src.EventManagers
             }
             if (EventState != EventState.Running) return;
             ElapsedSeconds += dt;
-            foreach (var behavior in Behaviors.ToArray()) behavior.OnTick(dt);
+            foreach (var behavior in Behaviors.ToArray())
+                if (EventState == EventState.Running) behavior.OnTick(dt);
             if (EventState == EventState.Running && Event.MaxDurationSeconds > 0 && ElapsedSeconds >= Event.MaxDurationSeconds) Finish("time limit");
         }
 

@@ -25,6 +25,11 @@ namespace lanlara.src.Network
                 Tell(admin, $"There is no event '{msg.EventCode}'.");
                 return;
             }
+            if (msg.BotMode != BotMatchMode.Unattended && manager.InMatch(admin.PlayerUID))
+            {
+                Tell(admin, "You are already in a match.");
+                return;
+            }
             // Copied first: EnsureBotsCanSpawn hands back the event itself when it has ArenaBots.
             var copy = BotMatchSupport.EnsureBotsCanSpawn(ev.Clone());
             if (copy.AssemblingEB == null) copy.Behaviors.Add(new AssemblingEB("Assembling", new JsonObject(new JObject())));

@@ -102,7 +102,7 @@ namespace lanlara.src.Network
                     ArenaName = match?.Place.Name,
                     EventId = match?.Id ?? 0,
                     State = match?.EventState ?? EventState.SearchingForLocation,
-                    CurrentPlayers = match?.ParticipantsStillInEvent.Count ?? queued.Sum(r => r.Uids.Count),
+                    CurrentPlayers = match?.ParticipantsBefore.Count(match.IsActive) ?? queued.Sum(r => r.Uids.Count),
                     MinPlayers = ev.MinPlayers,
                     MaxPlayers = ev.MaxPlayers,
                     Rated = ev.Rated,

@@ -18,6 +18,20 @@ namespace lanlara.src.Scoring
         }
 
         /// <summary>
+        /// The mod config's folder of that name; when it is new, the mod's own files from
+        /// assets/lanlara/config/{name}/ are copied in, so later edits and deletions stay.
+        /// </summary>
+        public static string SeededFolder(ICoreAPI api, string name)
+        {
+            string folder = Path.Combine(ModConfigFolder(api), name);
+            if (Directory.Exists(folder)) return folder;
+            Directory.CreateDirectory(folder);
+            foreach (var asset in api.Assets.GetMany("config/" + name + "/", "lanlara"))
+                File.WriteAllText(Path.Combine(folder, asset.Name), asset.ToText());
+            return folder;
+        }
+
+        /// <summary>
         /// Writes the value as indented JSON to a temporary file and moves it over the target, so a
         /// crash mid-write never leaves a half-written file. Failures are logged with the
         /// relative path, not thrown.

@@ -361,7 +361,7 @@ namespace lanlara.src.Tournaments
             if (ev == null) return $"the event {m.EventCode} is gone.";
             if (!manager.AdminState.IsEventEnabled(ev.Code)) return $"{ev.Code} is switched off.";
             var uids = m.Entrants.Where(e => e != "").SelectMany(e => t.Entrant(e).Uids).ToList();
-            string busy = Humans(uids).FirstOrDefault(u => manager.RunningEventOf(u) != null);
+            string busy = Humans(uids).FirstOrDefault(manager.InMatch);
             if (busy != null) return $"{manager.NameOf(busy)} is in another match.";
             if (PlaceFor(t, ev) == null) return $"there is no free arena for {ev.Code}.";
 

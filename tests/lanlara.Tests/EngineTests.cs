@@ -41,9 +41,12 @@ namespace LanlaraTests
             Assert.Equal(EventState.Running, match.EventState);
             Assert.Equal(EventState.Running, ann.Handler().Last<EventStateUpdateMsg>().Value.EventState);
 
+            // A modifier some mod added in the match and never took back.
+            ann.Player.Entity.Stats.Set("walkspeed", "potion", 0.5f);
             ann.Player.Kill(bob.Player.Entity);
             host.Tick();
             Assert.Equal(EventState.Finished, match.EventState);
+            Assert.Equal(1f, ann.Player.Entity.Stats.GetBlended("walkspeed"));
             Assert.Equal(new[] { bob.Player.PlayerUID }, match.Result.Winners);
             Assert.Equal(1, match.Result.KillsOf(bob.Player.PlayerUID));
             Assert.Equal("Bob", ann.Handler().Last<KillFeedMsg>().Value.KillerName);
@@ -105,6 +108,28 @@ namespace LanlaraTests
             ann.Handler().Send(new LeaveEventRequestMsg { EventCode = "Dueling" });
             host.Tick();
             Assert.False(ann.Handler().Last<EventListMsg>().Value.Events.Single(e => e.GameModeCode == "Dueling").IsQueued);
+        }
+
+        [Fact]
+        public void AQueuedPlayerInAnotherMatchIsLeftOutOfLineupsUntilItEnds()
+        {
+            using var host = Hosting.Start();
+            host.AddPlace("Pit", new[] { "ARENA" }, 2);
+            host.AddPlace("Course", new[] { "PARKOUR" }, 2, 300);
+            var admin = host.Join("Admin", admin: true);
+            var bob = host.Join("Bob");
+            admin.Handler().Send(new JoinEventRequestMsg { EventCode = "Parkour" });
+            admin.Handler().Send(new AdminActionMsg { Action = AdminAction.BotMatch, EventCode = "Dueling", IntValue = 1, BotMode = BotMatchMode.Play });
+            host.Tick();
+            var manager = host.Mod().CANEventManager;
+            var botMatch = manager.RunningEventsSnapshot().Single();
+
+            bob.Handler().Send(new JoinEventRequestMsg { EventCode = "Parkour" });
+            host.RunFor(1);
+            Assert.Single(manager.RunningEventsSnapshot());
+            botMatch.Finish("test over", record: false);
+            host.RunFor(0.5f);
+            Assert.Equal("Parkour", manager.RunningEventsSnapshot().Single().Event.Code);
         }
 
         [Fact]

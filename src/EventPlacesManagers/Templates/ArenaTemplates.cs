@@ -66,21 +66,8 @@ namespace lanlara.src.EventPlacesManagers.Templates
             this.sapi = sapi;
             this.places = places;
             this.blocks = blocks;
-            templateFolder = Seed("arenas");
-            schematicFolder = Seed("schematics");
-        }
-
-        /// <summary>Copies the mod's files into the folder, never over an edited one.</summary>
-        private string Seed(string name)
-        {
-            string folder = Path.Combine(JsonStore.ModConfigFolder(sapi), name);
-            Directory.CreateDirectory(folder);
-            foreach (var asset in sapi.Assets.GetMany("config/" + name + "/", "lanlara"))
-            {
-                string target = Path.Combine(folder, asset.Name);
-                if (!File.Exists(target)) File.WriteAllText(target, asset.ToText());
-            }
-            return folder;
+            templateFolder = JsonStore.SeededFolder(sapi, "arenas");
+            schematicFolder = JsonStore.SeededFolder(sapi, "schematics");
         }
 
         /// <summary>Read from disk each time, so files dropped in show on the next refresh.</summary>

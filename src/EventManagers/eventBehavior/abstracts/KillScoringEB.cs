@@ -60,10 +60,13 @@ namespace lanlara.src.EventManagers.eventBehavior.abstracts
                 ResolveMatch(remaining.Count == 1 ? remaining[0] : null, "last side standing", solo: true);
         }
 
-        /// <summary>Time is up: one side left wins, else the one player with the most kills.</summary>
+        /// <summary>Time is up: one side left wins, else the one player with the most kills; a match
+        /// without an opponent has no winner.</summary>
         public override void OnBeforeFinish()
         {
             if (resolved) return;
+            // A lineup of one side (a forced start) had nobody to beat.
+            if (runningEvent.ParticipantsByGroupsBefore.Count < 2) { ResolveMatch(null, "no opponent", solo: false); return; }
             var remaining = runningEvent.ParticipantsByGroupsStillInEvent;
             if (remaining.Count == 1) { ResolveMatch(remaining[0], "last side standing", solo: true); return; }
             bool leader = ScoringUtil.TryArgMax(runningEvent.ParticipantsStillInEvent, uid => killCounts.GetValueOrDefault(uid), out var best);
