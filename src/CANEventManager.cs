@@ -8,6 +8,7 @@ using lanlara.src.EventManagers;
 using lanlara.src.EventManagers.eventBehavior.Shared;
 using lanlara.src.EventManagers.events;
 using lanlara.src.EventPlacesManagers.Places;
+using lanlara.src.EventPlacesManagers.Templates;
 using lanlara.src.Network;
 using lanlara.src.QueueManagers;
 using lanlara.src.Scoring;
@@ -39,6 +40,7 @@ namespace lanlara.src
             LoadEvents();
             Places = new DefaultEventPlacesManager(sapi);
             PlaceConfig = new PlaceConfigService(Places);
+            Templates = new ArenaTemplates(sapi, Places, new BlockRestore(sapi));
             string configFolder = JsonStore.ModConfigFolder(sapi);
             Loadouts = new LoadoutManager(configFolder, sapi.World.Logger, "loadouts");
             Outfits = new LoadoutManager(configFolder, sapi.World.Logger, "outfits");
@@ -70,6 +72,7 @@ namespace lanlara.src
         public Dictionary<string, CANEvent> Events { get; } = new Dictionary<string, CANEvent>(StringComparer.OrdinalIgnoreCase);
         public DefaultEventPlacesManager Places { get; }
         public PlaceConfigService PlaceConfig { get; }
+        public ArenaTemplates Templates { get; }
         public LoadoutManager Loadouts { get; }
         public LoadoutManager Outfits { get; }
         public LoadoutPreferences LoadoutPreferences { get; }
@@ -231,8 +234,9 @@ namespace lanlara.src
         internal void OnMatchResult(RunningEvent match, MatchResult result)
         {
             Log.Notification("{0} #{1} won by {2}", match.Event.Code, match.Id, result.Winners.Count == 0 ? "nobody" : string.Join(", ", result.Winners.Select(match.NameOf)));
+            Leaderboard.Recording = result;
             recorder.Record(match, result);
-            Leaderboard.RecordKillsAndDeaths(match, result);
+            Leaderboard.Recording = null;
         }
 
         /// <summary>Raised after a match has ended and its players are back; Result is null for a void match.</summary>

@@ -13,7 +13,7 @@ namespace lanlara.src.Duels
 {
     /// <summary>
     /// Challenges from one player to another: the prompt, the answer or its timeout, the duel
-    /// as a match of the chosen event, and the wagers, which the winner takes.
+    /// as a match of the chosen event, and the wagers, which go into its pot for the winner.
     /// </summary>
     public class DuelManager
     {
@@ -34,15 +34,12 @@ namespace lanlara.src.Duels
         private readonly CANEventManager manager;
         private readonly IRewardPayout payout;
         private readonly Dictionary<long, PendingChallenge> pending = new Dictionary<long, PendingChallenge>();
-        /// <summary>Accepted wager duels by match id.</summary>
-        private readonly Dictionary<long, PendingChallenge> staked = new Dictionary<long, PendingChallenge>();
         private long nextId = 1;
 
         public DuelManager(CANEventManager manager)
         {
             this.manager = manager;
             payout = new RewardPayout(manager.sapi);
-            manager.MatchEnded += OnMatchEnded;
         }
 
         private static void Tell(IServerPlayer player, string text) => player?.SendMessage(0, text, EnumChatType.Notification);
@@ -139,30 +136,14 @@ namespace lanlara.src.Duels
             var match = manager.StartMatch(challenge.Event, lineup, MatchStartSource.External);
             if (match == null)
             {
-                Give(challenge.ChallengerUid, wager);
-                Give(challenge.TargetUid, wager);
+                payout.GiveAll(challenger, wager);
+                payout.GiveAll(player, wager);
                 Tell(player, "There is no free place for the duel.");
                 Tell(challenger, "There is no free place for the duel.");
                 return;
             }
-            if (wager.Count > 0) staked[match.Id] = challenge;
-        }
-
-        /// <summary>The winner of a wager duel takes both wagers; a void or drawn one gives them back.</summary>
-        private void OnMatchEnded(RunningEvent match)
-        {
-            if (!staked.Remove(match.Id, out var challenge)) return;
-            var sides = new[] { challenge.ChallengerUid, challenge.TargetUid };
-            var winners = match.Result == null ? new string[0] : sides.Where(match.Result.Won).ToArray();
-            if (winners.Length == 1) Give(winners[0], challenge.Wager.Concat(challenge.Wager).ToList());
-            else foreach (var uid in sides) Give(uid, challenge.Wager);
-        }
-
-        private void Give(string uid, List<RewardItem> items)
-        {
-            if (items.Count == 0) return;
-            if (manager.sapi.World.PlayerByUid(uid) is IServerPlayer player) payout.GiveAll(player, items);
-            else manager.sapi.World.Logger.Warning("[lanlara] Duel wager {0} for unknown player {1} is lost.", ItemSetUtil.Pack(items), uid);
+            // The match pays its pot to the winner; a void or drawn one refunds or forfeits it as the config says.
+            if (wager.Count > 0) match.Pot[challenge.ChallengerUid] = match.Pot[challenge.TargetUid] = wager;
         }
     }
 }

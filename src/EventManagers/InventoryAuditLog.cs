@@ -52,7 +52,7 @@ namespace lanlara.src.EventManagers
             if (!File.Exists(path)) return new List<InventoryAuditEntry>();
             var entries = File.ReadAllLines(path).Where(l => l.Length > 0)
                 .Select(JsonConvert.DeserializeObject<InventoryAuditEntry>)
-                .Where(e => playerUid == null || e.PlayerUid == playerUid)
+                .Where(e => string.IsNullOrEmpty(playerUid) || e.PlayerUid == playerUid)
                 .Reverse();
             return (limit > 0 ? entries.Take(limit) : entries).ToList();
         }

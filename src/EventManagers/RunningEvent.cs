@@ -106,6 +106,7 @@ namespace lanlara.src.EventManagers
         public void Prepare()
         {
             Place.Occupied = true;
+            Manager.Templates.Stage(Place, true);
             EventState = EventState.LocationFound;
             MovementFrozen = CombatSuspended = true;
             CountdownLeft = Event.CountdownSeconds;
@@ -275,6 +276,7 @@ namespace lanlara.src.EventManagers
             foreach (var behavior in Behaviors) behavior.OnMatchEnd();
             Bots.DespawnAll();
             Place.Occupied = false;
+            Manager.Templates.Stage(Place, false);
             Manager.OnMatchEnded(this);
         }
 

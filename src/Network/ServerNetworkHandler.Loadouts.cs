@@ -259,11 +259,10 @@ namespace lanlara.src.Network
                     UnsettledInHistory = unsettled
                 });
             }
-            var history = log.Where(e => string.IsNullOrEmpty(msg.HistoryUid) || e.PlayerUid == msg.HistoryUid);
             return new InventoryAuditListMsg
             {
                 Rows = rows.ToArray(),
-                History = (msg.HistoryLimit > 0 ? history.Take(msg.HistoryLimit) : history).Select(e => new InventoryAuditHistoryMsg
+                History = InventoryAuditLog.Read(sapi, msg.HistoryUid, msg.HistoryLimit).Select(e => new InventoryAuditHistoryMsg
                 {
                     AtUnix = e.AtUnix, Kind = (int)e.Kind, PlayerUid = e.PlayerUid, PlayerName = e.PlayerName,
                     EventCode = e.EventCode, StackCount = e.StackCount, Detail = e.Detail

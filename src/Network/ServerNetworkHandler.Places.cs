@@ -21,7 +21,7 @@ namespace lanlara.src.Network
         partial void RegisterPlaceHandlers()
         {
             placeBlocks = new BlockRestore(sapi);
-            templates = new ArenaTemplates(sapi, manager.Places, placeBlocks);
+            templates = manager.Templates;
             platforms = new SpleefPlatformEditor(sapi, placeBlocks);
             var config = manager.PlaceConfig;
 

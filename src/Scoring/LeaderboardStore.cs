@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using lanlara.src.Bots;
 using lanlara.src.EventManagers;
 using Vintagestory.API.Server;
 
@@ -45,6 +44,10 @@ namespace lanlara.src.Scoring
             return standing;
         }
 
+        /// <summary>The result being recorded: each standing the recorder counts (under its own
+        /// rules) takes its kills and deaths too.</summary>
+        public MatchResult Recording { get; set; }
+
         /// <summary>Every recorded outcome is one event played.</summary>
         private void Count(string uid, string eventCode, Action<Standing> change)
         {
@@ -53,6 +56,8 @@ namespace lanlara.src.Scoring
                 var standing = Of(uid, eventCode);
                 change(standing);
                 standing.EventsPlayed++;
+                standing.Kills += Recording?.KillsOf(uid) ?? 0;
+                standing.Deaths += Recording?.DeathsOf(uid) ?? 0;
                 Save();
             }
         }
@@ -81,24 +86,6 @@ namespace lanlara.src.Scoring
                     }
                 for (int t = 0; t < teams.Count; t++)
                     foreach (var uid in teams[t]) Of(uid, eventCode).Rating += change[t];
-                Save();
-            }
-        }
-
-        /// <summary>Kills and deaths of a match whose standings were recorded: rated, not a
-        /// throwaway, no bots, not under the minimum length (the recorder's own rules).</summary>
-        public void RecordKillsAndDeaths(RunningEvent match, MatchResult result)
-        {
-            if (!match.Event.Rated || match.SuppressRating || match.ParticipantsBefore.Any(BotIdentity.IsBot)
-                || RewardResolver.BelowContributionGate(match.Event, config, match.ElapsedSeconds, out _)) return;
-            lock (lockObj)
-            {
-                foreach (var uid in match.ParticipantsBefore)
-                {
-                    var standing = Of(uid, match.Event.Code);
-                    standing.Kills += result.KillsOf(uid);
-                    standing.Deaths += result.DeathsOf(uid);
-                }
                 Save();
             }
         }

@@ -201,7 +201,7 @@ namespace lanlara.src.Tournaments
         {
             var placing = new List<string>();
             foreach (var m in Matches.Where(IsFinal).Concat(Matches.Where(m => m.ThirdPlace)))
-                placing.AddRange(m.Ranking.Where(e => e != "" && !placing.Contains(e)));
+                placing.AddRange(m.Through().Where(e => e != "" && !placing.Contains(e)));
             BracketMatch Last(Entrant e) => Matches.Where(m => !m.ThirdPlace && m.Entrants.Contains(e.Id)).OrderBy(m => m.Round).Last();
             int Position(Entrant e) { int i = Last(e).Ranking.IndexOf(e.Id); return i < 0 ? int.MaxValue : i; }
             placing.AddRange(Entrants.Where(e => !placing.Contains(e.Id)).OrderByDescending(e => Last(e).Round)

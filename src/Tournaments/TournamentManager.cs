@@ -298,7 +298,8 @@ namespace lanlara.src.Tournaments
                     && new[] { t.DeadlineAt, t.CloseAt, t.AutoStartAt }.Any(at => at > 0 && now >= at))
                 {
                     string reply = Start(t);
-                    if (t.State != TournamentState.Running) reply = Cancel(t, "too few entrants");
+                    // Cancelled for want of entrants, a repeating one still comes back.
+                    if (t.State != TournamentState.Running) { Repeat(t); reply = Cancel(t, "too few entrants"); }
                     log.Notification(reply);
                 }
                 else if (t.State == TournamentState.Running) RunMatches(t, now);
@@ -336,15 +337,15 @@ namespace lanlara.src.Tournaments
         }
 
         /// <summary>The event a match is played as: the round's event, copied when the tournament
-        /// brings its own gear or forces rating.</summary>
+        /// brings its own gear or forces rating on or off.</summary>
         private CANEvent EventFor(Tournament t, BracketMatch m)
         {
             var ev = manager.FindEvent(m.EventCode);
-            bool ownGear = t.Settings.ownGear && !ev.OwnGear, rated = t.Settings.ratedMode == 1 && !ev.Rated;
-            if (!ownGear && !rated) return ev;
+            bool ownGear = t.Settings.ownGear && !ev.OwnGear, rated = t.Settings.ratedMode == 0 ? ev.Rated : t.Settings.ratedMode == 1;
+            if (!ownGear && rated == ev.Rated) return ev;
             var copy = ev.Clone();
             if (ownGear) copy.Json["ownGear"] = true;
-            if (rated) copy.Json["rated"] = true;
+            copy.Json["rated"] = rated;
             return copy;
         }
 
@@ -459,18 +460,25 @@ namespace lanlara.src.Tournaments
                 }).ToList());
             var match = manager.StartMatch(ev, lineup, MatchStartSource.External, place);
             if (match == null) return;
-            match.SuppressRating = t.Settings.ratedMode == 2;
             m.RunningId = match.Id;
         }
 
         /// <summary>A tournament match has ended: its sides are ranked by the result (ties by seed);
-        /// a void one is called again.</summary>
+        /// a void one is called again, unless it never ran because sides could not enter: those are absent.</summary>
         private void OnMatchEnded(RunningEvent match)
         {
             var t = All.FirstOrDefault(x => x.State == TournamentState.Running && x.Matches.Any(m => m.RunningId == match.Id && m.RunningId != 0));
             var m = t?.Matches.First(x => x.RunningId == match.Id);
             if (m == null) return;
             m.RunningId = 0;
+            var gone = match.Result != null || match.ElapsedSeconds > 0 ? new List<string>()
+                : m.Playing.Where(id => t.Entrant(id).Uids.Where(m.Players.Contains).All(match.Roster.IsPreStartDropout)).ToList();
+            if (gone.Count > 0)
+            {
+                m.Absent.AddRange(gone);
+                Resolve(t, m, m.Playing.Except(gone).ToList(), "walkover");
+                return;
+            }
             if (match.Result == null)
             {
                 m.State = BracketMatchState.Pending;

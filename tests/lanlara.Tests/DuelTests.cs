@@ -69,6 +69,8 @@ namespace LanlaraTests
             var (host, ann, bob) = Challenge(DuelKind.Wager, "game:ingot-copper:2");
             using var _ = host;
             Assert.Equal("game:ingot-copper:2", bob.Handler().Last<DuelPromptMsg>().Value.WagerItems);
+            // The stakes are the match's pot: a win under the minimum length would refund them.
+            host.Mod().CANEventManager.Config.minMatchSeconds = 0;
             AcceptAndWin(host, ann, bob);
             Assert.Equal(0, ann.Player.Count("game:ingot-copper"));
             Assert.Equal(4, bob.Player.Count("game:ingot-copper"));

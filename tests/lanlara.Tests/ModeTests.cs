@@ -97,7 +97,7 @@ namespace LanlaraTests
             Assert.Equal(SpectatorRole.Eliminated, match.Spectators[Uid(ann)]);
             Assert.Equal(new BlockPos(100, 21, 20), ann.Player.Entity.Pos.AsBlockPos);
 
-            cid.Player.Entity.TeleportToDouble(120.5, -3, 0.5);
+            cid.Player.Entity.TeleportToDouble(120.5, 0, 0.5); // level with the lowest layer is out too
             host.RunFor(0.2f);
             Assert.Equal(EventState.Finished, match.EventState);
             Assert.Equal(new[] { Uid(bob) }, match.Result.Winners);

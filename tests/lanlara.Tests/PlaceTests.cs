@@ -137,6 +137,24 @@ namespace LanlaraTests
         }
 
         [Fact]
+        public void AnOnDemandTemplatePlaceHasItsBlocksOnlyWhileAMatchHoldsIt()
+        {
+            using var host = Hosting.Start();
+            var (ann, bob) = (host.Join("Ann", admin: true), host.Join("Bob"));
+            Stand(ann, 50.5, 1, 0.5);
+            ann.Handler().Send(new CreateTemplateFromSchematicMsg { SchematicName = "duelpit", TemplateCode = "pop", PlaceTypes = new[] { "ARENA" }, OnDemand = true });
+            ann.Handler().Send(new PlaceTemplateMsg { TemplateCode = "pop" });
+            host.Tick();
+            host.Mod().CANEventManager.Places.EventPlaces.Single().Spawns.AddRange(new[] { new BlockPos(51, 1, 2), new BlockPos(53, 1, 2) });
+            Assert.Equal("game:air", BlockAt(host, 52, 0, 2));
+            foreach (var c in new[] { ann, bob }) c.Handler().Send(new JoinEventRequestMsg { EventCode = "Dueling" });
+            host.Tick();
+            Assert.Equal("game:planks-oak", BlockAt(host, 52, 0, 2));
+            host.Mod().CANEventManager.RunningEventsSnapshot().Single().Finish("stopped", record: false);
+            Assert.Equal("game:air", BlockAt(host, 52, 0, 2));
+        }
+
+        [Fact]
         public void APlatformIsFilledAndSavedACancelPutsTheWorldBackAndTheCageComesAndGoes()
         {
             using var host = Hosting.Start();

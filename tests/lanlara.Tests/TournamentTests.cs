@@ -162,6 +162,14 @@ namespace LanlaraTests
             Assert.Equal("walkover", b.MatchResultKind[0]);
             Assert.Equal("Ann", NameOf(b, b.MatchAbsentPacked[0]));
             Assert.Equal("Bob", NameOf(b, b.FinalPlacementEntrantIds[0]));
+
+            // Ann cannot enter (a backup never handed back): the match is void before it runs, and she is absent instead of called forever.
+            PlayerInventoryBackup.Save(ann.Player, host.Server, false, "x");
+            long third = Run();
+            foreach (var c in new[] { ann, bob }) c.Handler().Send(new TournamentReadyResponseMsg { TournamentId = third, MatchId = ask.MatchId, Accept = true });
+            host.RunFor(6);
+            b = Bracket(host, admin, third);
+            Assert.Equal(("walkover", "Ann", "Bob"), (b.MatchResultKind[0], NameOf(b, b.MatchAbsentPacked[0]), NameOf(b, b.FinalPlacementEntrantIds[0])));
         }
 
         [Fact]

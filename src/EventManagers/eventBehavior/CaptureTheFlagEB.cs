@@ -114,14 +114,13 @@ namespace lanlara.src.EventManagers.eventBehavior
             base.OnParticipantLeft(uid);
         }
 
-        /// <summary>Respawn at the team's spawn (spawn i belongs to team i).</summary>
+        /// <summary>Respawn at the spawn the player was handed at the start.</summary>
         public bool TryGetRespawnPoint(string playerUid, out PlayerSpawnPos pos)
         {
             pos = null;
-            int team = runningEvent.TeamIndexOf(playerUid);
-            var spawns = runningEvent.Place.Spawns;
-            if (runningEvent.EventState != EventState.Running || !runningEvent.IsActive(playerUid) || team < 0 || team >= spawns.Count) return false;
-            pos = new PlayerSpawnPos { x = spawns[team].X, y = spawns[team].Y, z = spawns[team].Z };
+            var spawn = runningEvent.SpawnOf(playerUid);
+            if (runningEvent.EventState != EventState.Running || !runningEvent.IsActive(playerUid) || spawn == null) return false;
+            pos = new PlayerSpawnPos { x = spawn.X, y = spawn.Y, z = spawn.Z };
             return true;
         }
 

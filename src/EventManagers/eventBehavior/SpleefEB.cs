@@ -56,16 +56,14 @@ namespace lanlara.src.EventManagers.eventBehavior
                 Entity entity = sapi.World.PlayerByUid(uid)?.Entity ?? runningEvent.Bots.EntityOf(uid);
                 if (entity == null) continue;
                 var feet = entity.Pos.AsBlockPos;
-                if (feet.Y < floorY)
+                if (feet.Y <= floorY)
                 {
                     runningEvent.RemoveFromPlay(uid, "fell", cageSeat);
                     continue;
                 }
                 if (!(sapi.World.BlockAccessor.GetBlockEntity(feet.Down()) is BlockEntitySpleefMelt melt)) continue;
-                // A block already melting keeps its countdown: standing on it again never
-                // postpones the melt.
-                if (melt.IsMelting) melt.ReduceDelay(meltDelay);
-                else melt.StartMelt(sapi, meltDelay);
+                // A block already melting ignores this: standing on it again never postpones the melt.
+                melt.StartMelt(sapi, meltDelay);
             }
         }
     }

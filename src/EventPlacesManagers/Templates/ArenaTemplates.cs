@@ -104,14 +104,18 @@ namespace lanlara.src.EventPlacesManagers.Templates
         private void Write(ArenaTemplate template) =>
             JsonStore.WriteAtomic(template.File, template, sapi.World.Logger, "arenas/" + Path.GetFileName(template.File));
 
-        /// <summary>Pastes the template's schematic at the origin and registers the arena as a ready place.</summary>
-        public PlaceEditResult Place(string code, BlockPos origin, out EventPlace place)
+        private List<PlacedBlock> Paste(Schematic schematic, BlockPos origin, out string unknown) =>
+            blocks.Set(schematic.Blocks.Select(b => new PlacedBlock(origin.AddCopy(b.X, b.Y, b.Z), b.Block)), out unknown);
+
+        /// <summary>Pastes the template's schematic at the origin and registers the arena as a ready
+        /// place; an on-demand one is put back at once unless kept (for a session).</summary>
+        public PlaceEditResult Place(string code, BlockPos origin, out EventPlace place, bool keep = false)
         {
             place = null;
             var template = Find(code);
             var schematic = template == null ? null : LoadSchematic(template.Schematic);
             if (schematic == null) return PlaceEditResult.Fail(template == null ? $"There is no template '{code}'." : $"Template '{code}' has no schematic '{template.Schematic}'.");
-            var replaced = blocks.Set(schematic.Blocks.Select(b => new PlacedBlock(origin.AddCopy(b.X, b.Y, b.Z), b.Block)), out string unknown);
+            var replaced = Paste(schematic, origin, out string unknown);
             if (replaced == null) return PlaceEditResult.Fail($"Schematic '{template.Schematic}' names an unknown block '{unknown}'.");
             place = places.Add(new EventPlace
             {
@@ -125,7 +129,20 @@ namespace lanlara.src.EventPlacesManagers.Templates
                 SchematicOnDemand = template.OnDemand
             });
             blocks.Remember(place.Id, BlockRestore.Paste, replaced);
+            if (!keep) Stage(place, false);
             return PlaceEditResult.Success($"Template '{template.Code}' placed as place #{place.Id} at ({origin.X}, {origin.Y}, {origin.Z}).");
+        }
+
+        /// <summary>An on-demand place's blocks: pasted (what they replace remembered) while a match
+        /// holds it, put back when it is freed. Other places keep theirs.</summary>
+        public void Stage(EventPlace place, bool present)
+        {
+            if (!place.SchematicOnDemand) return;
+            // Anything still pasted goes back first, so only the world's own blocks are remembered.
+            blocks.PutBack(blocks.Take(place.Id, BlockRestore.Paste));
+            var schematic = present && place.BoundsMin != null ? LoadSchematic(Find(place.SchematicTemplateCode)?.Schematic ?? "") : null;
+            var replaced = schematic == null ? null : Paste(schematic, place.BoundsMin, out _);
+            if (replaced != null) blocks.Remember(place.Id, BlockRestore.Paste, replaced);
         }
 
         /// <summary>One step of an admin's template session; feet is where the admin stands.</summary>
@@ -135,7 +152,7 @@ namespace lanlara.src.EventPlacesManagers.Templates
             if (action == TplAction.Start)
             {
                 var origin = feet.AddCopy(0, -1, 0);
-                var result = Place(code, origin, out var place);
+                var result = Place(code, origin, out var place, keep: true);
                 if (result.Ok) Sessions[admin.PlayerUID] = new TemplateSession
                 {
                     TemplateCode = place.SchematicTemplateCode, PlaceId = place.Id, Origin = origin,
@@ -169,6 +186,7 @@ namespace lanlara.src.EventPlacesManagers.Templates
                     return PlaceEditResult.Success($"Template '{session.TemplateCode}' removed and the world restored.");
                 case TplAction.Finish:
                     Sessions.Remove(admin.PlayerUID);
+                    if (sessionPlace?.Occupied == false) Stage(sessionPlace, false);
                     return PlaceEditResult.Success($"Template session ended; place #{session.PlaceId} stays.");
             }
             // The placed arena's spawns follow the offsets, so Finish keeps what was edited.
