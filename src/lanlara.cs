@@ -70,7 +70,7 @@ namespace lanlara.src
         {
             var channel = capi.Network.RegisterChannel(ChannelName);
             RegisterMessages(channel);
-            ClientNetworkHandler = new ClientNetworkHandler(capi, channel);
+            ClientNetworkHandler = new ClientNetworkHandler(channel);
             AdminPanel = new AdminPanelDialog(capi, ClientNetworkHandler);
             DuelPrompt = new DuelPromptGui(capi, ClientNetworkHandler);
         }

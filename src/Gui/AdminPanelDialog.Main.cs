@@ -108,7 +108,7 @@ namespace lanlara.src.Gui
             {
                 ("Arenas", DrawArenasTab), ("New Arena", DrawNewArenaTab), ("Templates", DrawTemplatesTab),
                 ("Schematics", DrawSchematicsTab), ("Loadouts", DrawLoadoutsTab), ("Outfits", DrawOutfitsTab),
-                ("Rewards", DrawRewardsTab), ("Limits", DrawLimitsTab), ("Tournaments", DrawTournamentTab), ("Debug", DrawDebugTab)
+                ("Events", DrawEventsTab), ("Rewards", DrawRewardsTab), ("Limits", DrawLimitsTab), ("Tournaments", DrawTournamentTab), ("Debug", DrawDebugTab)
             };
 
             capi.Input.RegisterHotKey(HotkeyCode, "lanlara: admin panel", GlKeys.F7, HotkeyType.GUIOrOtherControls);
@@ -228,6 +228,9 @@ namespace lanlara.src.Gui
             LogAction(m.Success, "< " + m.Message);
             // The result names the place it changed; selecting it shows that place's details.
             if (m.Success && m.PlaceId > 0) selectedPlaceId = m.PlaceId;
+            // Bounds applied: the corner marks are spent.
+            if (boundsApplyPending && m.Success) ClearMarks();
+            boundsApplyPending = false;
             if (wizStep == WizardStep.Creating) wizStep = m.Success ? WizardStep.Spawns : WizardStep.Bounds;
         }
 
@@ -466,6 +469,7 @@ namespace lanlara.src.Gui
             {
                 LogAction(true, "> arena '" + place.Name + "' built");
                 wizStep = WizardStep.Done;
+                ClearMarks();
             }
         }
     }

@@ -94,6 +94,15 @@ namespace lanlara.src.Gui
             Highlight(HighlightSlotMarks, marks, ColorMarks);
         }
 
+        /// <summary>True from an apply of marked bounds until the server's answer.</summary>
+        private bool boundsApplyPending;
+
+        private void ClearMarks()
+        {
+            hasMark1 = hasMark2 = false;
+            ShowMarks();
+        }
+
         private void DrawBoundsEditor(PlaceListEntryMsg place)
         {
             ImGui.Spacing();
@@ -140,8 +149,6 @@ namespace lanlara.src.Gui
             ImGui.Spacing();
             Heading("Parkour");
             ImGui.TextDisabled("Stand on a checkpoint block and give it its number; players take them in order.");
-            foreach (string line in place.BehaviorSummary ?? Array.Empty<string>())
-                if (line != null && line.StartsWith("checkpoint", StringComparison.OrdinalIgnoreCase)) ImGui.TextColored(ColMuted, "  " + line);
 
             IntField("Next number##pk", ref parkourNextIndex, 0, 999);
             if (parkourApplyIndexPending)
@@ -170,10 +177,6 @@ namespace lanlara.src.Gui
         {
             ImGui.Spacing();
             Heading("Hunger Games");
-            foreach (string line in place.BehaviorSummary ?? Array.Empty<string>())
-                if (line != null && (line.StartsWith("zone", StringComparison.OrdinalIgnoreCase) || line.StartsWith("loot", StringComparison.OrdinalIgnoreCase)))
-                    ImGui.TextColored(ColMuted, "  " + line);
-
             ImGui.SetNextItemWidth(90f);
             ImGui.InputFloat("Zone radius##hg", ref hgZoneRadius);
             hgZoneRadius = Math.Max(1f, hgZoneRadius);

@@ -212,6 +212,14 @@ namespace lanlara.src.Gui
             ImGui.TextDisabled("   |   Auto-scheduler:");
             ImGui.SameLine();
             ImGui.TextColored(s.Enabled ? ColOk : ColMuted, s.Enabled ? "on, every " + s.IntervalMinutes + " min" : "off");
+            // The field shows the server's interval; an edit sends it and fetches the state again.
+            int minutes = s.IntervalMinutes;
+            if (IntField("Scheduler interval (min)##schedint", ref minutes, 1, 43200))
+            {
+                networkHandler.SendAdminAction(AdminAction.ScheduleInterval, null, minutes, BotMatchMode.Play);
+                networkHandler.RequestScheduleState();
+                LogAction(true, "> scheduler every " + minutes + " min");
+            }
 
             if (ImGui.SmallButton(s.Enabled ? "Pause scheduler" : "Resume scheduler"))
             {
@@ -238,6 +246,44 @@ namespace lanlara.src.Gui
                 LogAction(true, "> stop all matches");
             }
             ImGui.EndDisabled();
+        }
+
+        // Every event with its switch and whether it could start now (the list is requested when the panel opens).
+        void DrawEventsTab()
+        {
+            SectionHeader("Events", "events", () => networkHandler.RequestAdminEventList(),
+                "A switched-off event is not started by the scheduler or a queue.");
+            var events = networkHandler.AdminEventList.Value?.Events;
+            if (events == null || events.Length == 0)
+            {
+                EmptyState("Event list not loaded.", "Press Refresh above.");
+                return;
+            }
+            if (!ImGui.BeginTable("##events", 4, ImGuiTableFlags.RowBg | ImGuiTableFlags.Borders | ImGuiTableFlags.SizingFixedFit)) return;
+            ImGui.TableSetupColumn("Event");
+            ImGui.TableSetupColumn("Category");
+            ImGui.TableSetupColumn("On");
+            ImGui.TableSetupColumn("Can start");
+            ImGui.TableHeadersRow();
+            foreach (var ev in events)
+            {
+                ImGui.TableNextRow();
+                ImGui.TableSetColumnIndex(0);
+                ImGui.TextUnformatted(ev.Code);
+                ImGui.TableSetColumnIndex(1);
+                ImGui.TextUnformatted(ev.Category ?? "");
+                ImGui.TableSetColumnIndex(2);
+                bool on = ev.Enabled;
+                if (ImGui.Checkbox("##on" + ev.Code, ref on))
+                {
+                    networkHandler.SendToggleEventEnabled(ev.Code);
+                    LogAction(true, "> " + ev.Code + (on ? " switched on" : " switched off"));
+                }
+                ImGui.TableSetColumnIndex(3);
+                ImGui.TextColored(ev.Readiness == EventReadiness.Ready ? ColOk : ColWarn,
+                    ev.Readiness + (string.IsNullOrEmpty(ev.ReadinessDetail) ? "" : ": " + ev.ReadinessDetail));
+            }
+            ImGui.EndTable();
         }
 
         // =====================================================================
@@ -416,7 +462,7 @@ namespace lanlara.src.Gui
             ImGui.SameLine();
             ImGui.TextColored(RwDim, rwFee.Count == 0
                 ? "no fee set - this event is free to enter"
-                : (rwRake == 0 ? "winner takes the whole pot" : "winners split " + (100 - rwRake) + "% of the pot"));
+                : (rwRake == 0 ? "winner takes the whole pot" : "winners split " + (100 - rwRake) + "%% of the pot"));
 
             ImGui.Spacing();
 

@@ -93,40 +93,25 @@ namespace lanlara.src.Gui
             LogAction(true, tourCreating ? "> create tournament '" + tourName + "'" : "> save tournament #" + id);
         }
 
-        /// <summary>Fills the Setup form from the saved settings; the bracket's own fields are applied after.</summary>
+        /// <summary>Fills the Setup fields the bracket and list messages lack; those messages fill the rest after.</summary>
         private void LoadTourConfig(string json)
         {
             if (string.IsNullOrWhiteSpace(json)) return;
             TourConfig c = JsonSerializer.Deserialize<TourConfig>(json, TourJson);
-            tourName = c.Name ?? "";
-            Refill(tourEventCodes, c.EventCodes);
             Refill(tourPlaces, c.Places);
             Refill(tourClasses, c.Classes);
-            tourTeamSize = c.TeamSize;
-            tourMaxEntrants = c.MaxEntrants;
             tourReadySeconds = c.ReadySeconds;
             tourConcurrent = c.Concurrent;
             tourManualStart = c.ManualStart;
             tourDeadlineMinutes = c.DeadlineMinutes;
-            tourOpenInMinutes = c.OpenInMinutes;
-            tourSignupWindow = c.SignupWindowMinutes;
-            tourRepeatMinutes = c.RepeatMinutes;
-            tourRepeatAt = c.RepeatAt ?? "";
-            tourShowBeforeSignup = c.ShowBeforeSignup;
             tourAutoStart = c.AutoStart;
             tourAutoStartDelay = c.AutoStartDelaySeconds;
-            tourSides = c.Sides;
-            tourAdvance = c.Advance;
             tourThirdPlace = c.ThirdPlace;
             tourOwnGear = c.OwnGear;
             tourLockClass = c.LockClass;
             tourPauseScheduler = c.PauseScheduler;
             tourSeedMode = c.SeedMode;
             tourRatedMode = c.RatedMode;
-            tourRake = c.RakePercent;
-            Refill(tourFee, ItemSetUtil.Parse(c.Fee));
-            Refill(tourSplit, c.Split);
-            Refill(tourPrizes, c.Prizes?.Select(ItemSetUtil.Parse));
         }
 
         private static void Refill<T>(List<T> list, IEnumerable<T> items)
@@ -135,11 +120,12 @@ namespace lanlara.src.Gui
             if (items != null) list.AddRange(items);
         }
 
-        /// <summary>Leaves draft mode once the saved draft shows up in the list, with it selected.</summary>
+        /// <summary>Leaves draft mode once the saved draft (a new id under its name) shows up in the list, with it selected.</summary>
         private void OnTournamentListReceived()
         {
-            if (tourIdsAtSave == null) return;
-            long fresh = (networkHandler.TournamentList.Value.Ids ?? Array.Empty<long>()).FirstOrDefault(id => Array.IndexOf(tourIdsAtSave, id) < 0);
+            if (!tourCreating || tourIdsAtSave == null) return;
+            var list = networkHandler.TournamentList.Value;
+            long fresh = (list.Ids ?? Array.Empty<long>()).FirstOrDefault(id => Array.IndexOf(tourIdsAtSave, id) < 0 && list.NameAt(Array.IndexOf(list.Ids, id)) == tourName);
             if (fresh <= 0) return;
             tourIdsAtSave = null;
             tourCreating = false;
@@ -219,7 +205,7 @@ namespace lanlara.src.Gui
             if (remove >= 0) tourSplit.RemoveAt(remove);
             if (GoSmallButton("+ Add place " + Ordinal(tourSplit.Count + 1) + "##split")) tourSplit.Add(0);
             int sum = tourSplit.Sum();
-            if (tourSplit.Count > 0 && sum != 100) ImGui.TextColored(ColWarn, $"Adds up to {sum}%, not 100%.");
+            if (tourSplit.Count > 0 && sum != 100) ImGui.TextColored(ColWarn, $"Adds up to {sum}%%, not 100%%.");
         }
 
         private void DrawTourPrizeEditor()
@@ -273,9 +259,9 @@ namespace lanlara.src.Gui
             ImGui.SameLine();
             ImGui.TextColored(TourStateColor(b.State), StateLabel(b.State));
             if (!string.IsNullOrEmpty(b.PotPacked))
-                ImGui.Text("Pot: " + GuiItemUtil.DescribePacked(capi, b.PotPacked) + (b.RakePercent > 0 ? $"  (rake {b.RakePercent}%)" : ""));
+                ImGui.Text("Pot: " + GuiItemUtil.DescribePacked(capi, b.PotPacked) + (b.RakePercent > 0 ? $"  (rake {b.RakePercent}%%)" : ""));
             if (b.PotSplitPercents?.Length > 0)
-                ImGui.TextDisabled("Split: " + string.Join(" / ", b.PotSplitPercents.Select((p, i) => Ordinal(i + 1) + " " + p + "%")));
+                ImGui.TextDisabled("Split: " + string.Join(" / ", b.PotSplitPercents.Select((p, i) => Ordinal(i + 1) + " " + p + "%%")));
 
             int entrants = b.EntrantIds?.Length ?? 0;
             Heading("Entrants (" + entrants + ")");
@@ -335,9 +321,8 @@ namespace lanlara.src.Gui
             return Pick(b.EntrantNames, i) ?? id;
         }
 
-        /// <summary>Entrant ids packed with ';' or ',' as their names.</summary>
+        /// <summary>Entrant ids packed with ';' or ',' as their names; an empty piece is an open slot.</summary>
         private static string EntrantNames(TournamentBracketMsg b, string packed, string separator) =>
-            string.IsNullOrEmpty(packed) ? "(to be decided)"
-                : string.Join(separator, packed.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(id => EntrantName(b, id.Trim())));
+            string.Join(separator, (packed ?? "").Split(';', ',').Select(id => id.Trim().Length == 0 ? "(to be decided)" : EntrantName(b, id.Trim())));
     }
 }

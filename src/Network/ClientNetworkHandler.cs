@@ -26,14 +26,12 @@ namespace lanlara.src.Network
     /// </summary>
     public class ClientNetworkHandler
     {
-        private readonly ICoreClientAPI capi;
         private readonly IClientNetworkChannel channel;
         private readonly Dictionary<Type, object> latest = new Dictionary<Type, object>();
         private readonly Dictionary<string, Latest<LoadoutListMsg>> itemSets = new Dictionary<string, Latest<LoadoutListMsg>>();
 
-        public ClientNetworkHandler(ICoreClientAPI capi, IClientNetworkChannel channel)
+        public ClientNetworkHandler(IClientNetworkChannel channel)
         {
-            this.capi = capi;
             this.channel = channel;
             var listen = typeof(ClientNetworkHandler).GetMethod(nameof(Listen), BindingFlags.NonPublic | BindingFlags.Instance);
             foreach (var type in lanlara.MessageTypes) listen.MakeGenericMethod(type).Invoke(this, null);
@@ -115,13 +113,12 @@ namespace lanlara.src.Network
         public void SendRemoveSpawnPoint(long placeId, int index) => Send(new RemoveSpawnPointMsg { PlaceId = placeId, SpawnIndex = index });
         public void SendRemovePlaceWithRestore(long placeId) => Send(new RemovePlaceWithRestoreMsg { PlaceId = placeId });
 
-        /// <summary>Two marked corners in any order; the message carries min and max per axis.</summary>
+        /// <summary>Two marked corners in any order; the server sorts them into min and max.</summary>
         public void SendSetPlaceBounds(long placeId, int x1, int y1, int z1, int x2, int y2, int z2, bool generateSpawns) =>
             Send(new SetPlaceBoundsMsg
             {
                 PlaceId = placeId, GenerateSpawns = generateSpawns,
-                BoundsMinX = Math.Min(x1, x2), BoundsMinY = Math.Min(y1, y2), BoundsMinZ = Math.Min(z1, z2),
-                BoundsMaxX = Math.Max(x1, x2), BoundsMaxY = Math.Max(y1, y2), BoundsMaxZ = Math.Max(z1, z2)
+                BoundsMinX = x1, BoundsMinY = y1, BoundsMinZ = z1, BoundsMaxX = x2, BoundsMaxY = y2, BoundsMaxZ = z2
             });
 
         /// <summary>A new place; the corners are used only with useBounds.</summary>
@@ -129,8 +126,7 @@ namespace lanlara.src.Network
             Send(new CreatePlaceMsg
             {
                 Name = name, Types = types, UseBounds = useBounds, NoAutoSpawns = !autoSpawns,
-                BoundsMinX = Math.Min(x1, x2), BoundsMinY = Math.Min(y1, y2), BoundsMinZ = Math.Min(z1, z2),
-                BoundsMaxX = Math.Max(x1, x2), BoundsMaxY = Math.Max(y1, y2), BoundsMaxZ = Math.Max(z1, z2)
+                BoundsMinX = x1, BoundsMinY = y1, BoundsMinZ = z1, BoundsMaxX = x2, BoundsMaxY = y2, BoundsMaxZ = z2
             });
 
         public void SendSetCtfPost(long placeId, int team) => Send(new SetCtfPostMsg { PlaceId = placeId, Team = team });
@@ -176,6 +172,7 @@ namespace lanlara.src.Network
 
         // ---- events, scheduler, rewards ----
         public void RequestAdminEventList() => Send(new RequestAdminEventListMsg());
+        public void SendToggleEventEnabled(string code) => Send(new ToggleEventEnabledMsg { Code = code });
         public void RequestScheduleState() => Send(new RequestScheduleStateMsg());
         public void SendAdminAction(AdminAction action, string eventCode, int intValue, BotMatchMode botMode) =>
             Send(new AdminActionMsg { Action = action, EventCode = eventCode, IntValue = intValue, BotMode = botMode });
