@@ -177,9 +177,10 @@ namespace lanlara.src
         /// </summary>
         public RunningEvent TryAssemble(CANEvent ev, MatchStartSource source)
         {
-            if (source == MatchStartSource.Queue && Scheduler.SignupOpen(ev.Code)) return null;
-            // A player who went into another match meanwhile (a duel, a tournament) waits for it to end.
-            var waiting = Queued(ev.Code).Where(r => r.PickPendingUntilMs <= sapi.World.ElapsedMilliseconds && !r.Uids.Any(InMatch)).ToList();
+            if (source == MatchStartSource.Queue && (Scheduler.SignupOpen(ev.Code) || !AdminState.IsEventEnabled(ev.Code))) return null;
+            // A player who went into another match meanwhile (a duel, a tournament) waits for it to end;
+            // a forced start does not wait for an open loadout pick.
+            var waiting = Queued(ev.Code).Where(r => (source == MatchStartSource.ForceStart || r.PickPendingUntilMs <= sapi.World.ElapsedMilliseconds) && !r.Uids.Any(InMatch)).ToList();
             if (waiting.Count == 0) return null;
             int teams = ev.AssemblingEB?.Teams ?? 0;
             var lineup = new TeamAssembly();

@@ -223,13 +223,14 @@ namespace lanlara.src.EventManagers
             if (EventState == EventState.Running && ParticipantsStillInEvent.Count == 0) Finish("everyone left");
         }
 
-        /// <summary>Seats a non-player at the place to watch; they go back when the match ends.</summary>
+        /// <summary>Seats a non-player at the place to watch and sends them the match's state; they go back when the match ends.</summary>
         public void Seat(IServerPlayer player, SpectatorRole role, BlockPos at)
         {
             if (!returnPositions.ContainsKey(player.PlayerUID)) returnPositions[player.PlayerUID] = player.Entity.Pos.Copy();
             Spectators[player.PlayerUID] = role;
             if (!player.Entity.Alive) player.Entity.Revive();
             if (at != null) player.Entity.TeleportTo(at);
+            SendState();
         }
 
         /// <summary>Gives a player the inventory back (reviving them) and sends them back.</summary>

@@ -2,7 +2,7 @@ using System.Linq;
 using HarmonyLib;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Server;
-using Vintagestory.Host;
+using Vintagestory.Server;
 
 namespace lanlara.src.HarmonyPatches
 {

@@ -7,6 +7,7 @@ using ProtoBuf.Meta;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using Vintagestory.Server;
 
 namespace Vintagestory.Host
 {

@@ -6,8 +6,9 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Server;
+using Vintagestory.Host;
 
-namespace Vintagestory.Host
+namespace Vintagestory.Server
 {
     public class PlayerInventory : InventoryBasePlayer
     {

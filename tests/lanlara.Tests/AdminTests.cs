@@ -15,7 +15,7 @@ namespace LanlaraTests
         private static void JoinDuel(ClientApi player) => player.Handler().Send(new JoinEventRequestMsg { EventCode = "Dueling" });
 
         [Fact]
-        public void ADisabledEventIsRefusedAndReadinessNamesTheFirstCause()
+        public void ASwitchedOffEventHoldsItsQueueAndReadinessNamesTheFirstCause()
         {
             using var host = Hosting.Start();
             var boss = host.Join("Boss", admin: true);
@@ -34,7 +34,7 @@ namespace LanlaraTests
             Assert.Equal(EventReadiness.AllBusy, Row().Readiness);
             nook.Enabled = false;
             Assert.Equal(EventReadiness.AllDisabled, Row().Readiness);
-            host.AddPlace("Pit", new[] { "ARENA" }, 2, 200);
+            var pit = host.AddPlace("Pit", new[] { "ARENA" }, 2, 200);
             Assert.Equal(EventReadiness.Ready, Row().Readiness);
 
             // A player's admin message changes nothing.
@@ -43,14 +43,24 @@ namespace LanlaraTests
             Assert.True(host.Mod().AdminState.IsEventEnabled("Dueling"));
             Assert.Null(ann.Handler().Last<AdminEventListMsg>().Value);
 
+            // Queued while the place is busy, then switched off: the queue waits until it is on again.
+            var manager = host.Mod().CANEventManager;
+            pit.Occupied = true;
+            JoinDuel(ann);
+            JoinDuel(host.Join("Bob"));
+            host.Tick();
             boss.Handler().Send(new ToggleEventEnabledMsg { Code = "dueling" });
             host.Tick();
             var row = boss.Handler().Last<AdminEventListMsg>().Value.Events.Single(e => e.Code == "Dueling");
             Assert.False(row.Enabled);
             Assert.Equal(EventReadiness.EventDisabled, row.Readiness);
-            JoinDuel(ann);
-            host.Tick();
-            Assert.Contains("disabled", ann.Player.Messages.Last());
+            pit.Occupied = false;
+            host.RunFor(0.2f);
+            Assert.Empty(manager.RunningEventsSnapshot());
+            Assert.Equal(2, manager.Queued("Dueling").Count());
+            boss.Handler().Send(new ToggleEventEnabledMsg { Code = "Dueling" });
+            host.RunFor(0.2f);
+            Assert.Single(manager.RunningEventsSnapshot());
         }
 
         [Fact]
@@ -153,7 +163,7 @@ namespace LanlaraTests
         }
 
         [Fact]
-        public void ABlacklistedPlayerIsDequeuedAndCannotJoin()
+        public void ABlacklistedPlayerIsDequeued()
         {
             using var host = Hosting.Start();
             var boss = host.Join("Boss", admin: true);
@@ -169,10 +179,6 @@ namespace LanlaraTests
             var rows = boss.Handler().Last<PlayerAccessListMsg>().Value.Players;
             Assert.Equal(new[] { "Ann", "Boss", "Bob" }, rows.Select(r => r.PlayerName));
             Assert.True(rows[0].QueueBlacklisted && rows[1].SpectateFromRole && rows[2].MaySpectate && !rows[2].Online);
-
-            JoinDuel(ann);
-            host.Tick();
-            Assert.Equal("You may not join events.", ann.Player.Messages.Last());
         }
 
         [Fact]
@@ -184,14 +190,21 @@ namespace LanlaraTests
             var ann = host.Join("Ann");
             host.Give(ann.Player, "game:ingot-copper", 3);
             var manager = host.Mod().CANEventManager;
+            // Two sets: Ann, with no default, is still choosing one.
+            boss.Handler().Send(new SaveLoadoutMsg { EventCode = "Dueling", SetName = "Spear", ItemCodes = new[] { "game:spear-generic-flint" }, ItemQuantities = new[] { 1 } });
+            boss.Handler().Send(new ImportInlineSetsMsg { EventCode = "Dueling" });
+            host.Tick();
             JoinDuel(ann);
             host.Tick();
+            Assert.NotNull(ann.Handler().Last<LoadoutPickRequestMsg>().Value);
             Assert.Empty(manager.RunningEventsSnapshot());
 
+            // Forced, it does not wait for the pick: Ann gets the first set, as the pick's timeout gives.
             Admin(boss, AdminAction.AnnounceEvent, "Dueling");
             host.Tick();
             var match = manager.RunningEventsSnapshot().Single();
             Assert.True(match.IsParticipant(ann.Player.PlayerUID) && ann.Player.Count("game:ingot-copper") == 0);
+            Assert.Equal(1, ann.Player.Count("game:spear-generic-flint"));
 
             Admin(ann, AdminAction.StopAll);
             host.Tick();

@@ -80,6 +80,7 @@ namespace LanlaraTests
             string adminUid = admin.Player.PlayerUID;
             Assert.False(match.IsParticipant(adminUid));
             Assert.Equal(SpectatorRole.Observer, match.Spectators[adminUid]);
+            Assert.Equal((match.Id, EventState.LocationFound), (admin.Handler().Last<EventStateUpdateMsg>().Value.EventId, admin.Handler().Last<EventStateUpdateMsg>().Value.EventState));
             Assert.Equal(new BlockPos(109, 1, 0), admin.Player.Entity.Pos.AsBlockPos);
             var bots = match.ParticipantsBefore.ToList();
             Assert.Equal(2, bots.Count(BotIdentity.IsBot));

@@ -5,6 +5,7 @@ using lanlara.src.Network;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.Host;
+using Vintagestory.Server;
 using Xunit;
 using Mod = lanlara.src.lanlara;
 

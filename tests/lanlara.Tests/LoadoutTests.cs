@@ -4,6 +4,7 @@ using lanlara.src.EventManagers;
 using lanlara.src.Network;
 using Vintagestory.API.Common;
 using Vintagestory.Host;
+using Vintagestory.Server;
 using Xunit;
 
 namespace LanlaraTests

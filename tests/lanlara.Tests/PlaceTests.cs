@@ -199,6 +199,16 @@ namespace LanlaraTests
             host.Tick();
             Assert.Equal("game:air", BlockAt(host, 104, 7, -1));
             Assert.DoesNotContain(Entry(ann).BehaviorSummary, l => l.StartsWith("spleef cage"));
+
+            // A second saved edit over the platform; deleting with restore puts back what the first edit replaced.
+            Stand(ann, 105.5, 3, 0.5);
+            net.Send(new PlatformEditStartMsg { PlaceId = place.Id });
+            net.Send(new PlatformFillShapeMsg { PlaceId = place.Id, Radius = 0, BlockCode = "game:rock-granite" });
+            net.Send(new PlatformEditStopMsg { PlaceId = place.Id, Save = true });
+            net.Send(new RemovePlaceWithRestoreMsg { PlaceId = place.Id });
+            host.Tick();
+            Assert.Equal("game:air", BlockAt(host, 105, 2, 0));
+            Assert.Equal("game:air", BlockAt(host, 104, 2, -1));
         }
     }
 }

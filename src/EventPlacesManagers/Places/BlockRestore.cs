@@ -27,7 +27,7 @@ namespace lanlara.src.EventPlacesManagers.Places
     public class BlockRestore
     {
         /// <summary>Parts a place can have remembered blocks for, undone in this order.</summary>
-        public const string Cage = "cage", Paste = "paste";
+        public const string Cage = "cage", Platform = "platform", Paste = "paste";
 
         private readonly ICoreServerAPI sapi;
         private readonly string folder;
@@ -89,7 +89,7 @@ namespace lanlara.src.EventPlacesManagers.Places
         /// reused, so a deleted place must leave nothing behind.</summary>
         public void Release(long placeId, bool putBack)
         {
-            foreach (var part in new[] { Cage, Paste })
+            foreach (var part in new[] { Cage, Platform, Paste })
             {
                 var replaced = Take(placeId, part);
                 if (putBack) PutBack(replaced);

@@ -91,6 +91,10 @@ namespace lanlara.src.EventPlacesManagers.Places
                 blocks.PutBack(session.Values.ToList());
                 return PlaceEditResult.Success($"Platform edit of '{place.Name}' cancelled; {session.Count} block(s) put back.");
             }
+            // What the first edit of each position replaced is kept for a removal with restore.
+            var replaced = blocks.Take(place.Id, BlockRestore.Platform);
+            replaced.AddRange(session.Values.Where(b => !replaced.Any(r => r.Pos.Equals(b.Pos))));
+            blocks.Remember(place.Id, BlockRestore.Platform, replaced);
             // Earlier sessions' blocks stay in the world, so they stay in the platform too.
             var spleef = place.GetOrCreateBehaviorData(BehaviorKeys.Spleef);
             var platform = (spleef["Platform"] as JArray ?? new JArray()).OfType<JObject>()
