@@ -228,9 +228,6 @@ namespace lanlara.src.Gui
             LogAction(m.Success, "< " + m.Message);
             // The result names the place it changed; selecting it shows that place's details.
             if (m.Success && m.PlaceId > 0) selectedPlaceId = m.PlaceId;
-            // Bounds applied: the corner marks are spent.
-            if (boundsApplyPending && m.Success) ClearMarks();
-            boundsApplyPending = false;
             if (wizStep == WizardStep.Creating) wizStep = m.Success ? WizardStep.Spawns : WizardStep.Bounds;
         }
 

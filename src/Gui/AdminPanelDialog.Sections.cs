@@ -94,9 +94,6 @@ namespace lanlara.src.Gui
             Highlight(HighlightSlotMarks, marks, ColorMarks);
         }
 
-        /// <summary>True from an apply of marked bounds until the server's answer.</summary>
-        private bool boundsApplyPending;
-
         private void ClearMarks()
         {
             hasMark1 = hasMark2 = false;

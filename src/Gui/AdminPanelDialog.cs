@@ -440,7 +440,6 @@ namespace lanlara.src.Gui
                 networkHandler.SendSetPlaceBounds(place.Id, mark1X, mark1Y, mark1Z, mark2X,
                     mark2Y, mark2Z, wizGenerateSpawns);
                 LogAction(true, "> set bounds on '" + place.Name + "'");
-                boundsApplyPending = true;
 
                 // New bounds -> new marker; let the refresh re-show it.
                 highlightedPlaceId = -2;

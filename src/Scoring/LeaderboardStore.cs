@@ -30,11 +30,9 @@ namespace lanlara.src.Scoring
         public const double StartRating = 1000;
         /// <summary>Elo points at stake between two teams.</summary>
         private const double K = 32;
-        private readonly Config config;
 
         public LeaderboardStore(ICoreServerAPI sapi, Config config) : base(sapi, "leaderboard.json", "leaderboard.json")
         {
-            this.config = config;
         }
 
         private Standing Of(string uid, string eventCode)

@@ -39,7 +39,7 @@ namespace Vintagestory.API.Client
         IClientPlayer Player { get; }
     }
 
-    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+    public enum EnumRenderStage { Ortho = 10 }
 
     public interface IRenderer : IDisposable
     {
@@ -93,14 +93,13 @@ namespace Vintagestory.API.Client
         IClientNetworkChannel GetChannel(string channelName);
     }
 
-    public enum GlKeys { Unknown = 0, Escape = 1, F7 = 16, Left = 47, Right = 48, Enter = 49, Tab = 52, BackSpace = 53, Delete = 55, A = 83, K = 93, L = 94, P = 98 }
+    public enum GlKeys { Escape = 1, F7 = 16, Left = 47, Right = 48, Enter = 49, Tab = 52, BackSpace = 53, Delete = 55 }
 
-    public enum HotkeyType { GUIOrOtherControls, HelpAndOverlays, MovementControls, CharacterControls, InventoryHotkeys, CreativeOrSpectatorTool, CreativeTool, DevTool, MouseControls }
+    public enum HotkeyType { GUIOrOtherControls }
 
     public class KeyCombination
     {
         public int KeyCode;
-        public bool Ctrl, Alt, Shift;
     }
 
     public interface IInputAPI
@@ -160,7 +159,7 @@ namespace Vintagestory.API.Client
 
     public enum ElementSizing { Fixed, Percentual, FitToChildren }
 
-    public enum EnumDialogArea { None, LeftTop, LeftMiddle, LeftBottom, LeftFixed, CenterTop, CenterMiddle, CenterBottom, CenterFixed, RightTop, RightMiddle, RightBottom, RightFixed, FixedTop, FixedMiddle, FixedBottom }
+    public enum EnumDialogArea { LeftFixed = 4, CenterMiddle = 6 }
 
     public enum EnumButtonStyle { None, MainMenu, Normal, Small }
 
@@ -192,7 +191,6 @@ namespace Vintagestory.API.Client
     public class CairoFont
     {
         public double[] Color = { 1, 1, 1, 1 };
-        public double UnscaledFontsize = 16;
 
         public static CairoFont WhiteSmallishText() => new CairoFont();
         public CairoFont WithColor(double[] color) { Color = color; return this; }

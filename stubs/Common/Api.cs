@@ -60,15 +60,12 @@ namespace Vintagestory.API.Common
         IClassRegistryAPI ClassRegistry { get; }
         IChatCommandApi ChatCommands { get; }
         IAssetManager Assets { get; }
-        /// <summary>The game's data folder; mod configs live in its ModConfig folder.</summary>
-        string DataBasePath { get; }
         string GetOrCreateDataPath(string foldername);
         T LoadModConfig<T>(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
         void RegisterBlockEntityClass(string className, Type blockentity);
         void RegisterBlockBehaviorClass(string className, Type blockBehaviorType);
         void RegisterEntity(string className, Type entity);
-        void RegisterEntityBehaviorClass(string className, Type entityBehavior);
     }
 
     public interface IClassRegistryAPI
@@ -95,7 +92,7 @@ namespace Vintagestory.API.Common
     public delegate bool ActionBoolReturn<T>(T t);
     public delegate void EntityDelegate(Entities.Entity entity);
 
-    public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, Macro, GroupInvite, JoinLeave, AllGroups }
+    public enum EnumChatType { CommandSuccess, CommandError, Notification }
 
     public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
 
@@ -105,7 +102,6 @@ namespace Vintagestory.API.Common
     {
         string ChannelName { get; }
         INetworkChannel RegisterMessageType(Type type);
-        INetworkChannel RegisterMessageType<T>();
     }
 
     // ---- chat commands ----
@@ -141,14 +137,7 @@ namespace Vintagestory.API.Common
             var word = words[0];
             words.RemoveAt(0);
             return word;
-        }
-        public string PopAll()
-        {
-            var rest = string.Join(" ", words);
-            words.Clear();
-            return rest;
-        }
-    }
+        }    }
 
     public class TextCommandCallingArgs
     {

@@ -15,7 +15,6 @@ namespace Vintagestory.API.Common
         public float AttackPower = 0.5f;
         public int MaxStackSize = 64;
         public JsonObject Attributes;
-        public abstract EnumItemClass ItemClass { get; }
 
         /// <summary>The collectible itself when it implements the interface, else null.</summary>
         public T GetCollectibleInterface<T>() where T : class => this as T;
@@ -23,7 +22,6 @@ namespace Vintagestory.API.Common
 
     public class Item : CollectibleObject
     {
-        public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
 
     public class Block : CollectibleObject
@@ -31,10 +29,7 @@ namespace Vintagestory.API.Common
         public int BlockId => Id;
         /// <summary>Block entity class the block carries, or null.</summary>
         public string EntityClass;
-        /// <summary>Air and other see-through blocks are not solid.</summary>
-        public bool IsSolid = true;
         public BlockBehavior[] BlockBehaviors = new BlockBehavior[0];
-        public override EnumItemClass ItemClass => EnumItemClass.Block;
 
         /// <summary>Runs the behaviours; the block becomes air unless one of them prevents it.</summary>
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
@@ -109,11 +104,9 @@ namespace Vintagestory.API.Common
         public virtual ItemStack Itemstack { get; set; }
         public bool Empty => Itemstack == null;
         public int StackSize => Itemstack?.StackSize ?? 0;
-        /// <summary>How often the slot was marked dirty, which sends it to the client in the game.</summary>
-        public int DirtyCount { get; private set; }
 
         public ItemSlot(InventoryBase inventory = null) { Inventory = inventory; }
-        public virtual void MarkDirty() => DirtyCount++;
+        public virtual void MarkDirty() { }
     }
 
     /// <summary>A slot a held bag provides.</summary>

@@ -124,8 +124,6 @@ namespace Vintagestory.API.Common.Entities
             }
         }
 
-        public void AddBehavior(EntityBehavior behavior) => behaviors.Add(behavior);
-
         public virtual void OnEntitySpawn() { }
 
         public virtual void OnGameTick(float dt)

@@ -23,7 +23,6 @@ namespace Vintagestory.API.Common
         Block GetBlock(int blockId);
         void SpawnEntity(Entity entity);
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
-        Entity GetEntityById(long entityId);
         /// <summary>Entities within the horizontal and vertical range of a point.</summary>
         Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors,
@@ -71,14 +70,10 @@ namespace Vintagestory.API.Common
         public int x;
         public int? y;
         public int z;
-        public float? yaw;
-        public float? pitch;
-        public float? roll;
-        public int RemainingUses;
     }
 
-    public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Suicide, Internal, Entity, Explosion, Machine, Unknown, Weather }
-    public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury }
+    public enum EnumDamageSource { Player = 1, Entity = 8 }
+    public enum EnumDamageType { BluntAttack = 2 }
 
     public class DamageSource
     {
@@ -133,7 +128,6 @@ namespace Vintagestory.API.MathTools
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz);
         public BlockPos Up(int dy = 1) { Y += dy; return this; }
         public BlockPos Down(int dy = 1) { Y -= dy; return this; }
-        public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
 
         public bool Equals(BlockPos other) => other != null && X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => Equals(obj as BlockPos);

@@ -14,11 +14,6 @@ namespace Vintagestory.API.Config
                 foreach (var kv in translations) entries[kv.Key.Contains(':') ? kv.Key : domain + ":" + kv.Key] = kv.Value;
         }
 
-        public static bool HasTranslation(string key)
-        {
-            lock (entries) return entries.ContainsKey(key.Contains(':') ? key : "game:" + key);
-        }
-
         /// <summary>The translation with its placeholders filled, or the key itself when there is none.</summary>
         public static string Get(string key, params object[] args)
         {
@@ -31,7 +26,6 @@ namespace Vintagestory.API.Config
     public static class GlobalConstants
     {
         public const int GeneralChatGroup = 0;
-        public const int AllChatGroups = -1;
     }
 }
 

@@ -11,7 +11,6 @@ namespace Vintagestory.API.Datastructures
 {
     public interface IAttribute
     {
-        object GetValue();
     }
 
     /// <summary>One typed value of a tree.</summary>
@@ -19,7 +18,6 @@ namespace Vintagestory.API.Datastructures
     {
         public T value;
         public ScalarAttribute(T value) { this.value = value; }
-        public object GetValue() => value;
     }
 
     public class IntAttribute : ScalarAttribute<int> { public IntAttribute(int v) : base(v) { } }
@@ -42,8 +40,6 @@ namespace Vintagestory.API.Datastructures
         long GetLong(string key, long defaultValue = 0);
         void SetFloat(string key, float value);
         float GetFloat(string key, float defaultValue = 0);
-        void SetDouble(string key, double value);
-        double GetDouble(string key, double defaultValue = 0);
         void SetBool(string key, bool value);
         bool GetBool(string key, bool defaultValue = false);
         void SetString(string key, string value);
@@ -65,7 +61,6 @@ namespace Vintagestory.API.Datastructures
         }
 
         public int Count => attributes.Count;
-        public object GetValue() => this;
         public bool HasAttribute(string key) => attributes.ContainsKey(key);
         public void RemoveAttribute(string key) => attributes.Remove(key);
 
@@ -77,8 +72,6 @@ namespace Vintagestory.API.Datastructures
         public long GetLong(string key, long defaultValue = 0) => Get(key, defaultValue);
         public void SetFloat(string key, float value) => attributes[key] = new FloatAttribute(value);
         public float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
-        public void SetDouble(string key, double value) => attributes[key] = new DoubleAttribute(value);
-        public double GetDouble(string key, double defaultValue = 0) => Get(key, defaultValue);
         public void SetBool(string key, bool value) => attributes[key] = new BoolAttribute(value);
         public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
         public void SetString(string key, string value) => attributes[key] = new StringAttribute(value);
@@ -208,7 +201,6 @@ namespace Vintagestory.API.Datastructures
         public bool Exists => Token != null && Token.Type != JTokenType.Null;
 
         public float AsFloat(float defaultValue = 0) => Exists ? Token.Value<float>() : defaultValue;
-        public double AsDouble(double defaultValue = 0) => Exists ? Token.Value<double>() : defaultValue;
         public int AsInt(int defaultValue = 0) => Exists ? Token.Value<int>() : defaultValue;
         public bool AsBool(bool defaultValue = false) => Exists ? Token.Value<bool>() : defaultValue;
         public string AsString(string defaultValue = null) => Exists ? Token.Value<string>() : defaultValue;

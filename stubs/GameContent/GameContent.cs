@@ -19,7 +19,6 @@ namespace Vintagestory.GameContent
         public float BaseMaxHealth { get; set; } = 20;
         public Dictionary<string, float> MaxHealthModifiers = new Dictionary<string, float>();
         public float MaxHealth => BaseMaxHealth + MaxHealthModifiers.Values.Sum();
-        public int DirtyCount { get; private set; }
         public event OnDamagedDelegate onDamaged;
 
         public EntityBehaviorHealth(Entity entity) : base(entity) { }
@@ -30,7 +29,7 @@ namespace Vintagestory.GameContent
             Health = attributes["currenthealth"].AsFloat(BaseMaxHealth);
         }
 
-        public void MarkDirty() => DirtyCount++;
+        public void MarkDirty() { }
 
         public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
         {

@@ -72,23 +72,19 @@ namespace Vintagestory.Host
         public event EntityDelegate OnEntitySpawn;
         public event EntityDeathDelegate OnEntityDeath;
         public event EntityDespawnDelegate OnEntityDespawn;
-        public event PlayerDelegate PlayerJoin;
         public event PlayerDelegate PlayerNowPlaying;
         public event PlayerDelegate PlayerDisconnect;
-        public event PlayerDeathDelegate PlayerDeath;
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0) => Listeners.Add(onGameTick, millisecondInterval, false, initialDelayOffsetMs);
         public void UnregisterGameTickListener(long listenerId) => Listeners.Remove(listenerId);
         public long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay) => Listeners.Add(onDelayedCallback, millisecondDelay, true);
-        public void UnregisterCallback(long listenerId) => Listeners.Remove(listenerId);
 
         internal void RaiseEntityLoaded(Entity e) => OnEntityLoaded?.Invoke(e);
         internal void RaiseEntitySpawn(Entity e) => OnEntitySpawn?.Invoke(e);
         internal void RaiseEntityDeath(Entity e, DamageSource s) => OnEntityDeath?.Invoke(e, s);
         internal void RaiseEntityDespawn(Entity e, EntityDespawnData d) => OnEntityDespawn?.Invoke(e, d);
-        internal void RaisePlayerJoin(IServerPlayer p) { PlayerJoin?.Invoke(p); PlayerNowPlaying?.Invoke(p); }
+        internal void RaisePlayerJoin(IServerPlayer p) { PlayerNowPlaying?.Invoke(p); }
         internal void RaisePlayerDisconnect(IServerPlayer p) => PlayerDisconnect?.Invoke(p);
-        internal void RaisePlayerDeath(IServerPlayer p, DamageSource s) => PlayerDeath?.Invoke(p, s);
     }
 
     public class ChatCommands : IChatCommandApi
@@ -126,7 +122,6 @@ namespace Vintagestory.Host
         public ChatCommands Commands { get; } = new ChatCommands();
         public IChatCommandApi ChatCommands => Commands;
         public IAssetManager Assets => host.Assets;
-        public string DataBasePath => host.DataPath;
 
         public string GetOrCreateDataPath(string foldername)
         {
@@ -148,7 +143,6 @@ namespace Vintagestory.Host
         public void RegisterBlockEntityClass(string className, Type blockentity) => Classes.Register(Classes.BlockEntities, className, blockentity);
         public void RegisterBlockBehaviorClass(string className, Type blockBehaviorType) => Classes.Register(Classes.BlockBehaviors, className, blockBehaviorType);
         public void RegisterEntity(string className, Type entity) => Classes.Register(Classes.Entities, className, entity);
-        public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => Classes.Register(Classes.EntityBehaviors, className, entityBehavior);
     }
 
     public class ServerApi : ApiBase, ICoreServerAPI, IWorldManagerAPI
@@ -172,11 +166,6 @@ namespace Vintagestory.Host
         public ServerNetwork Net => (ServerNetwork)Network;
         public IServerNetworkAPI Network { get; }
         public IPlayerDataManager PlayerData { get; }
-
-        public void SendMessageToGroup(int groupId, string message, EnumChatType chatType)
-        {
-            foreach (var player in host.OnlinePlayers) player.SendMessage(groupId, message, chatType);
-        }
 
         /// <summary>Every chunk is loaded here; a priority load reports on the next tick.</summary>
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => new Chunk();

@@ -84,7 +84,7 @@ namespace Vintagestory.Host
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             Classes.Register(Classes.Entities, "EntityPlayer", typeof(EntityPlayer));
-            Data.Blocks.Add(new Block { Id = 0, Code = new AssetLocation("game", "air"), IsSolid = false });
+            Data.Blocks.Add(new Block { Id = 0, Code = new AssetLocation("game", "air") });
             Server = new ServerApi(this);
             LoadAssets("game", Path.Combine(AppContext.BaseDirectory, "gameassets", "game"));
         }
@@ -160,7 +160,7 @@ namespace Vintagestory.Host
                 var block = new Block
                 {
                     Id = Data.Blocks.Count, Code = new AssetLocation(domain, (string)json["code"]),
-                    EntityClass = (string)json["entityClass"], IsSolid = (bool?)json["solid"] ?? true,
+                    EntityClass = (string)json["entityClass"],
                     MaxStackSize = (int?)json["maxstacksize"] ?? 64, Attributes = new JsonObject(json["attributes"])
                 };
                 var behaviors = new List<BlockBehavior>();

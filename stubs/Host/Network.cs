@@ -30,8 +30,6 @@ namespace Vintagestory.Host
             return this;
         }
 
-        public INetworkChannel RegisterMessageType<T>() => RegisterMessageType(typeof(T));
-
         protected byte[] Serialize(object message, out int typeIndex)
         {
             typeIndex = types.IndexOf(message.GetType());
@@ -66,14 +64,6 @@ namespace Vintagestory.Host
         {
             byte[] bytes = Serialize(message, out int index);
             foreach (var player in players) host.Post(ChannelName, (ServerPlayer)player, toServer: false, index, message.GetType().FullName, bytes);
-        }
-
-        public void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers)
-        {
-            var except = new HashSet<IServerPlayer>(exceptPlayers ?? new IServerPlayer[0]);
-            byte[] bytes = Serialize(message, out int index);
-            foreach (var player in host.OnlinePlayers)
-                if (!except.Contains(player)) host.Post(ChannelName, player, toServer: false, index, message.GetType().FullName, bytes);
         }
     }
 

@@ -58,8 +58,6 @@ namespace Vintagestory.Host
         public readonly Dictionary<BlockPos, int> BlockIds = new Dictionary<BlockPos, int>();
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new Dictionary<BlockPos, BlockEntity>();
         public readonly Dictionary<long, Entity> Entities = new Dictionary<long, Entity>();
-        /// <summary>Highlighted blocks per player uid and slot.</summary>
-        public readonly Dictionary<(string, int), List<BlockPos>> Highlights = new Dictionary<(string, int), List<BlockPos>>();
         public long ElapsedMilliseconds;
         public long NextEntityId = 1;
         public EntityPos DefaultSpawn = new EntityPos(0.5, 1, 0.5);
@@ -124,8 +122,6 @@ namespace Vintagestory.Host
             return entity;
         }
 
-        public Entity GetEntityById(long entityId) => data.Entities.TryGetValue(entityId, out var entity) ? entity : null;
-
         public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null) =>
             data.Entities.Values.Where(e =>
                 Math.Sqrt((e.Pos.X - position.X) * (e.Pos.X - position.X) + (e.Pos.Z - position.Z) * (e.Pos.Z - position.Z)) <= horRange
@@ -142,19 +138,13 @@ namespace Vintagestory.Host
         public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors,
             EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary)
         {
-            if (blocks == null || blocks.Count == 0) data.Highlights.Remove((player.PlayerUID, slotId));
-            else data.Highlights[(player.PlayerUID, slotId)] = new List<BlockPos>(blocks);
         }
 
         /// <summary>A death: players stay dead until they respawn, other entities despawn.</summary>
         internal void OnEntityDied(Entity entity, DamageSource source)
         {
             host.Server.Events.RaiseEntityDeath(entity, source);
-            if (entity is EntityPlayer player)
-            {
-                if (player.Player is IServerPlayer sp) host.Server.Events.RaisePlayerDeath(sp, source);
-            }
-            else DespawnEntity(entity, new EntityDespawnData { Reason = EnumDespawnReason.Death, DamageSourceForDeath = source });
+            if (!(entity is EntityPlayer)) DespawnEntity(entity, new EntityDespawnData { Reason = EnumDespawnReason.Death, DamageSourceForDeath = source });
         }
     }
 

@@ -21,7 +21,6 @@ namespace Vintagestory.API.Server
         IWorldManagerAPI WorldManager { get; }
         IServerNetworkAPI Network { get; }
         IPlayerDataManager PlayerData { get; }
-        void SendMessageToGroup(int groupId, string message, EnumChatType chatType);
     }
 
     public interface IServerWorldAccessor : IWorldAccessor
@@ -55,7 +54,6 @@ namespace Vintagestory.API.Server
     }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
-    public delegate void PlayerDeathDelegate(IServerPlayer byPlayer, DamageSource damageSource);
     public delegate void EntityDeathDelegate(Entity entity, DamageSource damageSource);
     public delegate void EntityDespawnDelegate(Entity entity, EntityDespawnData despawnData);
 
@@ -65,14 +63,11 @@ namespace Vintagestory.API.Server
         event EntityDelegate OnEntitySpawn;
         event EntityDeathDelegate OnEntityDeath;
         event EntityDespawnDelegate OnEntityDespawn;
-        event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerNowPlaying;
         event PlayerDelegate PlayerDisconnect;
-        event PlayerDeathDelegate PlayerDeath;
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         void UnregisterGameTickListener(long listenerId);
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
-        void UnregisterCallback(long listenerId);
     }
 
     public interface IWorldChunk { }
@@ -94,7 +89,6 @@ namespace Vintagestory.API.Server
     {
         IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler);
         void SendPacket<T>(T message, params IServerPlayer[] players);
-        void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers);
     }
 
     public interface IServerNetworkAPI
