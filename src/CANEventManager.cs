@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 
 namespace lanlara.src
 {
@@ -50,7 +51,7 @@ namespace lanlara.src
             Scheduler = new EventScheduler(this);
             RewardDistributor = new RewardDistributor(this, new RewardPayout(sapi));
             HeadToHead = new HeadToHeadStore(sapi);
-            Leaderboard = new LeaderboardStore(sapi, Config);
+            Leaderboard = new LeaderboardStore(sapi);
             MatchHistory = new MatchHistoryStore(sapi);
             recorder = new MatchResultRecorder(this, sapi, Config);
             Duels = new DuelManager(this);
@@ -258,13 +259,24 @@ namespace lanlara.src
             if (sets.Count == 0) return;
             string wanted = setName ?? LoadoutPreferences.Get(player.PlayerUID, ev.Code);
             var set = sets.FirstOrDefault(s => string.Equals(s.Name, wanted, StringComparison.OrdinalIgnoreCase)) ?? sets[0];
-            foreach (var entry in set.Items)
+            foreach (var entry in set.Items) GiveGear(player, ev, entry.Code, entry.Quantity, "loadout " + set.Name);
+        }
+
+        /// <summary>Hands out match gear, marked as issued: what is worn goes on, into its character
+        /// slot when that is free, the rest into the inventory.</summary>
+        public void GiveGear(IServerPlayer player, CANEvent ev, string code, int quantity, string reason)
+        {
+            var stack = InventoryUtil.MakeStack(sapi.World, code, quantity);
+            if (stack == null) { Log.Warning("{0} of {1}: unknown item {2}", reason, ev.Code, code); return; }
+            IssuedGear.Mark(stack, ev.IssuedGearDrop);
+            var worn = stack.Collectible is ItemWearable wearable && wearable.DressType != EnumCharacterDressType.Unknown
+                ? player.InventoryManager.GetOwnInventory("character")?[(int)wearable.DressType] : null;
+            if (worn != null && worn.Itemstack == null)
             {
-                var stack = InventoryUtil.MakeStack(sapi.World, entry.Code, entry.Quantity);
-                if (stack == null) { Log.Warning("Loadout '{0}' of {1}: unknown item {2}", set.Name, ev.Code, entry.Code); continue; }
-                IssuedGear.Mark(stack, ev.IssuedGearDrop);
-                InventoryUtil.Give(sapi, player, stack, "loadout " + set.Name);
+                worn.Itemstack = stack;
+                worn.MarkDirty();
             }
+            else InventoryUtil.Give(sapi, player, stack, reason);
         }
 
         /// <summary>The online name, else the last known one, else the uid.</summary>

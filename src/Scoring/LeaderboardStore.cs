@@ -31,9 +31,7 @@ namespace lanlara.src.Scoring
         /// <summary>Elo points at stake between two teams.</summary>
         private const double K = 32;
 
-        public LeaderboardStore(ICoreServerAPI sapi, Config config) : base(sapi, "leaderboard.json", "leaderboard.json")
-        {
-        }
+        public LeaderboardStore(ICoreServerAPI sapi) : base(sapi, "leaderboard.json", "leaderboard.json") { }
 
         private Standing Of(string uid, string eventCode)
         {

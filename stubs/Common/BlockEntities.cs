@@ -54,6 +54,7 @@ namespace Vintagestory.API.Common
             foreach (var behavior in Behaviors) behavior.OnBlockUnloaded();
         }
 
+        /// <summary>The game syncs the block entity to clients here; the stand-in's clients share the server's objects.</summary>
         public virtual void MarkDirty() { }
     }
 

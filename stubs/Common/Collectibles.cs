@@ -7,6 +7,8 @@ using Vintagestory.API.MathTools;
 namespace Vintagestory.API.Common
 {
     public enum EnumItemClass { Block = 0, Item = 1 }
+    /// <summary>Where a worn item goes: its slot in the character inventory.</summary>
+    public enum EnumCharacterDressType { Unknown = -1, Foot = 0, UpperBody = 3, LowerBody = 4, Head = 7, ArmorBody = 13 }
 
     public abstract class CollectibleObject
     {
@@ -106,6 +108,7 @@ namespace Vintagestory.API.Common
         public int StackSize => Itemstack?.StackSize ?? 0;
 
         public ItemSlot(InventoryBase inventory = null) { Inventory = inventory; }
+        /// <summary>The game syncs the slot to clients here; the stand-in's clients share the server's objects.</summary>
         public virtual void MarkDirty() { }
     }
 

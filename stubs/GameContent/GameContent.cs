@@ -29,6 +29,7 @@ namespace Vintagestory.GameContent
             Health = attributes["currenthealth"].AsFloat(BaseMaxHealth);
         }
 
+        /// <summary>The game syncs the health to clients here; the stand-in's clients share the server's objects.</summary>
         public void MarkDirty() { }
 
         public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
@@ -89,6 +90,13 @@ namespace Vintagestory.GameContent
         }
 
         public override string PropertyName() => "seraphinventory";
+    }
+
+    /// <summary>Clothes and armor: the "clothescategory" attribute says where the item is worn.</summary>
+    public class ItemWearable : Item
+    {
+        public EnumCharacterDressType DressType =>
+            Enum.TryParse(Attributes["clothescategory"].AsString(), true, out EnumCharacterDressType type) ? type : EnumCharacterDressType.Unknown;
     }
 
     public class EntityShapeRenderer : EntityRenderer

@@ -13,6 +13,7 @@ using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
+using Vintagestory.GameContent;
 using Vintagestory.Server;
 
 namespace Vintagestory.Host
@@ -149,12 +150,15 @@ namespace Vintagestory.Host
             if (File.Exists(lang)) Lang.Load(domain, JObject.Parse(File.ReadAllText(lang)).Properties().ToDictionary(p => p.Name, p => (string)p.Value));
 
             foreach (var json in ReadAssetFiles(Path.Combine(dir, "itemtypes")))
-                Data.Items.Add(new Item
-                {
-                    Id = Data.Items.Count + 1, Code = new AssetLocation(domain, (string)json["code"]),
-                    AttackPower = (float?)json["attackpower"] ?? 0.5f, MaxStackSize = (int?)json["maxstacksize"] ?? 64,
-                    Attributes = new JsonObject(json["attributes"])
-                });
+            {
+                var item = (string)json["class"] == "ItemWearable" ? new ItemWearable() : new Item();
+                item.Id = Data.Items.Count + 1;
+                item.Code = new AssetLocation(domain, (string)json["code"]);
+                item.AttackPower = (float?)json["attackpower"] ?? 0.5f;
+                item.MaxStackSize = (int?)json["maxstacksize"] ?? 64;
+                item.Attributes = new JsonObject(json["attributes"]);
+                Data.Items.Add(item);
+            }
 
             foreach (var json in ReadAssetFiles(Path.Combine(dir, "blocktypes")))
             {

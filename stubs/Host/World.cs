@@ -139,6 +139,7 @@ namespace Vintagestory.Host
         public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors,
             EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary)
         {
+            // Drawn by the game's renderer, which the stand-in does not rebuild.
         }
 
         /// <summary>A death: players stay dead until they respawn, other entities despawn.</summary>

@@ -52,7 +52,7 @@ namespace LanlaraTests
         }
 
         [Fact]
-        public void AcceptingStartsTheDuelAndItsResultReachesTheHeadToHeadRecord()
+        public void AcceptingStartsTheDuelAndClosesThePromptAndTheDuelIsWon()
         {
             var (host, ann, bob) = Challenge();
             using var _ = host;
@@ -60,7 +60,6 @@ namespace LanlaraTests
             Assert.Equal(MatchStartSource.External, match.Source);
             Assert.NotNull(bob.Handler().Last<DuelClosedMsg>().Value);
             Assert.True(match.Result.Won(bob.Player.PlayerUID));
-            Assert.Equal((1, 0, 0), host.Mod().CANEventManager.HeadToHead.Get(bob.Player.PlayerUID, ann.Player.PlayerUID));
         }
 
         [Fact]

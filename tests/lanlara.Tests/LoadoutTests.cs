@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using lanlara.src.EventManagers;
+using lanlara.src.EventManagers.eventBehavior.Shared;
 using lanlara.src.Network;
 using Vintagestory.API.Common;
 using Vintagestory.Host;
@@ -56,6 +57,34 @@ namespace LanlaraTests
             eve.Handler().Send(new DeleteLoadoutSetMsg { EventCode = "Dueling", SetName = "spear" });
             host.Tick();
             Assert.Empty(SetNames(eve));
+        }
+
+        [Fact]
+        public void EachPlayerWearsADifferentOutfitAndTheLoadoutsArmorAllGoneAfterTheMatch()
+        {
+            using var host = Hosting.Start();
+            host.AddPlace("Manor", new[] { "MURDERMYSTERY" }, 3);
+            var eve = host.Join("Eve", admin: true);
+            var players = new[] { host.Join("Ann"), host.Join("Bob"), host.Join("Cid") };
+            eve.Handler().Send(new ImportInlineSetsMsg { EventCode = "MurderMystery", Kind = "outfit" });
+            eve.Handler().Send(new SaveLoadoutMsg { EventCode = "MurderMystery", SetName = "Guard", ItemCodes = new[] { "game:armor-body-leather", "game:knife-generic-copper" }, ItemQuantities = new[] { 1, 1 } });
+            host.Tick();
+            Assert.Equal("Imported 3 set(s) into MurderMystery.", eve.Player.Messages[^2]);
+
+            foreach (var p in players) p.Handler().Send(new JoinEventRequestMsg { EventCode = "MurderMystery" });
+            host.Tick();
+            var match = host.Mod().CANEventManager.RunningEventsSnapshot().Single();
+            var wardrobe = match.GetBehavior<IOutfitWardrobe>();
+            string Worn(ClientApi p, EnumCharacterDressType where) => p.Player.InventoryManager.GetOwnInventory("character")[(int)where].Itemstack?.Collectible.Code.ToString();
+            Assert.Equal(new[] { 0, 1, 2 }, players.Select(p => wardrobe.OutfitIndexOf(p.Player.PlayerUID)));
+            Assert.Equal(new[] { "game:clothes-upperbody-linen-shirt", "game:clothes-upperbody-wool-tunic", "game:clothes-upperbody-linen-shirt" }, players.Select(p => Worn(p, EnumCharacterDressType.UpperBody)));
+            Assert.Equal(new string[] { null, "game:clothes-foot-leather-boots", null }, players.Select(p => Worn(p, EnumCharacterDressType.Foot)));
+            Assert.All(players, p => Assert.Equal("game:armor-body-leather", Worn(p, EnumCharacterDressType.ArmorBody)));
+            Assert.Equal(1, players[0].Player.Count("game:knife-generic-copper"));
+
+            eve.Handler().Send(new AdminActionMsg { Action = AdminAction.StopAll });
+            host.Tick();
+            Assert.All(players, p => Assert.All(p.Player.InventoryManager.GetOwnInventory("character"), s => Assert.Null(s.Itemstack)));
         }
 
         [Fact]

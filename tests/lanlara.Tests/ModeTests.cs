@@ -11,7 +11,6 @@ using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.Host;
 using Xunit;
-using Vintagestory.API.Common.Entities;
 using Role = lanlara.src.EventManagers.eventBehavior.MurderMysteryEB.Role;
 
 namespace LanlaraTests
@@ -162,8 +161,7 @@ namespace LanlaraTests
         public void MurderMysteryRolesSayWhoMayAttackAndWhoFleesAndTheSheriffWinsForTheOthers()
         {
             using var host = Hosting.Start();
-            var place = host.AddPlace("Manor", new[] { "MURDERMYSTERY" }, 3);
-            host.Mod().CANEventManager.PlaceConfig.AddMurderMysteryPickup(place, new BlockPos(105, 0, 0));
+            host.AddPlace("Manor", new[] { "MURDERMYSTERY" }, 3);
             var players = new[] { host.Join("Ann"), host.Join("Bob"), host.Join("Cid") };
             var match = Play(host, "MurderMystery", 10, players);
             var mm = match.GetBehavior<MurderMysteryEB>();
@@ -179,8 +177,6 @@ namespace LanlaraTests
             Assert.False(May(s, i) || May(i, m) || May(i, s));
             Assert.True(Flees(i, m));
             Assert.False(Flees(s, m) || Flees(i, s));
-            var pickup = host.Data.Entities.Values.OfType<EntityItem>().Single();
-            Assert.Equal(new BlockPos(105, 1, 0), pickup.Pos.AsBlockPos);
 
             i.Player.Kill(m.Player.Entity);
             host.Tick();
@@ -189,7 +185,6 @@ namespace LanlaraTests
             host.Tick();
             Assert.Equal(EventState.Finished, match.EventState);
             Assert.True(match.Result.Winners.SetEquals(new[] { Uid(s), Uid(i) }));
-            Assert.Empty(host.Data.Entities.Values.OfType<EntityItem>());
         }
     }
 }

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using lanlara.src.EventManagers.eventBehavior.abstracts;
 using lanlara.src.EventManagers.eventBehavior.Shared;
-using lanlara.src.EventPlacesManagers.Places;
-using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
 namespace lanlara.src.EventManagers.eventBehavior
@@ -19,14 +15,15 @@ namespace lanlara.src.EventManagers.eventBehavior
     /// sheriffs and the rest innocents. The murderer may attack anyone, the sheriff the murderer,
     /// innocents no one unless "innocentsCanFight"; innocents flee the murderer. The dead are out.
     /// The murderers win when no one else is left, the others when no murderer is left or time
-    /// runs out. A "pickupItem" stack lies on each of the place's pickup spots during the match.
+    /// runs out. Each player wears a different outfit of the event's wardrobe: its sets in the
+    /// outfit store, else the "outfits" listed here.
     /// </summary>
-    public class MurderMysteryEB : KillScoringEB, IBotCombatRoles
+    public class MurderMysteryEB : KillScoringEB, IBotCombatRoles, IOutfitWardrobe
     {
         public enum Role { Innocent, Sheriff, Murderer }
 
         private readonly Dictionary<string, Role> roles = new Dictionary<string, Role>();
-        private readonly List<Entity> pickups = new List<Entity>();
+        private readonly Dictionary<string, int> outfitOf = new Dictionary<string, int>();
         private readonly int murdererCount;
         private readonly int sheriffCount;
         private readonly bool innocentsCanFight;
@@ -37,6 +34,26 @@ namespace lanlara.src.EventManagers.eventBehavior
             murdererCount = attributes["murdererCount"].AsInt(1);
             sheriffCount = attributes["sheriffCount"].AsInt(1);
             innocentsCanFight = attributes["innocentsCanFight"].AsBool(false);
+            Wardrobe = attributes["outfits"].AsObject<List<string[]>>();
+        }
+
+        public List<string[]> Wardrobe { get; private set; }
+
+        public int OutfitIndexOf(string uid) => uid != null && outfitOf.TryGetValue(uid, out var index) ? index : -1;
+
+        /// <summary>After the loadouts, each player is dressed in the next outfit, round again when they run out.</summary>
+        public override void OnMatchPrepared()
+        {
+            base.OnMatchPrepared();
+            var managed = runningEvent.Manager.Outfits.GetSets(runningEvent.Event.Code);
+            if (managed.Count > 0) Wardrobe = managed.Select(s => s.Items.Select(i => i.Code).ToArray()).ToList();
+            if (!(Wardrobe?.Count > 0)) return;
+            foreach (var uid in runningEvent.ParticipantsBefore.Where(runningEvent.IsActive))
+            {
+                if (!(runningEvent.sapi.World.PlayerByUid(uid) is IServerPlayer player)) continue;
+                outfitOf[uid] = outfitOf.Count % Wardrobe.Count;
+                foreach (var code in Wardrobe[outfitOf[uid]]) runningEvent.Manager.GiveGear(player, runningEvent.Event, code, 1, "outfit");
+            }
         }
 
         /// <summary>A participant's role; anyone without one counts as innocent.</summary>
@@ -52,7 +69,6 @@ namespace lanlara.src.EventManagers.eventBehavior
                 (runningEvent.sapi.World.PlayerByUid(uids[i]) as IServerPlayer)?.SendMessage(0,
                     Lang.Get("lanlara:mm-role-" + roles[uids[i]].ToString().ToLowerInvariant()), EnumChatType.Notification);
             }
-            SpawnPickups();
         }
 
         public bool MayAttack(string attackerUid, string targetUid) => RoleOf(attackerUid) switch
@@ -77,26 +93,6 @@ namespace lanlara.src.EventManagers.eventBehavior
         /// <summary>Time is up with a murderer still in: the others win.</summary>
         public override void OnBeforeFinish() => ResolveMatch(Side(murderers: false), "time up", solo: true);
 
-        public override void OnMatchEnd()
-        {
-            // Pickups nobody took are cleared away.
-            foreach (var pickup in pickups.Where(p => p.State != EnumEntityState.Despawned))
-                runningEvent.sapi.World.DespawnEntity(pickup, new EntityDespawnData { Reason = EnumDespawnReason.Removed });
-        }
-
         private IEnumerable<string> Side(bool murderers) => roles.Where(r => (r.Value == Role.Murderer) == murderers).Select(r => r.Key);
-
-        private void SpawnPickups()
-        {
-            string code = Attributes["pickupItem"].AsString();
-            if (code == null || !runningEvent.Place.TryGetBehaviorData(BehaviorKeys.MurderMystery, out var data)) return;
-            foreach (var spot in data["PickupSpots"] as JArray ?? new JArray())
-            {
-                var stack = InventoryUtil.MakeStack(runningEvent.sapi.World, code, Attributes["pickupQuantity"].AsInt(1));
-                // The spot is the floor block; the pickup lies on it.
-                if (stack != null && JsonPos.TryRead(spot, out var floor))
-                    pickups.Add(runningEvent.sapi.World.SpawnItemEntity(stack, new Vec3d(floor.X + 0.5, floor.Y + 1, floor.Z + 0.5)));
-            }
-        }
     }
 }
