@@ -137,7 +137,8 @@ namespace Vintagestory.API.Common
             var word = words[0];
             words.RemoveAt(0);
             return word;
-        }    }
+        }
+    }
 
     public class TextCommandCallingArgs
     {

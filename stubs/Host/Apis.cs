@@ -84,7 +84,7 @@ namespace Vintagestory.Host
         internal void RaiseEntitySpawn(Entity e) => OnEntitySpawn?.Invoke(e);
         internal void RaiseEntityDeath(Entity e, DamageSource s) => OnEntityDeath?.Invoke(e, s);
         internal void RaiseEntityDespawn(Entity e, EntityDespawnData d) => OnEntityDespawn?.Invoke(e, d);
-        internal void RaisePlayerJoin(IServerPlayer p) { PlayerNowPlaying?.Invoke(p); }
+        internal void RaisePlayerNowPlaying(IServerPlayer p) => PlayerNowPlaying?.Invoke(p);
         internal void RaisePlayerDisconnect(IServerPlayer p) => PlayerDisconnect?.Invoke(p);
     }
 

@@ -207,7 +207,7 @@ namespace Vintagestory.Host
             player.Entity = entity;
             Server.World.SpawnEntity(entity);
             player.ConnectionState = EnumClientState.Playing;
-            Server.Events.RaisePlayerJoin(player);
+            Server.Events.RaisePlayerNowPlaying(player);
 
             var client = new ClientApi(this, player);
             clients[player] = client;
