@@ -83,10 +83,10 @@ namespace lanlara.src.Bots
             if (properties == null) return null;
 
             var entity = sapi.World.ClassRegistry.CreateEntity(properties);
-            entity.Pos.SetPos(pos.X + 0.5, pos.Y, pos.Z + 0.5);
-            // Copies the position onto itself; pos.Y is used as is while X and Z are centred on
-            // the block.
-            entity.Pos.SetFrom(entity.Pos);
+            entity.ServerPos.SetPos(pos.X + 0.5, pos.Y, pos.Z + 0.5);
+            // pos.Y is used as is while X and Z are centred on the block; the client position
+            // starts where the server one is.
+            entity.Pos.SetFrom(entity.ServerPos);
             // Tagging before SpawnEntity puts the uid and match id in the watched attributes from
             // the first sync, so BotCleanup and IsOpponent can read them as soon as the body
             // exists.

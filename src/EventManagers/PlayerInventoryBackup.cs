@@ -294,16 +294,16 @@ public static class PlayerInventoryBackup
             homeless = true;
             return null;
         }
-        // A slot index past the current slot count, or a slot now owned by a bag, is not treated
-        // as homeless: the stack is neither placed nor given, on the expectation that the bag
-        // restored in the first pass brings it back.
+        // A slot index past the current slot count, or a slot now owned by a bag, is treated as
+        // homeless: only plain slots are snapshotted, so no bag brings this stack back.
         if (slotIndex >= target.Count || IsBagContent(target[slotIndex]))
         {
             // The inventory changed shape while the player was away; the
-            // stack is left to the bag that owns the slot now.
+            // stack is handed over directly.
             Audit(sapi).Notification(
-                "{0}: inv '{1}' slot {2} is not a plain slot anymore, '{3}' x{4} left to the bag that owns it",
+                "{0}: inv '{1}' slot {2} is not a plain slot anymore, '{3}' x{4} handed over directly",
                 player.PlayerName, invId, slotIndex, stack.Collectible?.Code?.ToString() ?? "<null>", stack.StackSize);
+            homeless = true;
             return null;
         }
         ItemSlot slot = target[slotIndex];

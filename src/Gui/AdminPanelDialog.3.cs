@@ -322,11 +322,12 @@ namespace lanlara.src.Gui
                 {
                     // Clearing tourLoadedFor and tourBracketRequested makes EnsureTournamentLoaded
                     // fetch and refill the form for the new row. Disarming cancel keeps an armed
-                    // cancel from carrying over to another tournament.
+                    // cancel from carrying over to another tournament, and a draft is left.
                     tourSelectedId = list.Ids[i];
                     tourLoadedFor = -1;
                     tourBracketRequested = false;
                     tourCancelArmed = false;
+                    tourCreating = false;
                 }
 
                 ImGui.PopID();
@@ -390,6 +391,11 @@ namespace lanlara.src.Gui
             tourRatedMode = 0;
             tourThirdPlace = true;
             tourPauseScheduler = true;
+            tourAutoStart = 0;
+            tourAutoStartDelay = 0;
+            tourManualStart = false;
+            tourOwnGear = false;
+            tourLockClass = false;
 
             tourFee.Clear();
             tourSplit.Clear();

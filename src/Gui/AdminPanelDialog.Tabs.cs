@@ -55,9 +55,9 @@ namespace lanlara.src.Gui
                 dbgEventCode = codes[sel];
             }
 
-            // Seeds the selection on first draw so the send buttons below never go out with an
-            // empty event code, even if the admin never touches the combo.
-            if (string.IsNullOrEmpty(dbgEventCode))
+            // Adopts the shown event on first draw, or when the stored one left the list, so the
+            // send buttons below always go out with the event code the combo displays.
+            if (dbgEventCode != codes[sel])
             {
                 dbgEventCode = codes[sel];
             }
@@ -135,9 +135,9 @@ namespace lanlara.src.Gui
             ImGui.SetNextItemWidth(300f);
             if (ImGui.Combo("Tournament##dbg", ref sel, names, names.Length))
                 dbgTournamentId = list.Ids[sel];
-            // An id of zero or less means nothing was picked yet; adopting the shown row keeps the
-            // action buttons pointed at the tournament the combo displays.
-            if (dbgTournamentId <= 0) dbgTournamentId = list.Ids[sel];
+            // Nothing picked yet, or the remembered id left the list: adopting the shown row keeps
+            // the action buttons pointed at the tournament the combo displays.
+            if (dbgTournamentId != list.Ids[sel]) dbgTournamentId = list.Ids[sel];
 
             // State is read from the row shown, not looked up by id, so it always matches the
             // combo even right after the selection falls back to row zero.

@@ -96,6 +96,8 @@ namespace Vintagestory.API.Common.Entities
         public IWorldAccessor World;
         public ICoreAPI Api;
         public EntityPos Pos = new EntityPos();
+        /// <summary>The server's own position; a spawn places the entity there.</summary>
+        public EntityPos ServerPos = new EntityPos();
         public long EntityId;
         public EnumEntityState State = EnumEntityState.Active;
         public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();

@@ -203,7 +203,7 @@ namespace Vintagestory.Host
             var entity = (EntityPlayer)((WorldAccessor)Server.World).CreateEntity(Data.EntityTypes[new AssetLocation("game", "player")]);
             entity.PlayerUID = player.PlayerUID;
             entity.Player = player;
-            entity.Pos.SetFrom(player.GetSpawnPosition(false));
+            entity.ServerPos.SetFrom(player.GetSpawnPosition(false));
             player.Entity = entity;
             Server.World.SpawnEntity(entity);
             player.ConnectionState = EnumClientState.Playing;

@@ -105,9 +105,10 @@ namespace Vintagestory.Host
             return entity;
         }
 
-        /// <summary>Initialises the entity with its type and adds it to the world.</summary>
+        /// <summary>Initialises the entity with its type and adds it to the world at its server position.</summary>
         public void SpawnEntity(Entity entity)
         {
+            entity.Pos.SetFrom(entity.ServerPos);
             entity.EntityId = data.NextEntityId++;
             entity.Initialize(entity.Properties, host.Server, 0);
             data.Entities[entity.EntityId] = entity;

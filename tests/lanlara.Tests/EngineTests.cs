@@ -1,6 +1,7 @@
 using System.Linq;
 using lanlara.src.EventManagers;
 using lanlara.src.Network;
+using Vintagestory.API.Common;
 using Vintagestory.Host;
 using Xunit;
 
@@ -163,6 +164,9 @@ namespace LanlaraTests
             ann.Player.SetModdata(PlayerInventoryBackup.ModDataKey, backup);
             host.Leave("Ann");
             PlayerInventoryBackup.ClearInventory(ann.Player);
+            // The copper's slot now belongs to a bag: the stack is handed over instead.
+            var hotbar = (InventoryBase)ann.Player.InventoryManager.GetOwnInventory("hotbar");
+            hotbar[0] = new ItemSlotBagContent(hotbar);
             host.Join("Ann");
             Assert.Equal(3, ann.Player.Count("game:ingot-copper"));
             Assert.Null(ann.Player.GetModdata(PlayerInventoryBackup.ModDataKey));
