@@ -90,8 +90,8 @@ public class AdminActionMsg
     /// Which of EventCode, IntValue and BotMode apply depends on Action. Unused fields are left at
     /// default and take no bytes on the wire.
     /// </summary>
-    [ProtoMember(2)] public string EventCode; // StartEvent / StopAll
-    [ProtoMember(3)] public int IntValue;     // SetContract / SetRewardCap
+    [ProtoMember(2)] public string EventCode;
+    [ProtoMember(3)] public int IntValue;
     [ProtoMember(4)] public BotMatchMode BotMode;
 }
 

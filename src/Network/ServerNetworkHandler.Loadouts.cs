@@ -50,7 +50,7 @@ namespace lanlara.src.Network
                 .HandleWith(OnEventAdminCommand);
         }
 
-        // ---- L1: the two set stores ----
+        // ---- the two set stores ----
 
         /// <summary>"outfit" is the outfit store; "loadout" or anything else the loadout store.</summary>
         private LoadoutManager Store(string kind) => kind == "outfit" ? manager.Outfits : manager.Loadouts;
@@ -150,7 +150,7 @@ namespace lanlara.src.Network
             }).ToList() ?? new List<LoadoutSet>();
         }
 
-        // ---- L2: the player's pick and defaults ----
+        // ---- the player's pick and defaults ----
 
         /// <summary>The sets a player of the event chooses from: the managed ones, else the event
         /// file's own (as GiveLoadout hands them out).</summary>
@@ -216,7 +216,7 @@ namespace lanlara.src.Network
                 .Select(p => new LoadoutDefaultEntryMsg { EventCode = p.eventCode, SetName = p.setName }).ToArray()
         }, player);
 
-        // ---- E7: inventory audit ----
+        // ---- inventory audit ----
 
         /// <summary>Present, yet not even its save time could be read.</summary>
         private static bool Unreadable(InventoryBackupInfo info) => info.Present && info.SavedAtUnix <= 0;

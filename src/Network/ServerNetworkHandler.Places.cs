@@ -25,7 +25,7 @@ namespace lanlara.src.Network
             platforms = new SpleefPlatformEditor(sapi, placeBlocks);
             var config = manager.PlaceConfig;
 
-            // P1: the list and the place itself
+            // the list and the place itself
             OnAdmin<RequestPlaceListMsg>((p, m) => SendPlaceList(p));
             OnAdmin<TeleportToPlaceMsg>(OnTeleportToPlace);
             OnAdmin<TogglePlaceMsg>((p, m) => EditPlace(p, m.PlaceId, place =>
@@ -75,7 +75,7 @@ namespace lanlara.src.Network
             OnAdmin<DeletePlaceMsg>((p, m) => EditPlace(p, m.PlaceId, place => RemovePlace(place, false)));
             OnAdmin<RemovePlaceWithRestoreMsg>((p, m) => EditPlace(p, m.PlaceId, place => RemovePlace(place, true)));
 
-            // P2: sections, through PlaceConfigService, at the block under the sender's feet
+            // sections, through PlaceConfigService, at the block under the sender's feet
             OnAdmin<SetCtfPostMsg>((p, m) => ReplyPlace(p, config.SetCtfPost(manager.Places.Find(m.PlaceId), Floor(p), m.Team), m.PlaceId));
             OnAdmin<ClearCtfPostsMsg>((p, m) => ReplyPlace(p, config.ClearCtfPosts(manager.Places.Find(m.PlaceId)), m.PlaceId));
             OnAdmin<SetHgZoneMsg>((p, m) => ReplyPlace(p, config.SetHungerGamesZone(manager.Places.Find(m.PlaceId), Floor(p), m.Radius), m.PlaceId));
@@ -90,7 +90,7 @@ namespace lanlara.src.Network
             OnAdmin<ListMmPickupsMsg>((p, m) => Describe(p, m.PlaceId, config.DescribeMurderMysteryPickups));
             OnAdmin<SetKothHillMsg>((p, m) => ReplyPlace(p, config.SetKothHill(manager.Places.Find(m.PlaceId), Floor(p), m.Radius, m.Height), m.PlaceId));
 
-            // P3: templates and schematics
+            // templates and schematics
             OnAdmin<RequestTemplateListMsg>((p, m) => SendTemplateList(p));
             OnAdmin<PlaceTemplateMsg>((p, m) =>
             {
@@ -119,7 +119,7 @@ namespace lanlara.src.Network
                 SendSchematicList(p);
             });
 
-            // P4: the Spleef platform and cage
+            // the Spleef platform and cage
             OnAdmin<PlatformEditStartMsg>((p, m) => PlatformEdit(p, m.PlaceId, platforms.Start));
             OnAdmin<PlatformFillShapeMsg>((p, m) => PlatformEdit(p, m.PlaceId, place =>
                 platforms.FillShape(place, p.Entity.Pos.AsBlockPos, m.Circle, m.Radius, m.BlockCode)));
