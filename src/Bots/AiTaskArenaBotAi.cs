@@ -53,7 +53,7 @@ public class AiTaskArenaBotMelee : AiTaskMeleeAttack
     private float ResolveDamage()
     {
         // A per-entity watched attribute takes precedence over the task config value.
-        float fighting = entity.WatchedAttributes.GetFloat("lanlaraBotDamage", configuredDamage);
+        float fighting = entity.WatchedAttributes.GetFloat(BotMatchLink.DamageAttribute, configuredDamage);
         var weapon = entity.RightHandItemSlot?.Itemstack?.Item;
         if (weapon == null) return fighting;
         float fromWeapon = weapon.AttackPower * weaponDamageMultiplier;

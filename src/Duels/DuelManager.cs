@@ -7,6 +7,7 @@ using lanlara.src.Network;
 using lanlara.src.QueueManagers;
 using lanlara.src.Scoring;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 
 namespace lanlara.src.Duels
@@ -42,7 +43,7 @@ namespace lanlara.src.Duels
             payout = new RewardPayout(manager.sapi);
         }
 
-        private static void Tell(IServerPlayer player, string text) => player?.SendMessage(0, text, EnumChatType.Notification);
+        private static void Tell(IServerPlayer player, string text) => player?.SendMessage(GlobalConstants.GeneralChatGroup, text, EnumChatType.Notification);
 
         private IServerPlayer Online(string uid) =>
             manager.sapi.World.PlayerByUid(uid) is IServerPlayer p && p.ConnectionState == EnumClientState.Playing ? p : null;

@@ -9,7 +9,9 @@ using lanlara.src.EventManagers.events;
 using lanlara.src.EventPlacesManagers.Places;
 using lanlara.src.Network;
 using lanlara.src.QueueManagers;
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
@@ -134,7 +136,7 @@ namespace lanlara.src.EventManagers
                 {
                     Roster.MarkPreStartDropout(uid);
                     returned.Add(uid);
-                    player.SendMessage(0, "You cannot enter: your inventory from an earlier event has not been given back yet. An admin can hand it back.", Vintagestory.API.Common.EnumChatType.Notification);
+                    player.SendMessage(GlobalConstants.GeneralChatGroup, "You cannot enter: your inventory from an earlier event has not been given back yet. An admin can hand it back.", EnumChatType.Notification);
                     continue;
                 }
                 if (!Event.OwnGear)

@@ -63,7 +63,7 @@ namespace lanlara.src.Gui
             }
 
             IntField("Bots", ref dbgBotCount, 1, 32, 80f);
-            HelpMarker((dbgBotMode == 0
+            HelpMarker((dbgBotMode == (int)BotMatchMode.Play
                     ? "You plus this many bot sides. "
                     : "This many bot sides, without you. ")
                 + "Enough of them to satisfy the mode's minimum or it will end as soon as it starts.\n\n"
@@ -75,9 +75,9 @@ namespace lanlara.src.Gui
                 + "Watch: bots only, and you are seated as an observer as soon as it has an arena - the quick way to look at the spectator HUD and the broadcast camera.\n\n"
                 + "Leave running: bots only and you are not touched at all. Use this to test joining the ordinary way afterwards, from the browser or /canspectate.\n\n"
                 + "The last two need at least two bots: with you out of the line-up, they are the only sides there are.");
-            ImGui.TextDisabled(dbgBotMode == 0
+            ImGui.TextDisabled(dbgBotMode == (int)BotMatchMode.Play
                 ? $"You and {dbgBotCount} bot(s) on '{dbgEventCode}'."
-                : $"{dbgBotCount} bot(s) on '{dbgEventCode}', you {(dbgBotMode == 1 ? "watching." : "not involved.")}");
+                : $"{dbgBotCount} bot(s) on '{dbgEventCode}', you {(dbgBotMode == (int)BotMatchMode.Watch ? "watching." : "not involved.")}");
 
             // A bot-only match with a single participant is over before it begins.
             bool needsTwo = dbgBotMode != (int)BotMatchMode.Play && dbgBotCount < 2;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using lanlara.src.EventManagers;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 
 namespace lanlara.src.Network
@@ -71,7 +72,7 @@ namespace lanlara.src.Network
         /// <summary>To the match's players and spectators.</summary>
         public void SendToMatch<T>(RunningEvent match, T message) => channel.SendPacket(message, match.Recipients());
 
-        private static void Tell(IServerPlayer player, string text) => player.SendMessage(0, text, EnumChatType.Notification);
+        private static void Tell(IServerPlayer player, string text) => player.SendMessage(GlobalConstants.GeneralChatGroup, text, EnumChatType.Notification);
 
         private void OnJoinEvent(IServerPlayer player, JoinEventRequestMsg msg)
         {

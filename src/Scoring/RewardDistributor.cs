@@ -6,6 +6,7 @@ using lanlara.src.EventManagers;
 using lanlara.src.EventManagers.events;
 using lanlara.src.QueueManagers;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 
 namespace lanlara.src.Scoring
@@ -94,7 +95,7 @@ namespace lanlara.src.Scoring
                     if (player == null || items == null || items.Count == 0) continue;
                     if (!TryTakeRewardSlot(uid, ev))
                     {
-                        player.SendMessage(0, "You have reached the reward limit; this win pays nothing.", EnumChatType.Notification);
+                        player.SendMessage(GlobalConstants.GeneralChatGroup, "You have reached the reward limit; this win pays nothing.", EnumChatType.Notification);
                         continue;
                     }
                     Owe(runningEvent, uid, items);

@@ -10,6 +10,7 @@ using lanlara.src.QueueManagers;
 using lanlara.src.Scoring;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.Server;
 
 namespace lanlara.src.Tournaments
@@ -76,7 +77,7 @@ namespace lanlara.src.Tournaments
         private IServerPlayer Online(string uid) =>
             sapi.World.PlayerByUid(uid) is IServerPlayer p && p.ConnectionState == EnumClientState.Playing ? p : null;
 
-        private void Tell(string uid, string text) => Online(uid)?.SendMessage(0, text, EnumChatType.Notification);
+        private void Tell(string uid, string text) => Online(uid)?.SendMessage(GlobalConstants.GeneralChatGroup, text, EnumChatType.Notification);
 
         private static IEnumerable<string> Humans(IEnumerable<string> uids) => uids.Where(u => !BotIdentity.IsBot(u));
 

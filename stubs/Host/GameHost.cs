@@ -284,10 +284,10 @@ namespace Vintagestory.Host
         public void Chat(ServerPlayer player, string line)
         {
             var words = line.TrimStart('/').Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0 || !Server.Commands.Commands.TryGetValue(words[0], out var command)) { player.SendMessage(0, "Unknown command", EnumChatType.CommandError); return; }
-            if (command.Privilege != null && !player.HasPrivilege(command.Privilege)) { player.SendMessage(0, "No privilege to use this command", EnumChatType.CommandError); return; }
+            if (words.Length == 0 || !Server.Commands.Commands.TryGetValue(words[0], out var command)) { player.SendMessage(GlobalConstants.GeneralChatGroup, "Unknown command", EnumChatType.CommandError); return; }
+            if (command.Privilege != null && !player.HasPrivilege(command.Privilege)) { player.SendMessage(GlobalConstants.GeneralChatGroup, "No privilege to use this command", EnumChatType.CommandError); return; }
             var result = command.Handler(new TextCommandCallingArgs { Caller = new Caller { Player = player }, RawArgs = new CmdArgs(words.Skip(1)) });
-            if (!string.IsNullOrEmpty(result?.StatusMessage)) player.SendMessage(0, result.StatusMessage, result.Status == EnumCommandStatus.Success ? EnumChatType.CommandSuccess : EnumChatType.CommandError);
+            if (!string.IsNullOrEmpty(result?.StatusMessage)) player.SendMessage(GlobalConstants.GeneralChatGroup, result.StatusMessage, result.Status == EnumCommandStatus.Success ? EnumChatType.CommandSuccess : EnumChatType.CommandError);
         }
 
         /// <summary>The player breaks the block at pos.</summary>

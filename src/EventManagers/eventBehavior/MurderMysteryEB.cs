@@ -66,7 +66,7 @@ namespace lanlara.src.EventManagers.eventBehavior
             for (int i = 0; i < uids.Count; i++)
             {
                 roles[uids[i]] = i < murdererCount ? Role.Murderer : i < murdererCount + sheriffCount ? Role.Sheriff : Role.Innocent;
-                (runningEvent.sapi.World.PlayerByUid(uids[i]) as IServerPlayer)?.SendMessage(0,
+                (runningEvent.sapi.World.PlayerByUid(uids[i]) as IServerPlayer)?.SendMessage(GlobalConstants.GeneralChatGroup,
                     Lang.Get("lanlara:mm-role-" + roles[uids[i]].ToString().ToLowerInvariant()), EnumChatType.Notification);
             }
         }

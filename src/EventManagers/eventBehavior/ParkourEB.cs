@@ -51,13 +51,13 @@ namespace lanlara.src.EventManagers.eventBehavior
             {
                 if (reached < order.Count) return;
                 finishers.Add(uid);
-                player.SendMessage(0, Lang.Get("lanlara:parkour-finished", finishers.Count), EnumChatType.Notification);
+                player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("lanlara:parkour-finished", finishers.Count), EnumChatType.Notification);
                 runningEvent.RemoveFromPlay(uid, "finished");
             }
             else if (reached < order.Count && index == order[reached])
             {
                 progress[uid] = reached + 1;
-                player.SendMessage(0, Lang.Get("lanlara:parkour-checkpoint", reached + 1, order.Count), EnumChatType.Notification);
+                player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("lanlara:parkour-checkpoint", reached + 1, order.Count), EnumChatType.Notification);
             }
         }
 

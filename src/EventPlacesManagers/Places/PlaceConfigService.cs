@@ -42,7 +42,7 @@ namespace lanlara.src.EventPlacesManagers.Places
 
             // Only these four keys are overwritten; other HungerGames fields such as LootSpots
             // survive.
-            JObject d = place.GetOrCreateBehaviorData("HungerGames");
+            JObject d = place.GetOrCreateBehaviorData(BehaviorKeys.HungerGames);
             d["X"] = floorPos.X;
             d["Y"] = floorPos.Y;
             d["Z"] = floorPos.Z;
@@ -60,7 +60,7 @@ namespace lanlara.src.EventPlacesManagers.Places
         {
             if (!TryEdit(place, out var error)) return error;
 
-            JArray arr = GetOrCreateArray(place, "HungerGames", "LootSpots");
+            JArray arr = GetOrCreateArray(place, BehaviorKeys.HungerGames, "LootSpots");
 
             // De-dupe: if a spot already exists at this position, drop it
             for (int i = arr.Count - 1; i >= 0; i--)
@@ -83,7 +83,7 @@ namespace lanlara.src.EventPlacesManagers.Places
             if (!TryEdit(place, out var error)) return error;
             // With no HungerGames section yet, nothing is created or saved, but success is still
             // reported.
-            if (place.TryGetBehaviorData("HungerGames", out JObject d))
+            if (place.TryGetBehaviorData(BehaviorKeys.HungerGames, out JObject d))
             {
                 d["LootSpots"] = new JArray();
                 Persist(place);
@@ -118,7 +118,7 @@ namespace lanlara.src.EventPlacesManagers.Places
 
         public string DescribeHungerGamesLoot(EventPlace place)
         {
-            if (!place.TryGetBehaviorData("HungerGames", out JObject d) || !(d["LootSpots"] is JArray arr) || arr.Count == 0)
+            if (!place.TryGetBehaviorData(BehaviorKeys.HungerGames, out JObject d) || !(d["LootSpots"] is JArray arr) || arr.Count == 0)
                 return $"No loot spots on '{place.Name}'.";
             var sb = new StringBuilder();
             sb.AppendLine($"'{place.Name}' has {arr.Count} loot spot(s):");
@@ -150,7 +150,7 @@ namespace lanlara.src.EventPlacesManagers.Places
 
             // Grow the array so indexes 1..team exist; replacing a post is
             // just overwriting the same index.
-            JArray arr = GetOrCreateArray(place, "CaptureTheFlag", "Posts");
+            JArray arr = GetOrCreateArray(place, BehaviorKeys.CaptureTheFlag, "Posts");
             while (arr.Count < team) arr.Add(new JObject());
             // Posts are 1-based for callers but stored 0-based, so team 3 lands at arr[2]; missing
             // lower teams stay as empty objects that DescribeCtfPosts reports as "(not set)".
@@ -164,7 +164,7 @@ namespace lanlara.src.EventPlacesManagers.Places
             if (!TryEdit(place, out var error)) return error;
             // With no CaptureTheFlag section there is nothing to clear; success is returned
             // without creating the section or saving.
-            if (place.TryGetBehaviorData("CaptureTheFlag", out JObject d))
+            if (place.TryGetBehaviorData(BehaviorKeys.CaptureTheFlag, out JObject d))
             {
                 d["Posts"] = new JArray();
                 Persist(place);
@@ -174,7 +174,7 @@ namespace lanlara.src.EventPlacesManagers.Places
 
         public string DescribeCtfPosts(EventPlace place)
         {
-            if (!place.TryGetBehaviorData("CaptureTheFlag", out JObject d) || !(d["Posts"] is JArray arr) || arr.Count == 0)
+            if (!place.TryGetBehaviorData(BehaviorKeys.CaptureTheFlag, out JObject d) || !(d["Posts"] is JArray arr) || arr.Count == 0)
                 return $"No CTF posts on '{place.Name}'.";
             var sb = new StringBuilder();
             sb.AppendLine($"'{place.Name}' has {arr.Count} CTF post(s):");
@@ -195,7 +195,7 @@ namespace lanlara.src.EventPlacesManagers.Places
         public PlaceEditResult AddMurderMysteryPickup(EventPlace place, BlockPos floorPos)
         {
             if (!TryEdit(place, out var error)) return error;
-            JArray arr = GetOrCreateArray(place, "MurderMystery", "PickupSpots");
+            JArray arr = GetOrCreateArray(place, BehaviorKeys.MurderMystery, "PickupSpots");
 
             // Unlike HungerGames loot, a duplicate position is refused rather than replaced, so
             // the roster stays unchanged and nothing is saved.
@@ -229,7 +229,7 @@ namespace lanlara.src.EventPlacesManagers.Places
             if (!TryEdit(place, out var error)) return error;
             // With no MurderMystery section there is nothing to clear; success is returned without
             // creating it or saving.
-            if (place.TryGetBehaviorData("MurderMystery", out JObject d))
+            if (place.TryGetBehaviorData(BehaviorKeys.MurderMystery, out JObject d))
             {
                 d["PickupSpots"] = new JArray();
                 Persist(place);
@@ -239,7 +239,7 @@ namespace lanlara.src.EventPlacesManagers.Places
 
         public string DescribeMurderMysteryPickups(EventPlace place)
         {
-            if (!place.TryGetBehaviorData("MurderMystery", out JObject d) || !(d["PickupSpots"] is JArray arr) || arr.Count == 0)
+            if (!place.TryGetBehaviorData(BehaviorKeys.MurderMystery, out JObject d) || !(d["PickupSpots"] is JArray arr) || arr.Count == 0)
                 return $"No pickup spots on '{place.Name}'.";
             var sb = new StringBuilder();
             sb.AppendLine($"'{place.Name}' has {arr.Count} pickup spot(s):");
@@ -270,7 +270,7 @@ namespace lanlara.src.EventPlacesManagers.Places
 
             // Only position, Radius and Height are overwritten; other KingOfTheHill fields
             // survive.
-            JObject d = place.GetOrCreateBehaviorData("KingOfTheHill");
+            JObject d = place.GetOrCreateBehaviorData(BehaviorKeys.KingOfTheHill);
             d["X"] = floorPos.X;
             d["Y"] = floorPos.Y;
             d["Z"] = floorPos.Z;
@@ -313,7 +313,7 @@ namespace lanlara.src.EventPlacesManagers.Places
         static bool TryGetPickupArray(EventPlace place, int index, out JArray arr)
         {
             arr = null;
-            if (!place.TryGetBehaviorData("MurderMystery", out JObject d)) return false;
+            if (!place.TryGetBehaviorData(BehaviorKeys.MurderMystery, out JObject d)) return false;
             if (!(d["PickupSpots"] is JArray arrLocal)) return false;
             arr = arrLocal;
             // The array is handed out even when the index is out of range; callers must use it
@@ -324,7 +324,7 @@ namespace lanlara.src.EventPlacesManagers.Places
         static bool TryGetLootArray(EventPlace place, int index, out JArray arr)
         {
             arr = null;
-            if (!place.TryGetBehaviorData("HungerGames", out JObject d)) return false;
+            if (!place.TryGetBehaviorData(BehaviorKeys.HungerGames, out JObject d)) return false;
             if (!(d["LootSpots"] is JArray arrLocal)) return false;
             arr = arrLocal;
             // Same contract as TryGetPickupArray: arr may be set while the result is false for a
