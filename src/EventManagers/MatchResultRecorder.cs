@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using lanlara.src.Bots;
 using lanlara.src.Network;
 using lanlara.src.Scoring;
 using Vintagestory.API.Server;
@@ -47,10 +48,10 @@ namespace lanlara.src.EventManagers
             if (h2h == null || groups == null || groups.Count != 2) return;
             foreach (var a in groups[0])
             {
-                if (global::lanlara.src.Bots.BotIdentity.IsBot(a)) continue;
+                if (BotIdentity.IsBot(a)) continue;
                 foreach (var b in groups[1])
                 {
-                    if (global::lanlara.src.Bots.BotIdentity.IsBot(b)) continue;
+                    if (BotIdentity.IsBot(b)) continue;
                     // For example, a member of the winning side against a member of the losing
                     // side records one win for the first; if both sides lost, it records a draw.
                     bool aWon = result.Won(a), bWon = result.Won(b);
@@ -69,7 +70,7 @@ namespace lanlara.src.EventManagers
             if (!runningEvent.Event.Rated || lb == null || runningEvent.SuppressRating) return;
 
             // A bot loss/draw must never count even when a player still won.
-            if (runningEvent.ParticipantsBefore.Any(global::lanlara.src.Bots.BotIdentity.IsBot))
+            if (runningEvent.ParticipantsBefore.Any(BotIdentity.IsBot))
             {
                 sapi.World.Logger.Notification(
                     "Skipping leaderboard/Elo for {0}: the lobby contained bots.", runningEvent.Event.Code);
@@ -134,9 +135,9 @@ namespace lanlara.src.EventManagers
         {
             // Bot uids resolve through this run's bot registry, falling back to the name derived from
             // the synthetic uid; real players resolve through the manager.
-            string DisplayName(string uid) => global::lanlara.src.Bots.BotIdentity.IsBot(uid)
+            string DisplayName(string uid) => BotIdentity.IsBot(uid)
                 ? runningEvent.Bots.NameOf(uid)
-                  ?? global::lanlara.src.Bots.BotIdentity.NameOfUid(uid)
+                  ?? BotIdentity.NameOfUid(uid)
                 : NameOf(uid);
 
             // Rows follow the starting lineup order, so players knocked out early still appear

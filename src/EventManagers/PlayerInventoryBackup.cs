@@ -31,15 +31,15 @@ public static class PlayerInventoryBackup
     /// <summary>
     /// Inventory audit log - silent unless InventoryAuditLog.Enabled is set.
     /// </summary>
-    private static global::lanlara.src.Log Audit(ICoreServerAPI sapi) =>
-        global::lanlara.src.Log.For(InventoryAuditLog.Enabled ? sapi?.World?.Logger : null, "inventory");
+    private static Log Audit(ICoreServerAPI sapi) =>
+        Log.For(InventoryAuditLog.Enabled ? sapi?.World?.Logger : null, "inventory");
 
     /// <summary>
     /// The same log, always on: for the warnings and errors that must never be
     /// switched off.
     /// </summary>
-    private static global::lanlara.src.Log AuditAlways(ICoreServerAPI sapi) =>
-        global::lanlara.src.Log.For(sapi?.World?.Logger, "inventory");
+    private static Log AuditAlways(ICoreServerAPI sapi) =>
+        Log.For(sapi?.World?.Logger, "inventory");
 
     private static bool IsBagContent(ItemSlot slot) => slot is ItemSlotBagContent;
 
@@ -267,7 +267,7 @@ public static class PlayerInventoryBackup
         // This runs once after all slots are cleared, and CarryOn state is cleared after it.
         GearSlotOrderCompat.MarkDirtyAfterClear(cleared);
 
-        global::lanlara.src.Compat.CarryOnCompat.Clear(player);
+        CarryOnCompat.Clear(player);
     }
 
     /// <summary>

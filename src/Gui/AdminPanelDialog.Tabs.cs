@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Vintagestory.API.Client;
@@ -347,7 +348,7 @@ namespace lanlara.src.Gui
             CopyInto(rwParticipation, ItemSetUtil.Parse(m.ParticipationItems));
             CopyInto(rwFee, ItemSetUtil.Parse(m.EntryFeeItems));
 
-            rwTiers = new System.Collections.Generic.List<System.Collections.Generic.List<RewardItem>>();
+            rwTiers = new List<List<RewardItem>>();
             if (m.Placement != null)
                 foreach (var t in m.Placement.OrderBy(static t => t.Place))
                     rwTiers.Add(ItemSetUtil.Parse(t.Items));
@@ -362,7 +363,7 @@ namespace lanlara.src.Gui
             rwMinMatch = m.MinMatchSeconds < 0 ? 0 : m.MinMatchSeconds;
         }
 
-        static void CopyInto(System.Collections.Generic.List<RewardItem> dst, System.Collections.Generic.List<RewardItem> src)
+        static void CopyInto(List<RewardItem> dst, List<RewardItem> src)
         {
             dst.Clear();
             dst.AddRange(src);
@@ -533,14 +534,14 @@ namespace lanlara.src.Gui
             // The label names the place the new tier will take, which is the count after adding:
             // with two tiers it reads "Add place 3rd".
             if (GoSmallButton("+ Add place " + Ordinal(rwTiers.Count + 1)))
-                rwTiers.Add(new System.Collections.Generic.List<RewardItem>());
+                rwTiers.Add(new List<RewardItem>());
             HelpMarker("Needs an event that produces a finishing order " +
                        "(FFA by kills, Parkour by time, Spleef by elimination order, team modes by team score).\n" +
                        "Modes that cannot be ranked fall back to the flat Winner reward.");
 
             ImGui.Spacing();
             ImGui.Separator();
-            if (GoButton("Save", new System.Numerics.Vector2(120f, 0)))
+            if (GoButton("Save", new Vector2(120f, 0)))
                 SaveRewardConfig();
             ImGui.SameLine();
             ImGui.TextColored(RwDim, "saves '" + rewardEventCode + "' only");
@@ -582,7 +583,7 @@ namespace lanlara.src.Gui
             DrawDefaultItemRow("Participation", "lmp2", ref lmPartCode, ref lmPartQty);
 
             ImGui.Spacing();
-            if (GoButton("Save defaults", new System.Numerics.Vector2(140f, 0)))
+            if (GoButton("Save defaults", new Vector2(140f, 0)))
                 SaveLimits();
             ImGui.SameLine();
             ImGui.TextColored(ColWarn, "affects all events");
@@ -609,7 +610,7 @@ namespace lanlara.src.Gui
             networkHandler.SendSaveEventRewardConfig(msg);
         }
 
-        void DrawItemListEditor(string id, System.Collections.Generic.List<RewardItem> items)
+        void DrawItemListEditor(string id, List<RewardItem> items)
         {
             ImGui.PushID(id);
 
@@ -665,7 +666,7 @@ namespace lanlara.src.Gui
             ImGui.PopID();
         }
 
-        void AddInventoryTo(System.Collections.Generic.List<RewardItem> items, string inventoryClassName = "hotbar")
+        void AddInventoryTo(List<RewardItem> items, string inventoryClassName = "hotbar")
         {
             // Stacks of an item already in the list are added to its quantity instead of adding a
             // second row, so each item code appears once; pressing Hotbar twice doubles the

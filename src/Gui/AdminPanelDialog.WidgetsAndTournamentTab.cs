@@ -7,8 +7,6 @@ using lanlara.src.EventManagers;
 using lanlara.src.EventManagers.events;
 using lanlara.src.Network;
 using ImGuiNET;
-using TournamentManager = lanlara.src.Tournaments.TournamentManager;
-using TournamentState = lanlara.src.Tournaments.TournamentState;
 using lanlara.src.Tournaments;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

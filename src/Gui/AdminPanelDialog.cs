@@ -614,7 +614,7 @@ namespace lanlara.src.Gui
             // The place is looked up again from the current list, so the modal can still show a
             // name if the selection changed; if the place is gone it falls back to "#" and the id.
             PlaceListEntryMsg place = placeList?.Places != null
-                ? System.Array.Find(placeList.Places, p => p.Id == pendingDeletePlaceId)
+                ? Array.Find(placeList.Places, p => p.Id == pendingDeletePlaceId)
                 : null;
 
             // Returns early unless the modal reports confirmation this frame.

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using lanlara.src.EventManagers.eventBehavior.Shared;
 using Vintagestory.API.Datastructures;
@@ -10,7 +12,7 @@ namespace lanlara.src.EventManagers.eventBehavior.abstracts;
 /// </summary>
 public abstract class TeamScoreEB : KillScoringEB
 {
-    protected int[] teamScores = System.Array.Empty<int>();
+    protected int[] teamScores = Array.Empty<int>();
 
     protected TeamScoreEB(string name, JsonObject attributes, RunningEvent runningEvent)
         : base(name, attributes, runningEvent) { }
@@ -63,7 +65,7 @@ public abstract class TeamScoreEB : KillScoringEB
             "team score resolved", solo: true);
     }
 
-    public override System.Collections.Generic.List<System.Collections.Generic.HashSet<string>> GetFinalRanking()
+    public override List<HashSet<string>> GetFinalRanking()
     {
         var groups = runningEvent.ParticipantsByGroupsBefore;
         if (groups == null || groups.Count == 0) return null;
@@ -72,7 +74,7 @@ public abstract class TeamScoreEB : KillScoringEB
         return Enumerable.Range(0, groups.Count)
             .GroupBy(i => i < teamScores.Length ? teamScores[i] : 0)
             .OrderByDescending(g => g.Key)
-            .Select(g => { var h = new System.Collections.Generic.HashSet<string>();
+            .Select(g => { var h = new HashSet<string>();
                            foreach (int i in g) h.UnionWith(groups[i]); return h; })
             .ToList();
     }
