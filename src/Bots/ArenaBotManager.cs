@@ -133,10 +133,9 @@ namespace lanlara.src.Bots
             // The names entry outlives Forget and DespawnAll, so NameOf still resolves after the
             // body is gone.
             names[uid] = displayName;
-            var spawnedHealth = entity.GetBehavior<EntityBehaviorHealth>();
             log.Notification("Spawned {0} ({1}) id={2} at {3} alive={4} hp={5}",
                 displayName, uid, entity.EntityId, entity.Pos.AsBlockPos, entity.Alive,
-                spawnedHealth == null ? "NO HEALTH BEHAVIOR" : $"{spawnedHealth.Health:0.#}/{spawnedHealth.MaxHealth:0.#}");
+                health == null ? "NO HEALTH BEHAVIOR" : $"{health.Health:0.#}/{health.MaxHealth:0.#}");
             return entity;
         }
 

@@ -147,15 +147,15 @@ namespace lanlara.src.EventManagers
                                 Won: result.Won(uid)))
                 .ToList();
 
-            var networkInstance = manager.NetworkHandler;
-            if (networkInstance != null)
+            var networkHandler = manager.NetworkHandler;
+            if (networkHandler != null)
             {
                 var winnerNames = result.Winners.Select(DisplayName).ToArray();
                 var entries = rows.Select(r => new ScoreEntryMsg
                 {
                     PlayerName = r.Name, Kills = r.Kills, Deaths = r.Deaths, Alive = r.Won
                 }).ToArray();
-                networkInstance.SendEventResult(runningEvent, winnerNames, entries);
+                networkHandler.SendEventResult(runningEvent, winnerNames, entries);
             }
 
             manager.MatchHistory?.Add(new MatchHistoryEntry

@@ -398,9 +398,9 @@ public static class PlayerInventoryBackup
             foreach (var p in pending)
             {
                 if (IsBagOrSlotEnabler(p.Stack) != bagPass) continue;
-                ItemSlot fillSlot = PutBack(player, sapi, p.Inv, p.Slot, p.Stack, out bool lost);
+                ItemSlot fillSlot = PutBack(player, sapi, p.Inv, p.Slot, p.Stack, out bool isHomeless);
                 if (fillSlot != null) { filled.Add(fillSlot); fills++; }
-                else if (lost) homeless.Add(p.Stack);
+                else if (isHomeless) homeless.Add(p.Stack);
             }
             // Once per pass rather than per insertion.
             GearSlotOrderCompat.MarkDirtyAfterFill(filled, stack =>

@@ -274,7 +274,7 @@ public partial class AdminPanelDialog
         bool isOutfit = kind == "outfit";
         // Distinct ImGui ID suffix so the two tabs' tables, combos and inputs
         // never collide (each widget's ID is derived from its label).
-        string kindLabel = isOutfit ? "of" : "lo";
+        string idSuffix = isOutfit ? "of" : "lo";
 
         var data = networkHandler.ItemSetList(kind).Value;
         // Counts every set across all events; events with no set array count as zero, and a
@@ -283,12 +283,12 @@ public partial class AdminPanelDialog
 
         // ─── List ───
         if (isOutfit)
-            SectionHeader("Outfit Sets", kindLabel,
+            SectionHeader("Outfit Sets", idSuffix,
                 () => networkHandler.RequestLoadoutList(kind),
                 "Plain clothes worn over the loadout, so players can be told apart",
                 "and described. One set = one outfit; each player gets a different one.");
         else
-            SectionHeader("Loadout Sets", kindLabel,
+            SectionHeader("Loadout Sets", idSuffix,
                 () => networkHandler.RequestLoadoutList(kind),
                 "Gear handed to players at match start. Sets edited here override the " +
                 "ones in event JSON.",
@@ -301,7 +301,7 @@ public partial class AdminPanelDialog
                 "Build one below, or use 'Import from JSON' to copy an event's inline sets",
                 "into editable ones.");
         }
-        else if (BeginListTable($"##ItemSetsTable{kindLabel}", 3, total))
+        else if (BeginListTable($"##ItemSetsTable{idSuffix}", 3, total))
         {
             // Selection is (event, set) — event alone is ambiguous, since one
             // arena can carry both "player" and "referee" sets.
@@ -393,7 +393,7 @@ public partial class AdminPanelDialog
             {
                 // Outfits drop the quantity column, so the column count must match the conditional
                 // setup below.
-                if (ImGui.BeginTable($"##SetItems{kindLabel}", isOutfit ? 2 : 3,
+                if (ImGui.BeginTable($"##SetItems{idSuffix}", isOutfit ? 2 : 3,
                         ImGuiTableFlags.Borders | ImGuiTableFlags.RowBg | ImGuiTableFlags.SizingFixedFit))
                 {
                     ImGui.TableSetupColumn("", ImGuiTableColumnFlags.WidthFixed, 32);
@@ -403,13 +403,13 @@ public partial class AdminPanelDialog
                     ImGui.TableHeadersRow();
                     for (int i = 0; i < selectedSet.ItemCodes.Length; i++)
                     {
-                        string ic = selectedSet.ItemCodes[i] ?? "";
+                        string itemCode = selectedSet.ItemCodes[i] ?? "";
                         int qty = selectedSet.ItemQuantities != null && i < selectedSet.ItemQuantities.Length
                             ? selectedSet.ItemQuantities[i] : 1;
                         ImGui.TableNextRow(ImGuiTableRowFlags.None, 32);
                         ImGui.TableSetColumnIndex(0);
-                        DrawItemIcon(ic, 28);
-                        ImGui.TableSetColumnIndex(1); ImGui.Text(ic);
+                        DrawItemIcon(itemCode, 28);
+                        ImGui.TableSetColumnIndex(1); ImGui.Text(itemCode);
                         if (!isOutfit)
                         {
                             ImGui.TableSetColumnIndex(2); ImGui.Text(qty.ToString());
@@ -455,7 +455,7 @@ public partial class AdminPanelDialog
 
         if (st.Pending.Count > 0)
         {
-            if (BeginListTable($"##PendingItems{kindLabel}", isOutfit ? 3 : 4,
+            if (BeginListTable($"##PendingItems{idSuffix}", isOutfit ? 3 : 4,
                     st.Pending.Count, rowHeight: 34, maxHeight: 180))
             {
                 ImGui.TableSetupColumn("", ImGuiTableColumnFlags.WidthFixed, 32);
@@ -520,14 +520,14 @@ public partial class AdminPanelDialog
         ImGui.SetNextItemWidth(160);
         // With known events the admin picks from a combo; when the server lists none, a free-text
         // field lets a code be typed instead.
-        if (eventCodes.Length > 0 && ImGui.Combo($"Event##ec{kindLabel}", ref eventIdx, eventCodes, eventCodes.Length))
+        if (eventCodes.Length > 0 && ImGui.Combo($"Event##ec{idSuffix}", ref eventIdx, eventCodes, eventCodes.Length))
             st.EventCode = eventCodes[eventIdx];
         else if (eventCodes.Length == 0)
-            ImGui.InputText($"Event##ec{kindLabel}", ref st.EventCode, 32);
+            ImGui.InputText($"Event##ec{idSuffix}", ref st.EventCode, 32);
 
         ImGui.SameLine();
         ImGui.SetNextItemWidth(190);
-        ImGui.InputText($"Set name##sn{kindLabel}", ref st.SetName, 64);
+        ImGui.InputText($"Set name##sn{idSuffix}", ref st.SetName, 64);
 
         ImGui.Spacing();
         // Saving needs at least one item, an event code and a set name that are not just

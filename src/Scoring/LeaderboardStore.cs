@@ -104,8 +104,8 @@ namespace lanlara.src.Scoring
                     .Where(e => string.IsNullOrEmpty(eventCode) || string.Equals(e.Key, eventCode, StringComparison.OrdinalIgnoreCase))
                     .SelectMany(e => e.Value)
                     .GroupBy(kv => kv.Key, kv => kv.Value)
-                    .Select(g => (g.Key, Sum(g.ToList())))
-                    .OrderByDescending(r => r.Item2.Rating).ThenByDescending(r => r.Item2.Wins)
+                    .Select(g => (Uid: g.Key, Standing: Sum(g.ToList())))
+                    .OrderByDescending(r => r.Standing.Rating).ThenByDescending(r => r.Standing.Wins)
                     .ToList();
             }
         }

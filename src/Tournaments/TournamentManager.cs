@@ -81,7 +81,7 @@ namespace lanlara.src.Tournaments
 
         private static IEnumerable<string> Humans(IEnumerable<string> uids) => uids.Where(u => !BotIdentity.IsBot(u));
 
-        private int Complete(Tournament t) => t.Entrants.Count(e => e.Uids.Count >= t.Settings.teamSize);
+        private int FullEntrantCount(Tournament t) => t.Entrants.Count(e => e.Uids.Count >= t.Settings.teamSize);
 
         /// <summary>Sides per match: the setting, else the first event's teams or parties.</summary>
         private int SidesOf(Tournament t)
@@ -147,7 +147,7 @@ namespace lanlara.src.Tournaments
         public string Start(Tournament t)
         {
             if (t.State != TournamentState.Signup && t.State != TournamentState.Seeded) return $"{Name(t)} is not open for signup.";
-            if (Complete(t) < 2) return $"{Name(t)} needs at least two full entrants to start.";
+            if (FullEntrantCount(t) < 2) return $"{Name(t)} needs at least two full entrants to start.";
             foreach (var e in t.Entrants.Where(e => e.Uids.Count < t.Settings.teamSize).ToList())
             {
                 foreach (var uid in e.Uids) Refund(t, uid, $"your team was not full when {Name(t)} started");
@@ -273,7 +273,7 @@ namespace lanlara.src.Tournaments
         /// <summary>Enough full entrants: the bracket starts after the delay (Seeded until then).</summary>
         private void CheckAutoStart(Tournament t)
         {
-            if (t.Settings.autoStart <= 0 || t.State != TournamentState.Signup || Complete(t) < t.Settings.autoStart) return;
+            if (t.Settings.autoStart <= 0 || t.State != TournamentState.Signup || FullEntrantCount(t) < t.Settings.autoStart) return;
             t.State = TournamentState.Seeded;
             t.AutoStartAt = Now + t.Settings.autoStartDelaySeconds * 1000L;
         }

@@ -95,7 +95,7 @@ namespace LanlaraTests
             var eve = host.Join("Eve", admin: true);
             var ann = host.Join("Ann");
             var bob = host.Join("Bob");
-            var running = host.Mod().CANEventManager;
+            var manager = host.Mod().CANEventManager;
             eve.Handler().Send(Spear(new[] { 1, 2 }));
             eve.Handler().Send(new ImportInlineSetsMsg { EventCode = "Dueling" });
             host.Tick();
@@ -112,7 +112,7 @@ namespace LanlaraTests
             {
                 ann.Handler().Send(new LeaveEventRequestMsg { EventCode = "Dueling" });
                 host.RunFor(5.5f);
-                Assert.Empty(running.RunningEventsSnapshot());
+                Assert.Empty(manager.RunningEventsSnapshot());
             }
 
             // Unanswered: the lineup waits out the pick, then the first set is used.
@@ -121,9 +121,9 @@ namespace LanlaraTests
             Assert.Null(bob.Handler().Last<LoadoutPickRequestMsg>().Value);
             Assert.Equal(2, ann.Handler().Last<EventListMsg>().Value.Events.Single(e => e.GameModeCode == "Dueling").LoadoutSets.Length);
             host.RunFor(ServerNetworkHandler.LoadoutPickSeconds - 1);
-            Assert.Empty(running.RunningEventsSnapshot());
+            Assert.Empty(manager.RunningEventsSnapshot());
             host.RunFor(1.5f);
-            Assert.Single(running.RunningEventsSnapshot());
+            Assert.Single(manager.RunningEventsSnapshot());
             Assert.Equal(1, ann.Player.Count("game:spear-generic-flint"));
             Assert.Equal(1, bob.Player.Count("game:sword-generic-iron"));
             LeaveAndEnd();
@@ -133,17 +133,17 @@ namespace LanlaraTests
             Assert.NotSame(pick, second);
             ann.Handler().Send(new LoadoutPickResponseMsg { RegistrationGuid = second.RegistrationGuid, SetName = "Axe" });
             host.RunFor(1);
-            Assert.Empty(running.RunningEventsSnapshot());
+            Assert.Empty(manager.RunningEventsSnapshot());
             ann.Handler().Send(new LoadoutPickResponseMsg { RegistrationGuid = second.RegistrationGuid, SetName = "duelist", MakeDefault = true });
             host.RunFor(0.2f);
-            Assert.Single(running.RunningEventsSnapshot());
+            Assert.Single(manager.RunningEventsSnapshot());
             Assert.Equal(1, ann.Player.Count("game:sword-generic-iron"));
             LeaveAndEnd();
 
             // The default: no prompt, no wait.
             Assert.Same(second, Join());
             host.RunFor(0.2f);
-            Assert.Single(running.RunningEventsSnapshot());
+            Assert.Single(manager.RunningEventsSnapshot());
             Assert.Equal(1, ann.Player.Count("game:sword-generic-iron"));
 
             ann.Handler().Send(new RequestLoadoutDefaultsMsg());
